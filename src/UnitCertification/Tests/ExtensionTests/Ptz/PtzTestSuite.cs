@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+using Lantedor.DeviceIntegration.UnitDrivers.Interfaces.Enums;
+using Lantedor.UnitCertificationTool.CertificationTestEngine;
+using Lantedor.UnitCertificationTool.Utils;
+
+namespace ExtensionTests.Ptz
+{
+    public partial class PtzTestSuite : ExtensionTestSuite
+    {
+        public override async Task<AbsTestResult> Run(CancellationToken cancellationToken)
+        {
+            var result = new TestResult(GetTestSuiteNameAttribute(), GetTestDescription())
+            {
+                Status = ResultStatus.ePass
+            };
+
+            try
+            {
+                if (m_ptzCaps != null && m_ptzCaps.Any())
+                {
+                    SetTelnetTraces(GetTestDescription().Order, cancellationToken);
+                    await m_telnetTraceRecorder.Start();
+
+                    foreach (var entity in m_ptzCaps)
+                    {
+                        cancellationToken.ThrowIfCancellationRequested();
+
+                        var testValue1 = 0;
+                        var testValue2 = 0;
+                        var previousPtzCoordinates = await GetPtzPosition(entity, cancellationToken);//init prev pos to current position.
+                        entity.Params[ParameterType.eCapsParamMaximumPanValue].TryGetIntValue(out testValue1);
+                        entity.Params[ParameterType.eCapsParamMinimumPanValue].TryGetIntValue(out testValue2);
+
+                        LogAppend($"Testing PTZ motor: {entity.Name}", 0);
+                        var ptzTestResult = new List<ResultStatus>();
+
+                        //First execute for testValue1.
+                        ptzTestResult.Add(await ExecuteGotoAbsolute(testValue1, 0, entity));
+
+                        cancellationToken.WaitHandle.WaitOne(ExecutePTZTimeout);
+                        cancellationToken.ThrowIfCancellationRequested();
+
+                        var ptzExecuteResult = await GetPtzPosition(entity, cancellationToken);
+                        if (ptzExecuteResult != null && previousPtzCoordinates != null)
+                        {
+                            if (ptzTestResult[0] == ResultStatus.ePass)
+                            {
+                                IsPtzMovementDetected(ptzExecuteResult, previousPtzCoordinates,
+                                    1, //pan movement detected since first PTZ.
+                                    Math.Abs(previousPtzCoordinates.LegacyPanValue - testValue1) < 1);
+
+                                previousPtzCoordinates = ptzExecuteResult;
+                            }
+                        }
+                        else if (IsPtzCommandSupported(entity, ParameterType.eCapsParamAbsolutePtzBinary))
+                        {
+                                result.Status = ResultStatus.eFail;
+                                LogFailure("Could not retrieve PTZ coordinates.", 1);
+                        }
+                        Log($"Testing minimum pan... {(ResultStatus)ptzTestResult[0]}", outputLevel: 1);
+
+
+                        //This if statement will stop PTZ testing if it has detected a problem while trying to move to the first PTZ value.
+                        if (InterruptAtFirstError)
+                        {
+                            //Update ResultStatus before breaking early, because if we break early the result is skiped and the log result is lost
+                            UpdateResultStatus(ptzTestResult, result);
+
+                            if (result.Status == ResultStatus.eFail)
+                            {
+                                return result;
+                            }
+                        }
+
+
+                        //Second execute for the middle PTZ degree.
+                        var testValue3 = GetCorrectedPtzDegree(testValue1, testValue2, 2); //Get a PTZ degree in between testValue1 and testValue2.
+                        ptzTestResult.Add(await ExecuteGotoAbsolute(testValue3, 0, entity));
+
+                        cancellationToken.WaitHandle.WaitOne(ExecutePTZTimeout);
+                        cancellationToken.ThrowIfCancellationRequested();
+
+                        var ptzExecuteResult1 = await GetPtzPosition(entity, cancellationToken);
+                        if (ptzExecuteResult1 != null && previousPtzCoordinates != null)
+                        {
+                            if (ptzTestResult[1] == ResultStatus.ePass)
+                            {
+                                IsPtzMovementDetected(ptzExecuteResult1, previousPtzCoordinates,
+                                    1, //pan movement detected since first PTZ.
+                                    Math.Abs(previousPtzCoordinates.LegacyPanValue - testValue3) < 1);
+
+                                previousPtzCoordinates = ptzExecuteResult1;
+                            }
+                        }
+                        else if (IsPtzCommandSupported(entity, ParameterType.eCapsParamAbsolutePtzBinary))
+                        {
+                                result.Status = ResultStatus.eFail;
+                                LogFailure("Could not retrieve PTZ coordinates.", 1);
+                        }
+                        Log($"Testing middle pan... {(ResultStatus)ptzTestResult[1]}", outputLevel: 1);
+
+
+
+
+                        if (InterruptAtFirstError)
+                        {
+                            //Update ResultStatus before breaking early, because if we break early the result is skiped and the log result is lost
+                            UpdateResultStatus(ptzTestResult, result);
+                            if (result.Status == ResultStatus.eFail)
+                            {
+                                return result;
+                            }
+                        }
+
+
+                        //Third execute for testValue2.
+                        ptzTestResult.Add(await ExecuteGotoAbsolute(testValue2, 0, entity));
+
+                        cancellationToken.WaitHandle.WaitOne(ExecutePTZTimeout);
+                        cancellationToken.ThrowIfCancellationRequested();
+
+                        var ptzExecuteResult2 = await GetPtzPosition(entity, cancellationToken);
+                        if (ptzExecuteResult2 != null && previousPtzCoordinates != null)
+                        {
+                            if (ptzTestResult[2] == ResultStatus.ePass)
+                            {
+                                IsPtzMovementDetected(ptzExecuteResult2, previousPtzCoordinates,
+                                    1, //pan movement detected since first PTZ.
+                                    Math.Abs(previousPtzCoordinates.LegacyPanValue - testValue2) < 1);
+                            }
+                        }
+                        else if (IsPtzCommandSupported(entity, ParameterType.eCapsParamAbsolutePtzBinary))
+                        {
+                                result.Status = ResultStatus.eFail;
+                                LogFailure("Could not retrieve PTZ coordinates.", 1);
+                        }
+                        Log($"Testing maximum pan... {(ResultStatus)ptzTestResult[2]}", outputLevel: 1);
+
+
+                        UpdateResultStatus(ptzTestResult, result);
+                    }
+                    var trace = await m_telnetTraceRecorder.GetTrace();
+                    if (m_traceErrorMatch.IsMatch(trace))
+                    {
+                        result.Status = ResultStatus.eFail;
+                    }
+                }
+                else
+                {
+                    LogNotSupported("PTZ capabilities list is null.");
+                    result.Status = ResultStatus.eNotSupported;
+                }
+            }
+            catch (Exception ex)
+            {
+                TestCaseException.GenericHandler(this, ex, result);
+            }
+            finally
+            {
+                await PrintTelnetTracesAsync();
+                if (m_telnetTraceRecorder != null)
+                {
+                    await m_telnetTraceRecorder.Stop();
+                }
+            }
+
+            return result;
+
+        }
+    }
+}
