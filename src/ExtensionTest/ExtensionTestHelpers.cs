@@ -38,7 +38,7 @@ namespace ExtensionTests
         public static bool GetVideoStreamParamSupported(EntityCaps encoderCaps, Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums.ParameterType type)
         {
             bool result = false;
-            foreach (var subEntityCaps in encoderCaps.GetSubEntityCapsList(Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums.EntityType.VideoIn))
+            foreach (var subEntityCaps in encoderCaps.GetSubEntityCapsList(Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums.EntityType.VideoStream))
             {
                 if (subEntityCaps.Params.TryGetValue(type, out var paramValue) && bool.TryParse(paramValue.Value, out var supported))
                 {

@@ -38,7 +38,7 @@ namespace ExtensionTests.Audio
                                                                             : ParameterType.AudioOutputVolume;
             return await SetConfigTest(entityType, cancellationToken, async (audioCodecCaps, telnetTrace) =>
             {
-                TestResult testResult = BuildTestResult(ResultStatus.Pass);
+                TestResult testResult = BuildTestResult(ResultStatus.Success);
 
                 // Test min value
                 m_engine.ProgressStep /= 2;
@@ -106,12 +106,12 @@ namespace ExtensionTests.Audio
                 else
                 {
                     LogFailure($"{EntityType.AudioInput} audio encoder has no input type.");
-                    compositeResult.AddIntermediateResult(BuildTestResult(ResultStatus.Fail));
+                    compositeResult.AddIntermediateResult(BuildTestResult(ResultStatus.Failed));
                 }
 
                 foreach (string inputType in inputTypes)
                 {
-                    TestResult testResult = BuildTestResult(ResultStatus.Pass);
+                    TestResult testResult = BuildTestResult(ResultStatus.Success);
                     var setConfigParams = new SetConfigParams
                     {
                         EntityGuid = audioEncoderCaps.Guid,
@@ -155,7 +155,7 @@ namespace ExtensionTests.Audio
 
                     foreach (string samplingRate in samplingRates)
                     {
-                        TestResult testResult = BuildTestResult(ResultStatus.Pass);
+                        TestResult testResult = BuildTestResult(ResultStatus.Success);
                         var setConfigParams = new SetConfigParams
                         {
                             EntityGuid = audioEncoderCaps.Guid,
@@ -202,7 +202,7 @@ namespace ExtensionTests.Audio
                     }
                     foreach (string bitRate in bitRates)
                     {
-                        TestResult testResult = BuildTestResult(ResultStatus.Pass);
+                        TestResult testResult = BuildTestResult(ResultStatus.Success);
                         var setConfigParams = new SetConfigParams
                         {
                             EntityGuid = audioEncoderCaps.Guid,
@@ -246,7 +246,7 @@ namespace ExtensionTests.Audio
                     m_engine.ProgressStep /= dataFormats.Length;
                     foreach (string dataFormat in dataFormats)
                     {
-                        TestResult testResult = BuildTestResult(ResultStatus.Pass);
+                        TestResult testResult = BuildTestResult(ResultStatus.Success);
                         var setConfigParams = new SetConfigParams
                         {
                             EntityGuid = audioEncoderCaps.Guid,
@@ -284,13 +284,14 @@ namespace ExtensionTests.Audio
         {
             if (extensionResult.Succeeded)
             {
-                result.Status = ResultStatus.Pass;
-                message += $"... {ResultStatus.Pass}.";
+                result.Status = ResultStatus.Success;
+                message += $"... {ResultStatus.Success}.";
             }
             else
             {
+                result.Status = ResultStatus.Failed;
                 LogFailure(extensionResult.GetDetails());
-                message += $"... {ResultStatus.Fail}.";
+                message += $"... {ResultStatus.Failed}.";
             }
             LogAppend(message);
         }

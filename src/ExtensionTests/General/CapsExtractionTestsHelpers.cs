@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using EntityConfig = Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums;
-using Helpers = Genetec.DeviceIntegration.UnitDrivers.Interfaces.Helpers;
 using System.IO;
 
 namespace ExtensionTests.General

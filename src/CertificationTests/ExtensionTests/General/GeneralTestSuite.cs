@@ -14,13 +14,11 @@ using ExtensionWrapper;
 using TestCoverageGenerator;
 using Genetec.UnitCertificationTool;
 using Genetec.UnitCertificationTool.CertificationTestEngine;
-using Genetec.UnitCertificationTool.ManagedOnlyUtils;
+using EDCP = Genetec.UnitCertificationTool.ManagedOnlyUtils.EDCP;
 using Genetec.UnitCertificationTool.Utils;
 using Genetec.UnitCertificationTool.Utils.Configurable;
-using Genetec.UnitCertificationTool.Utils.Xml;
 using Genetec.UnitCertificationTool.Utils.Logging;
 using Genetec.UnitCertificationTool.Utils.Telnet;
-using Genetec.DeviceIntegration.UnitDrivers.Common;
 using Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums;
 using Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
 using Genetec.DeviceIntegration.Extensions.Interop.Interfaces;
@@ -72,6 +70,7 @@ namespace ExtensionTests.General
             ExtractCapsWaitTime = engine.Config.GetInt("General.ExtractCapsWaitTime");
             ReconnectWaitTime = engine.Config.GetInt("General.ReconnectWaitTime");
             ChangeCaptureModeWaitTime = engine.Config.GetInt("General.ChangeCaptureModeWaitTime");
+            m_capsValidator = new Genetec.UnitCertificationTool.Utils.CapsValidator(engine.GetUnitConfig());
         }
 
         /// <summary>
@@ -84,6 +83,7 @@ namespace ExtensionTests.General
             Guard.ArgumentNotNull(extension, nameof(extension));
             m_asyncExtension = extension;
             m_encoderCommandTester = new EncoderCommandTester(m_asyncExtension);
+            m_capsValidator = new Genetec.UnitCertificationTool.Utils.CapsValidator(engine.GetUnitConfig());
         }
 
         public override async Task SetupAsync(CancellationToken cancellationToken)
@@ -509,7 +509,7 @@ namespace ExtensionTests.General
         {
             StringBuilder st = new StringBuilder();
             st.Append(TestOptions.Instance.TestLogSaveLocation);
-            st.Append("\\");
+            st.Append(Path.DirectorySeparatorChar);
             st.Append(m_engine.LogPrefix);
             st.Append("_");
             st.Append(Path.GetFileNameWithoutExtension(xmlCapsSrcFilePath));
@@ -625,7 +625,7 @@ namespace ExtensionTests.General
                     }
                     catch (NotImplementedException)
                     {
-                        testResult.Status = ResultStatus.NA;
+                        testResult.Status = ResultStatus.NotSupported;
                         LogFailure("Test is not currently supported by the tool.");
                     }
                 }
@@ -722,7 +722,7 @@ namespace ExtensionTests.General
                     HashSet<string> resolutionSet = new HashSet<string>();
                     foreach (EntityCaps subEntity in m_unitCaps.SubEntities.Where(c => c.Type == EntityType.Camera))
                     {
-                        foreach (EntityCaps encoder in subEntity.SubEntities.Where(c => c.Type == EntityType.Encoder))
+                        foreach (EntityCaps encoder in subEntity.SubEntities.Where(c => c.Type == EntityType.VideoEncoder))
                         {
                             if (encoder.Params.TryGetValue(ParameterType.Resolution, out var resolution))
                             {
@@ -809,10 +809,10 @@ namespace ExtensionTests.General
                 LogFailure("Send encoder command failed.");
                 return ResultStatus.Failed;
             }
-            if (status == ResultStatus.NA)
+            if (status == ResultStatus.NotSupported)
             {
                 LogNotSupported("Send Encoder command not supported.");
-                return ResultStatus.NA;
+                return ResultStatus.NotSupported;
             }
             
             LogSuccess("Send Encoder Command successed.");

@@ -90,12 +90,12 @@ namespace ExtensionTests
                 else if (this.m_entityCaps != null)
                 {
                     this.LogNotSupported(string.Format("{0} capabilities list is empty.", entityType), 1);
-                    testResult.AddIntermediateResult(this.BuildTestResult(ResultStatus.NA));
+                    testResult.AddIntermediateResult(this.BuildTestResult(ResultStatus.NotSupported));
                 }
                 else
                 {
                     this.LogFailure(string.Format("{0} capabilities list is null.", entityType), 1);
-                    testResult.AddIntermediateResult(this.BuildTestResult(ResultStatus.Fail));
+                    testResult.AddIntermediateResult(this.BuildTestResult(ResultStatus.Failed));
                 }
             }
             catch (Exception e)
@@ -110,7 +110,7 @@ namespace ExtensionTests
                 }
             }
 
-            await this.PrintTelnetTracesAsync(ResultStatus.Fail | ResultStatus.Warning);
+            await this.PrintTelnetTracesAsync(ResultStatus.Failed | ResultStatus.Warning);
 
             // Return results
             return testResult;

@@ -1,0 +1,82 @@
+// Stand-in for the host's generic suite base: logging, result builders and the running test's description.
+using System;
+using System.IO;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Genetec.UnitCertificationTool.Utils.Logging;
+
+namespace Genetec.UnitCertificationTool.CertificationTestEngine
+{
+    public abstract class AbsTestSuite : ILogger
+    {
+        protected TestEngine m_engine;
+        private StringBuilder m_log = new StringBuilder();
+
+        protected AbsTestSuite(TestEngine engine)
+        {
+            m_engine = engine;
+        }
+
+        protected LogLevel MinimumExtentedLogLevel => LogLevel.Extended;
+
+        public bool InterruptAtFirstError { get; set; }
+
+        /// <summary>The firmware version that the suite read from the unit, for the report.</summary>
+        public DeviceIntegration.UnitDrivers.Interfaces.XmlInterface.Parameter CameraFirmwareVersion { get; set; }
+
+        internal TestDescriptionAttribute CurrentTest { get; set; }
+
+        public virtual Task SetupAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+        public TestDescriptionAttribute GetTestDescription() => CurrentTest;
+
+        public TestSuiteDescriptionAttribute GetTestSuiteNameAttribute() => GetType().GetCustomAttribute<TestSuiteDescriptionAttribute>(true);
+
+        public bool MustBeInterrupted(AbsTestResult result) => InterruptAtFirstError && result.Status.HasFlag(ResultStatus.Failed);
+
+        public TestResult BuildTestResult(ResultStatus status) => new TestResult(GetTestSuiteNameAttribute(), GetTestDescription()) { Status = status };
+
+        public CompositeTestResult BuildCompositeTestResult() => new CompositeTestResult(GetTestSuiteNameAttribute(), GetTestDescription());
+
+        public string GetTemporaryDirectory()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "ExtensionTests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(path);
+            return path;
+        }
+
+        public void OnTestEvent(object sender, TestEventInfo info) => Log($"{info.Type}: {info.Message}", info.Level);
+
+        internal void BeginLog() => m_log = new StringBuilder();
+
+        internal string EndLog() => m_log.ToString();
+
+        public void Log(string message, LogLevel level = LogLevel.Info)
+        {
+            lock (m_log)
+                m_log.AppendLine(message);
+        }
+
+        public void LogAppend(string message, LogLevel level = LogLevel.Info) => Log(message, level);
+
+        public void LogInfo(string message) => Log("INFO: " + message);
+
+        public void LogSuccess(string message) => Log("SUCCESS: " + message);
+
+        public void LogWarning(string message) => Log("WARNING: " + message);
+
+        public void LogFailure(string message, int indent = 0) => Log(new string(' ', 2 * indent) + "FAILURE: " + message);
+
+        public void LogInternalFailure(string message) => LogFailure(message);
+
+        public void LogNotSupported(string message, int indent = 0) => Log(new string(' ', 2 * indent) + "NOT SUPPORTED: " + message);
+
+        public void LogTelnetTrace(string trace)
+        {
+            if (!string.IsNullOrEmpty(trace))
+                Log("Telnet traces:" + Environment.NewLine + trace);
+        }
+    }
+}

@@ -1,0 +1,55 @@
+// Stand-in for the extension: the members that later issues' jobs reach.
+using System;
+using System.Linq;
+using System.Threading;
+using Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums;
+
+namespace ExtensionInterop
+{
+    public class NetworkConnection
+    {
+        public ConnectionType ConnectionType { get; set; }
+        public CompressionType CompressionType { get; set; }
+        public int RxPort { get; set; }
+        public System.Net.IPAddress TxAddr { get; set; }
+    }
+
+    public enum ConnectionType
+    {
+        UNICAST_UDP, MULTICAST_UDP, RTSP_TCP, RTSP_HTTP, RTSP_HTTPS, SECURE_RTSP_UNICAST_UDP,
+        SECURE_RTSP_MULTICAST_UDP, SECURE_RTSP_TCP, SECURE_RTSP_HTTPS
+    }
+
+    public enum CompressionType { COMPRESSION_TYPE_UNSPECIFIED }
+}
+
+namespace ExtensionWrapper
+{
+    public partial class ExtensionWrapperBase
+    {
+        /// <summary>Checks that the entity holds the value, and that the trace shows no error.</summary>
+        public ExtensionWrapperResult ValidateConfig(Guid entityGuid, string trace, CancellationToken cancellationToken, string configName = null, string configValue = null)
+        {
+            var entity = GetUnitOfEntity(entityGuid)?.FindEntity(entityGuid);
+            if (entity == null)
+                return new ExtensionWrapperResult(false, $"No added unit has the entity {entityGuid}.");
+            if ((trace ?? "").Contains("[Error]"))
+                return new ExtensionWrapperResult(false, "The trace holds an error.");
+            if (configName != null && Enum.TryParse(configName, out ParameterType type) && entity.Params[type]?.Value != configValue)
+                return new ExtensionWrapperResult(false, $"{configName} is '{entity.Params[type]?.Value}', expected '{configValue}'.");
+            return new ExtensionWrapperResult(true);
+        }
+
+        public void SetDefaultConfig(Guid guid, CancellationToken cancellationToken) => throw new NotImplementedException("Motion detection suite, and the event suites with and without user interaction");
+
+        public void SetNtpConfig(string ntpServer, int ntpPort, int ntpInterval) => throw new NotImplementedException("Motion detection suite, and the event suites with and without user interaction");
+
+        public string RequestPtzCoordinates(Guid ptzGuid, CancellationToken cancellationToken) => throw new NotImplementedException("PTZ suite: one partial class over seven files");
+
+        public ExtensionWrapperResult StartRtspStream(Guid streamGuid, ExtensionInterop.NetworkConnection networkConnection, CancellationToken cancellationToken) => throw new NotImplementedException("Metadata streaming suite over RTSP sessions");
+
+        public void StopRtspStream(Guid streamGuid, CancellationToken cancellationToken) => throw new NotImplementedException("Metadata streaming suite over RTSP sessions");
+
+        public void UpdateEncryptionMasterKey(Guid streamGuid, string masterKey, uint masterKeyId) => throw new NotImplementedException("Video streaming and video rendering suites");
+    }
+}
