@@ -131,11 +131,13 @@ namespace ExtensionWrapper
             lock (m_units)
                 m_units[unit.Guid] = unit;
             Trace(unit.Guid, UnitLocation, TraceLevel.Info90, $"Unit {unit.Guid} added at {unitConfig.IPAddress}:{port} ({(unitConfig.UseHttps ? "https" : "http")})");
-            OnUnitAdded(unit);
+            OnEventsUnitAdded(unit);
+            OnStreamingUnitAdded(unit);
             return new AddUnitExtensionWrapperResult(true, unit.Guid);
         }
 
-        partial void OnUnitAdded(SimulatedUnit unit);
+        partial void OnEventsUnitAdded(SimulatedUnit unit);
+        partial void OnStreamingUnitAdded(SimulatedUnit unit);
 
         public void DeleteUnit(Guid unitGuid)
         {
@@ -212,7 +214,10 @@ namespace ExtensionWrapper
             if (unit == null)
                 throw new InvalidOperationException($"No added unit has the entity {command.EntityGuid}.");
             bool handled = false;
-            OnCommand(unit, command, ref handled);
+            OnEventsCommand(unit, command, ref handled);
+            OnPtzCommand(unit, command, ref handled);
+            OnNetworkCommand(unit, command, ref handled);
+            OnStreamingCommand(unit, command, ref handled);
             if (!handled && command.CommandType == CommandType.SoftwareReset)
                 unit.Reset();
             else if (!handled)
@@ -220,7 +225,11 @@ namespace ExtensionWrapper
             Trace(unit.Guid, UnitLocation, TraceLevel.Info70, $"Command {command.CommandType} sent to {command.EntityGuid}");
         }
 
-        partial void OnCommand(SimulatedUnit unit, Command command, ref bool handled);
+        // Commands of each part of the unit; a hook that handles the command sets handled.
+        partial void OnEventsCommand(SimulatedUnit unit, Command command, ref bool handled);
+        partial void OnPtzCommand(SimulatedUnit unit, Command command, ref bool handled);
+        partial void OnNetworkCommand(SimulatedUnit unit, Command command, ref bool handled);
+        partial void OnStreamingCommand(SimulatedUnit unit, Command command, ref bool handled);
 
         // The unit driver's view: encoder commands go straight to the unit that holds the entity.
         public Task<EntityConfiguration> GetEntityConfigAsync(Guid entityGuid)

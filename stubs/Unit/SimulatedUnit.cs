@@ -124,13 +124,20 @@ namespace Genetec.Simulation
             return null;
         }
 
-        /// <summary>Stores the value; some parameters act on the unit instead.</summary>
-        partial void OnConfigValue(EntityCaps entity, ParamValuePair pair, ref bool handled);
+        // Parameters that act on the unit instead of being stored, one hook per part of the unit.
+        partial void OnEventsConfigValue(EntityCaps entity, ParamValuePair pair, ref bool handled);
+        partial void OnPtzConfigValue(EntityCaps entity, ParamValuePair pair, ref bool handled);
+        partial void OnNetworkConfigValue(EntityCaps entity, ParamValuePair pair, ref bool handled);
+        partial void OnStreamingConfigValue(EntityCaps entity, ParamValuePair pair, ref bool handled);
 
+        /// <summary>Stores the value; some parameters act on the unit instead.</summary>
         private void OnConfigValue(EntityCaps entity, ParamValuePair pair)
         {
             bool handled = false;
-            OnConfigValue(entity, pair, ref handled);
+            OnEventsConfigValue(entity, pair, ref handled);
+            OnPtzConfigValue(entity, pair, ref handled);
+            OnNetworkConfigValue(entity, pair, ref handled);
+            OnStreamingConfigValue(entity, pair, ref handled);
             if (!handled && pair.Param != ParameterType.EncoderReset)
                 entity.Params.Set(pair.Param, pair.Value);
         }
