@@ -152,6 +152,7 @@ namespace Genetec.Simulation
         public void Reset()
         {
             ResetCount++;
+            OnNetworkReset();
             lock (m_pendingCaptureModes)
             {
                 foreach (var pending in m_pendingCaptureModes)
@@ -166,6 +167,8 @@ namespace Genetec.Simulation
                 m_pendingCaptureModes.Clear();
             }
         }
+
+        partial void OnNetworkReset();
 
         public bool SendEncoderCommand(string name)
         {
