@@ -19,7 +19,8 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
             m_engine = engine;
         }
 
-        protected LogLevel MinimumExtentedLogLevel => LogLevel.Extended;
+        /// <summary>The level of the details that the extended log shows.</summary>
+        protected int MinimumExtentedLogLevel => 1;
 
         public bool InterruptAtFirstError { get; set; }
 
@@ -47,31 +48,33 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
             return path;
         }
 
-        public void OnTestEvent(object sender, TestEventInfo info) => Log($"{info.Type}: {info.Message}", info.Level);
+        public void OnTestEvent(object sender, TestEventInfo info) => Log($"{info.Type} ({info.Level}): {info.Message}");
 
         internal void BeginLog() => m_log = new StringBuilder();
 
         internal string EndLog() => m_log.ToString();
 
-        public void Log(string message, LogLevel level = LogLevel.Info)
+        public void Log(string message, int level = 0)
         {
             lock (m_log)
-                m_log.AppendLine(message);
+                m_log.AppendLine(new string(' ', 2 * level) + message);
         }
 
-        public void LogAppend(string message, LogLevel level = LogLevel.Info) => Log(message, level);
+        public void LogAppend(string message, int level = 0) => Log(message, level);
 
-        public void LogInfo(string message) => Log("INFO: " + message);
+        public void LogInfo(string message, int level = 0) => Log("INFO: " + message, level);
 
-        public void LogSuccess(string message) => Log("SUCCESS: " + message);
+        public void LogSuccess(string message, int level = 0) => Log("SUCCESS: " + message, level);
 
-        public void LogWarning(string message) => Log("WARNING: " + message);
+        public void LogWarning(string message, int level = 0) => Log("WARNING: " + message, level);
 
-        public void LogFailure(string message, int indent = 0) => Log(new string(' ', 2 * indent) + "FAILURE: " + message);
+        public void LogError(string message, int level = 0) => Log("ERROR: " + message, level);
+
+        public void LogFailure(string message, int level = 0) => Log("FAILURE: " + message, level);
 
         public void LogInternalFailure(string message) => LogFailure(message);
 
-        public void LogNotSupported(string message, int indent = 0) => Log(new string(' ', 2 * indent) + "NOT SUPPORTED: " + message);
+        public void LogNotSupported(string message, int level = 0) => Log("NOT SUPPORTED: " + message, level);
 
         public void LogTelnetTrace(string trace)
         {

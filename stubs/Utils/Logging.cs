@@ -4,17 +4,19 @@ using System.IO;
 
 namespace Genetec.UnitCertificationTool.Utils.Logging
 {
-    public enum LogLevel { Debug, Info, Extended }
+    public enum LogLevel { Debug, Info }
 
     public interface ILogger
     {
-        void Log(string message, LogLevel level = LogLevel.Info);
-        void LogAppend(string message, LogLevel level = LogLevel.Info);
-        void LogInfo(string message);
-        void LogSuccess(string message);
-        void LogWarning(string message);
-        void LogFailure(string message, int indent = 0);
-        void LogNotSupported(string message, int indent = 0);
+        // The level is the indentation of the line in the test's log.
+        void Log(string message, int level = 0);
+        void LogAppend(string message, int level = 0);
+        void LogInfo(string message, int level = 0);
+        void LogSuccess(string message, int level = 0);
+        void LogWarning(string message, int level = 0);
+        void LogError(string message, int level = 0);
+        void LogFailure(string message, int level = 0);
+        void LogNotSupported(string message, int level = 0);
     }
 
     public static class GlobalLogger
