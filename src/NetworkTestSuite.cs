@@ -1,8 +1,5 @@
-using ExtensionTests.Camera;
-
 using ExtensionWrapper;
 
-using Genetec.DeviceIntegration.Extensions.Interop.Interfaces.Shared.Result;
 using Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums;
 using Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
 using Genetec.UnitCertificationTool.CertificationTestEngine;
@@ -55,7 +52,7 @@ At least one of the configurable fields must be present and valid before running
         public async Task<AbsTestResult> ChangeAllNetworkSettingsTest(CancellationToken cancellationToken)
         {
             TestResult result = new TestResult(GetTestSuiteNameAttribute(), GetTestDescription());
-            result.Status = ResultStatus.InProgress;
+            result.Status = ResultStatus.Success;
             try
             {
                 // If a device does not emit this parameter, the driver developer is responsible for emitting ChangeAllNetworkSettingsCapability (Only in this case)
@@ -159,19 +156,19 @@ At least one of the configurable fields must be present and valid before running
             }
             else
             {
-                result.Status = ResultStatus.Fail;
+                result.Status = ResultStatus.Failed;
                 LogFailure("There is a problem with the unit's network configuration. Please check the unit's webpage");
                 return;
             }
             if (!atLeastOneSettingChangeIsConfigured)
             {
-                result.Status = ResultStatus.Fail;
+                result.Status = ResultStatus.Failed;
                 LogFailure("No alternative network configuration has been provided. Please enter an alternative configuration");
                 return;
             }
             if (!success)
             {
-                result.Status = ResultStatus.Fail;
+                result.Status = ResultStatus.Failed;
                 LogFailure("The alternative network configuration is invalid. Please enter a different alternative configuration");
                 return;
             }
@@ -180,7 +177,7 @@ At least one of the configurable fields must be present and valid before running
                 alternativeGateway == originalGateway &&
                 alternativePrefix == originalPrefix)
             {
-                result.Status = ResultStatus.Fail;
+                result.Status = ResultStatus.Failed;
                 LogFailure("The current and alternative network configurations are the same. Please enter an alternative configuration");
                 LogInfo($"Current Network configuration: IpAddress:{originalIp}, Gateway:{originalGateway}, Subnet: {originalSubnetMask}");
                 LogInfo($"Alternative Network configuration: IpAddress:{alternativeIp}, Gateway:{alternativeGateway}, Subnet: {alternativeSubnetMask}");
@@ -221,19 +218,19 @@ At least one of the configurable fields must be present and valid before running
                         }
                         else
                         {
-                            result.Status = ResultStatus.Fail;
+                            result.Status = ResultStatus.Failed;
                             LogFailure($"Could not add the unit back with old IP address: {unitConfig.IPAddress}");
                         }
                     }
                     else
                     {
-                        result.Status = ResultStatus.Fail;
+                        result.Status = ResultStatus.Failed;
                         LogFailure("Could not set network settings back to their original values");
                     }
                 }
                 else
                 {
-                    result.Status = ResultStatus.Fail;
+                    result.Status = ResultStatus.Failed;
                     LogFailure($"Could not add the unit back with alternative IP address: {unitConfig.IPAddress}");
                     LogInfo("Changing network settings to original values");
                     if (await ChangeAndSetNetworkSettingsWithReboot(originalIp, originalSubnetMask, originalGateway, originalPrefix, false, cancellationToken))
@@ -258,7 +255,7 @@ At least one of the configurable fields must be present and valid before running
             }
             else
             {
-                result.Status = ResultStatus.Fail;
+                result.Status = ResultStatus.Failed;
                 LogFailure("Failed to change network settings.");
             }
 

@@ -159,5 +159,28 @@ namespace ExtensionTests
                 LogWarning(message);
             }
         }
+
+        /// <summary>
+        /// Adds the unit and reads its capabilities, trying again while the unit does not answer (after a reboot).
+        /// </summary>
+        protected async Task<bool> AddUnitAndGetCapsWithRetry(CancellationToken cancellationToken, int numberOfTries = 3)
+        {
+            int waitTime = m_engine.Config.GetInt("General.ReconnectWaitTime");
+            for (int tryCount = 1; ; tryCount++)
+            {
+                if (await AddUnitAndGetCaps(cancellationToken))
+                {
+                    return true;
+                }
+
+                if (tryCount >= numberOfTries)
+                {
+                    return false;
+                }
+
+                LogInfo($"Trying to add the unit again in {waitTime} ms ({numberOfTries - tryCount} tries left)");
+                await Task.Delay(waitTime, cancellationToken);
+            }
+        }
     }
 }

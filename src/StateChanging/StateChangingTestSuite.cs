@@ -57,7 +57,7 @@ namespace ExtensionTests.StateChanging
 		///			</description>
 		///		</item>
 		///		<item>
-		///			<term><see cref="ResultStatus.Passed"/></term>
+		///			<term><see cref="ResultStatus.Success"/></term>
 		///			<description>
 		///				if firmware upgrade was successful.
 		///			</description>
@@ -78,7 +78,7 @@ namespace ExtensionTests.StateChanging
 				return result.SetStatus(ResultStatus.NotSupported);
 			}
 			var val = false;
-			if (!param.TryGetBoolValue(ref val))
+			if (!param.TryGetBoolValue(out val))
 			{
 				LogFailure($"Malformed value for FirmwareUpgrade capability : '{param.Value}'");
 				return result.SetStatus(ResultStatus.Failed);
@@ -186,7 +186,7 @@ namespace ExtensionTests.StateChanging
 							{
 								LogSuccess("Firmware has been uploaded");
 
-								return result.SetStatus(ResultStatus.Passed);
+								return result.SetStatus(ResultStatus.Success);
 							}
 						}
 					}

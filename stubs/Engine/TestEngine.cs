@@ -119,5 +119,8 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
             }
             return results;
         }
+
+        /// <summary>The extension's XML configuration file (Extension.XmlConfigFilePath, relative to the parameters file).</summary>
+        public string XmlConfigFilePath => Path.Combine(Path.GetDirectoryName(((ConfigurableParameters)Config).FilePath), Config.GetString("Extension.XmlConfigFilePath"));
     }
 }

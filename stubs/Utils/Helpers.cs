@@ -29,6 +29,13 @@ namespace Genetec.UnitCertificationTool.Utils
                 return Tuple.Create(width, height);
             return Tuple.Create(0, 0);
         }
+
+        /// <summary>True for an IPv6 address or a dotted IPv4 address of four parts.</summary>
+        public static bool ValidateIpAddress(string ipAddress)
+        {
+            return System.Net.IPAddress.TryParse(ipAddress, out var address)
+                && (address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork || ipAddress.Split('.').Length == 4);
+        }
     }
 
     public static class DateTimeExtensions
