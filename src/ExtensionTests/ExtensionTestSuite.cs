@@ -1,3 +1,4 @@
+using ExtensionTests.Streaming;
 using ExtensionWrapper;
 using Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
 using Genetec.UnitCertificationTool.CertificationTestEngine;
@@ -28,6 +29,9 @@ namespace ExtensionTests
         protected Dictionary<int, TraceSettings> m_tracesByTest = new Dictionary<int, TraceSettings>();
         protected Regex m_traceErrorMatch = new Regex(@"\[(Error)\]");
 
+        protected PortProvider m_portProvider;
+        protected MulticastAddressProvider m_multicastAddressProvider;
+
         protected ExtensionTestSuite(TestEngine engine)
             : base(engine)
         {
@@ -35,7 +39,13 @@ namespace ExtensionTests
             m_extensionWrapper = new AsyncExtensionWrapper(m_extension);
             new ExtensionRegistryManager(m_extensionWrapper.GetBaseRegistry()).Init();
             InitializeTraces();
+            StreamingHelpers.InitPortAndMulticastAddressProviders(engine.Config, ref m_multicastAddressProvider, ref m_portProvider);
         }
+
+        /// <summary>
+        /// True when the unit is addressed in IPv6.
+        /// </summary>
+        protected bool IsIPv6Unit => IPAddress.TryParse(m_engine.GetUnitConfig().IPAddress, out var address) && address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6;
 
         /// <summary>
         /// Adds the unit and reads its capabilities before the tests.

@@ -29,6 +29,7 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
         public virtual ResultStatus Status { get; set; }
         public string Details { get; set; } = "";
         public string Log { get; set; } = "";
+        public string Description { get; set; }
     }
 
     public class TestResult : AbsTestResult
@@ -117,6 +118,13 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
     {
         public TestCaseException(string message) : base(message) { }
 
+        public TestCaseException(ResultStatus status, string message) : base(message)
+        {
+            Status = status;
+        }
+
+        public ResultStatus Status { get; } = ResultStatus.Failed;
+
         /// <summary>Logs the exception on the suite and fails (or aborts on cancellation) the result.</summary>
         public static void GenericHandler(ILogger logger, Exception e, AbsTestResult result)
         {
@@ -130,7 +138,7 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
                 return;
             }
 
-            result.Status = ResultStatus.Failed;
+            result.Status = (e as TestCaseException)?.Status ?? ResultStatus.Failed;
             result.Details += e.Message;
             logger.LogFailure($"Exception raised during the test: {e.GetType().Name}: {e.Message}");
         }

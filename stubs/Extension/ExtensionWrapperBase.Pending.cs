@@ -4,25 +4,6 @@ using System.Linq;
 using System.Threading;
 using Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums;
 
-namespace ExtensionInterop
-{
-    public class NetworkConnection
-    {
-        public ConnectionType ConnectionType { get; set; }
-        public CompressionType CompressionType { get; set; }
-        public int RxPort { get; set; }
-        public System.Net.IPAddress TxAddr { get; set; }
-    }
-
-    public enum ConnectionType
-    {
-        UNICAST_UDP, MULTICAST_UDP, RTSP_TCP, RTSP_HTTP, RTSP_HTTPS, SECURE_RTSP_UNICAST_UDP,
-        SECURE_RTSP_MULTICAST_UDP, SECURE_RTSP_TCP, SECURE_RTSP_HTTPS
-    }
-
-    public enum CompressionType { COMPRESSION_TYPE_UNSPECIFIED }
-}
-
 namespace ExtensionWrapper
 {
     public partial class ExtensionWrapperBase
@@ -45,10 +26,6 @@ namespace ExtensionWrapper
         public void SetNtpConfig(string ntpServer, int ntpPort, int ntpInterval) => throw new NotImplementedException("Motion detection suite, and the event suites with and without user interaction");
 
         public string RequestPtzCoordinates(Guid ptzGuid, CancellationToken cancellationToken) => throw new NotImplementedException("PTZ suite: one partial class over seven files");
-
-        public ExtensionWrapperResult StartRtspStream(Guid streamGuid, ExtensionInterop.NetworkConnection networkConnection, CancellationToken cancellationToken) => throw new NotImplementedException("Metadata streaming suite over RTSP sessions");
-
-        public void StopRtspStream(Guid streamGuid, CancellationToken cancellationToken) => throw new NotImplementedException("Metadata streaming suite over RTSP sessions");
 
         public void UpdateEncryptionMasterKey(Guid streamGuid, string masterKey, uint masterKeyId) => throw new NotImplementedException("Video streaming and video rendering suites");
     }

@@ -29,11 +29,30 @@ namespace Genetec.UnitCertificationTool.Utils
                 return Tuple.Create(width, height);
             return Tuple.Create(0, 0);
         }
+
+        /// <summary>The message (if any), then the exception's type, message and, when asked, stack trace, inner ones too.</summary>
+        public static string GetPrettyPrintedException(this Exception exception, string message = null, bool withStackTrace = false)
+        {
+            var lines = new List<string>();
+            if (message != null)
+                lines.Add(message);
+            for (var e = exception; e != null; e = e.InnerException)
+            {
+                lines.Add($"{e.GetType().Name}: {e.Message}");
+                if (withStackTrace && e.StackTrace != null)
+                    lines.Add(e.StackTrace);
+            }
+            return string.Join(Environment.NewLine, lines);
+        }
+
+        public static string Truncate(this string value, int maxLength) => value.Length <= maxLength ? value : value.Substring(0, maxLength);
     }
 
     public static class DateTimeExtensions
     {
         public static string ToFileFriendly(this DateTime dateTime) => dateTime.ToString("yyyy-MM-dd_HH-mm-ss", CultureInfo.InvariantCulture);
+
+        public static string ToFileFriendlyWithMs(this DateTime dateTime) => dateTime.ToString("yyyy-MM-dd_HH-mm-ss-fff", CultureInfo.InvariantCulture);
     }
 
     public class HttpClientException : Exception

@@ -94,13 +94,14 @@ namespace Genetec.UnitCertificationTool.Utils.Telnet
                 return Task.FromResult(string.Join(Environment.NewLine, m_fullLines));
         }
 
-        public void ClearBuffer()
+        public Task ClearBuffer()
         {
             lock (s_recording)
             {
                 m_lines.Clear();
                 m_fullLines.Clear();
             }
+            return Task.CompletedTask;
         }
     }
 }

@@ -3,11 +3,11 @@ using System.Linq;
 using System.Text;
 using ExtensionInterop;
 using ExtensionTests.Decoding.Video;
-using Lantedor.Media.Common;
-using Lantedor.UnitCertificationTool.CertificationTestEngine;
-using Lantedor.UnitCertificationTool.Utils;
-using Lantedor.UnitCertificationTool.Utils.Configurable;
-using Lantedor.UnitCertificationTool.Utils.Logging;
+using Genetec.Media.Common;
+using Genetec.UnitCertificationTool.CertificationTestEngine;
+using Genetec.UnitCertificationTool.Utils;
+using Genetec.UnitCertificationTool.Utils.Configurable;
+using Genetec.UnitCertificationTool.Utils.Logging;
 
 namespace ExtensionTests.Streaming;
 
@@ -95,8 +95,8 @@ public class StreamingHelpers
         {
             desc.AppendLine("WARNING: " + MSG_ERROR_FAILED_TO_DISPOSE_GRAPH + Environment.NewLine + Helpers.GetPrettyPrintedException(ex, null, true));
 
-            if (result.Status != ResultStatus.FAIL)
-                result.Status = ResultStatus.WARNING;
+            if (result.Status != ResultStatus.Failed)
+                result.Status = ResultStatus.Warning;
         }
         finally
         {
@@ -104,8 +104,8 @@ public class StreamingHelpers
             {
                 desc.AppendLine("WARNING: " + MSG_ERROR_FAILED_TO_DISPOSE_GRAPH + Environment.NewLine + graphManager.Graph.DisposeErrorsLog);
 
-                if (result.Status != ResultStatus.FAIL)
-                    result.Status = ResultStatus.WARNING;
+                if (result.Status != ResultStatus.Failed)
+                    result.Status = ResultStatus.Warning;
             }
         }
     }

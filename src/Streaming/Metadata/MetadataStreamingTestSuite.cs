@@ -101,7 +101,7 @@ namespace ExtensionTests.Streaming.Metadata
 		{
 			AbsTestResult result = new TestResult(GetTestSuiteNameAttribute(), GetTestDescription())
 			{
-				Status = ResultStatus.Passed
+				Status = ResultStatus.Success
 			};
 
 			//set & start telnet traces for current test
@@ -161,7 +161,7 @@ namespace ExtensionTests.Streaming.Metadata
 
 					if (!m_traceErrorMatch.Match(traceContent).Success)
 					{
-						var streamTestResult = await DoRtspTest(ConnectionType.Tcp, metadataStream.Guid, telnetTraces, cancellationToken);
+						var streamTestResult = await DoRtspTest(ConnectionType.RTSP_TCP, metadataStream.Guid, telnetTraces, cancellationToken);
 
 						result.AddIntermediateResult(streamTestResult);
 
@@ -174,7 +174,7 @@ namespace ExtensionTests.Streaming.Metadata
 					{
 						result.AddIntermediateResult(new TestResult { Status = ResultStatus.Failed });
 
-						LogFailure(string.Format("{0} > Error occured preventing streaming test", ConnectionType.Tcp));
+						LogFailure(string.Format("{0} > Error occured preventing streaming test", ConnectionType.RTSP_TCP));
 
 						if (InterruptAtFirstError)
 						{
@@ -218,7 +218,7 @@ namespace ExtensionTests.Streaming.Metadata
 			var partialTestResult = new TestResult
 			{
 				Description = $"Testing Rtsp Stream for transport {transportType}",
-				Status = ResultStatus.Passed
+				Status = ResultStatus.Success
 			};
 
 			string completeTrace = string.Empty;

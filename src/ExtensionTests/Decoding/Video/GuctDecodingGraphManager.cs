@@ -86,7 +86,7 @@ namespace ExtensionTests.Decoding.Video
 
             if (parsedSdp == null)
             {
-                throw new TestCaseException(ResultStatus.FailedTest, "Unable to parse SDP.");
+                throw new TestCaseException(ResultStatus.Failed, "Unable to parse SDP.");
             }
 
             m_rtspSessionContext.Descriptor = RemoveAudioDescriptors(parsedSdp);

@@ -1,0 +1,15 @@
+using Genetec.UnitCertificationTool.CertificationTestEngine;
+
+namespace ExtensionTests.Streaming.Metadata
+{
+    /// <summary>
+    /// Metadata streaming suite run through the extension.
+    /// </summary>
+    public class ExtensionMetadataStreamingTestSuite : MetadataStreamingTestSuite
+    {
+        public ExtensionMetadataStreamingTestSuite(TestEngine engine)
+            : base(engine)
+        {
+        }
+    }
+}
