@@ -35,6 +35,7 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
             Status = status;
             return this;
         }
+        public string Description { get; set; }
     }
 
     public class TestResult : AbsTestResult
