@@ -86,7 +86,7 @@ namespace ExtensionTests
         /// <summary>
         /// Logs the recorded telnet traces, with the status of the test that they belong to.
         /// </summary>
-        protected async Task PrintTelnetTracesAsync(ResultStatus status)
+        protected async Task PrintTelnetTracesAsync(ResultStatus status = ResultStatus.Null)
         {
             if (m_telnetTraceRecorder == null)
             {

@@ -24,12 +24,14 @@ namespace Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums
         ActionGoPresetPosition, ActionStorePresetPosition, GetPtzCoordinates, GotoX, GotoY, MinTilt, MaxTilt,
         PTZPanGotoMin, PTZPanGotoMax, PanSpeed, TiltSpeed, PresetCount, PresetId, StartPreset,
         PtzHardwareGotoPresetSupport, PtzHardwareGotoRelativePositionSupport, PtzHardwareMoveSupport,
-        PtzHardwareStopSupport, PtzMaximumZoomRatio, PtzPanning, PtzTilting, PtzPresetIdNb, PtzSupportsBasicInterface
+        PtzHardwareStopSupport, PtzMaximumZoomRatio, PtzPanning, PtzTilting, PtzPresetIdNb, PtzSupportsBasicInterface,
+        PtzHardwareGotoAbsolutePositionSupport, PtzHardwareZoomSupport, PtzZooming
     }
 
     public enum CommandType
     {
         SoftwareReset, ConfigRefreshRequest, StartEventAnalytics, StopEventAnalytics, PreparePlayback,
-        GotoPreset, GotoRelative, PanTiltStart, PanTiltStop, PresetGoto, PresetStore, SetPreset
+        GotoPreset, GotoRelative, PanTiltStart, PanTiltStop, PresetGoto, PresetStore, SetPreset,
+        GotoAbsolute, ZoomStart, ZoomStop
     }
 }

@@ -78,5 +78,10 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
             if (!string.IsNullOrEmpty(trace))
                 Log("Telnet traces:" + Environment.NewLine + trace);
         }
+
+        /// <summary>Logs the message indented by its output level.</summary>
+        public void Log(string message, int outputLevel) => Log(new string(' ', 2 * outputLevel) + message);
+
+        public void LogAppend(string message, int outputLevel) => Log(message, outputLevel);
     }
 }

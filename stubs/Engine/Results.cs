@@ -111,6 +111,11 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
         {
             Status = status;
         }
+
+        public TestSuiteException(ResultStatus status, string message, Exception innerException) : base(message, innerException)
+        {
+            Status = status;
+        }
     }
 
     public class TestCaseException : Exception

@@ -48,6 +48,9 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
         public string ProgressStepName { get; set; }
         public int ProgressStep { get; set; }
 
+        /// <summary>The host's option that the suites read through <see cref="AbsTestSuite.InterruptAtFirstError"/>.</summary>
+        public bool InterruptAtFirstError { get; set; }
+
         public UnitConfig GetUnitConfig() => m_unitConfig;
 
         public void SetProgress(string name, int percentage)
@@ -65,6 +68,7 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
         public async Task<List<AbsTestResult>> RunSuiteAsync(Type suiteType, CancellationToken cancellationToken = default(CancellationToken))
         {
             var suite = (AbsTestSuite)Activator.CreateInstance(suiteType, this);
+            suite.InterruptAtFirstError = InterruptAtFirstError;
             var suiteAttribute = suite.GetTestSuiteNameAttribute();
             var tests = suiteType.GetMethods(BindingFlags.Public | BindingFlags.Instance)
                 .Select(m => new { Method = m, Description = m.GetCustomAttribute<TestDescriptionAttribute>() })

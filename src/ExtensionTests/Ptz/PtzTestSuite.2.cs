@@ -5,13 +5,11 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Lantedor.DeviceIntegration.UnitDrivers.Interfaces.Enums;
-using Lantedor.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
-using Lantedor.UnitCertificationTool.CertificationTestEngine;
-using Lantedor.UnitCertificationTool.Utils;
+using Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums;
+using Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
+using Genetec.UnitCertificationTool.CertificationTestEngine;
+using Genetec.UnitCertificationTool.Utils;
 using UnitDriverCommon;
-
-using static Lantedor.UnitCertificationTool.CertificationTestEngine.CertificationTestEngine;
 
 namespace ExtensionTests.Ptz
 {
@@ -20,11 +18,13 @@ namespace ExtensionTests.Ptz
         /// <summary>
         /// Run Ptz tests.
         /// </summary>
-        protected override async Task<AbsTestResult> RunAsync(CancellationToken cancellationToken)
+        [TestDescription(Name = nameof(GotoRelativeTilt), Description = "For each PTZ motor, goto relative tilt of the minimum, middle and maximum tilt.",
+                         RequirementLevel = TestRequirementLevel.Optional, Order = (int)TestOrder.GotoRelativeTilt, ExtensionOrDriverBased = true)]
+        public async Task<AbsTestResult> GotoRelativeTilt(CancellationToken cancellationToken)
         {
             TestResult testResult = new TestResult(GetTestSuiteNameAttribute(), GetTestDescription())
             {
-                Status = ResultStatus.Passed
+                Status = ResultStatus.Success
             };
 
             try
@@ -43,8 +43,8 @@ namespace ExtensionTests.Ptz
 
                             int ptzMinTilt = 0;
                             int ptzMaxTilt = 0;
-                            ptzEntity.Params[ParameterType.MinTilt].TryGetIntValue(ref ptzMinTilt);
-                            ptzEntity.Params[ParameterType.MaxTilt].TryGetIntValue(ref ptzMaxTilt);
+                            ptzEntity.Params[ParameterType.MinTilt].TryGetIntValue(out ptzMinTilt);
+                            ptzEntity.Params[ParameterType.MaxTilt].TryGetIntValue(out ptzMaxTilt);
 
                             PtzNormalizedCoordinates ptzPosition = await GetPtzPosition(ptzEntity, cancellationToken);
 
@@ -62,7 +62,7 @@ namespace ExtensionTests.Ptz
                                 }
                                 ptzPosition = newPtzPosition;
                             }
-                            else if (IsPtzCommandSupported(ptzEntity, ParameterType.FlagCanReadPTZCoordinate))
+                            else if (IsPtzCommandSupported(ptzEntity, ParameterType.GetPtzCoordinates))
                             {
                                 testResult.Status = ResultStatus.Failed;
                                 LogFailure("Could not retrieve PTZ coordinates.", 1);
@@ -93,7 +93,7 @@ namespace ExtensionTests.Ptz
                                 }
                                 ptzPosition = newPtzPosition;
                             }
-                            else if (IsPtzCommandSupported(ptzEntity, ParameterType.FlagCanReadPTZCoordinate))
+                            else if (IsPtzCommandSupported(ptzEntity, ParameterType.GetPtzCoordinates))
                             {
                                 testResult.Status = ResultStatus.Failed;
                                 LogFailure("Could not retrieve PTZ coordinates.", 1);
@@ -121,7 +121,7 @@ namespace ExtensionTests.Ptz
                                     IsPtzMovementDetected(newPtzPosition, ptzPosition, 1, false);
                                 }
                             }
-                            else if (IsPtzCommandSupported(ptzEntity, ParameterType.FlagCanReadPTZCoordinate))
+                            else if (IsPtzCommandSupported(ptzEntity, ParameterType.GetPtzCoordinates))
                             {
                                 testResult.Status = ResultStatus.Failed;
                                 LogFailure("Could not retrieve PTZ coordinates.", 1);

@@ -15,11 +15,13 @@ namespace ExtensionTests.Ptz
 {
     public partial class PtzTestSuite : ExtensionTestSuite
     {
-        public async Task<AbsTestResult> ExecuteSingleMotorRampZoom(CancellationToken cancellationToken)
+        [TestDescription(Name = nameof(Zoom), Description = "For each PTZ motor, zoom in (tele) then out (wide) and compare the zoom before and after.",
+                         RequirementLevel = TestRequirementLevel.Optional, Order = (int)TestOrder.Zoom, ExtensionOrDriverBased = true)]
+        public async Task<AbsTestResult> Zoom(CancellationToken cancellationToken)
         {
             TestResult result = new TestResult(GetTestSuiteNameAttribute(), GetTestDescription())
             {
-                Status = ResultStatus.SUCCEED
+                Status = ResultStatus.Success
             };
 
             try
@@ -33,7 +35,7 @@ namespace ExtensionTests.Ptz
                         cancellationToken.ThrowIfCancellationRequested();
                         double currentPtzMotoCapability = 0.0;
                         LogAppend($"Testing PTZ motor: {currentPtzMotor.Name}");
-                        currentPtzMotor.Params[ParameterType.PtzMaximumZoomRatio].TryGetDoubleValue(ref currentPtzMotoCapability);
+                        currentPtzMotor.Params[ParameterType.PtzMaximumZoomRatio].TryGetDoubleValue(out currentPtzMotoCapability);
                         var ptzCoordinates = await GetPtzPosition(currentPtzMotor, cancellationToken);
                         if (ptzCoordinates != null)
                         {
@@ -43,14 +45,14 @@ namespace ExtensionTests.Ptz
                             {
                                 LogAppend($"Capability of {currentPtzMotoCapability}x, zoom out", 1);
                                 result.Status = await ExecuteZoom("wide", ZoomSpeed, currentPtzMotor, cancellationToken);
-                                if (result.Status != ResultStatus.SUCCEED)
+                                if (result.Status != ResultStatus.Success)
                                     return result;
                                 ptzCoordinates = await GetPtzPosition(currentPtzMotor, cancellationToken);
                                 LogAppend("Zoom: " + ptzCoordinates.LegacyZoomValue + "x", 1);
                             }
                         }
                         result.Status = await ExecuteZoom("tele", ZoomSpeed, currentPtzMotor, cancellationToken);
-                        if (result.Status != ResultStatus.SUCCEED)
+                        if (result.Status != ResultStatus.Success)
                             return result;
                         if (ptzCoordinates != null)
                         {
@@ -62,7 +64,7 @@ namespace ExtensionTests.Ptz
                             ptzCoordinates = TeleZoomResult;
                         }
                         result.Status = await ExecuteZoom("wide", ZoomSpeed, currentPtzMotor, cancellationToken);
-                        if (result.Status != ResultStatus.SUCCEED)
+                        if (result.Status != ResultStatus.Success)
                             return result;
                         if (ptzCoordinates != null)
                         {
@@ -77,13 +79,13 @@ namespace ExtensionTests.Ptz
                     Match match = m_traceErrorMatch.Match(telnetTraces);
                     if (match.Success)
                     {
-                        result.Status = ResultStatus.FAILED;
+                        result.Status = ResultStatus.Failed;
                     }
                 }
                 else
                 {
                     LogNotSupported("PTZ capabilities list is null.");
-                    result.Status = ResultStatus.NOT_SUPPORTED;
+                    result.Status = ResultStatus.NotSupported;
                 }
             }
             catch (Exception ex)
@@ -92,7 +94,7 @@ namespace ExtensionTests.Ptz
             }
             finally
             {
-                await PrintTelnetTracesAsync(ResultStatus.WARNING);
+                await PrintTelnetTracesAsync(ResultStatus.Warning);
                 if (m_telnetTraceRecorder is not null)
                 {
                     await m_telnetTraceRecorder.Stop();

@@ -79,7 +79,9 @@ namespace ExtensionTests.Ptz
         /// <param name="cancellationToken">Cancellation token.</param>
         /// <returns>The specific pass / fail result for the test suite of the current unit.</returns>
         [SuppressMessage("StyleCop.CSharp.MaintainabilityRules", "SA1503:Braces must not be omitted", Justification = "False positive due to ValidateMembersNotNull used as a null validation.")]
-        public override async Task<AbsTestResult> ExecuteAsync(CancellationToken cancellationToken)
+        [TestDescription(Name = nameof(Preset), Description = "For each PTZ motor, set the first and last presets, move away, go to each preset and compare the positions.",
+                         RequirementLevel = TestRequirementLevel.Optional, Order = (int)TestOrder.Preset, ExtensionOrDriverBased = true)]
+        public async Task<AbsTestResult> Preset(CancellationToken cancellationToken)
         {
             var ptzTestRes = new TestResult(GetTestSuiteNameAttribute(), GetTestDescription())
             {
@@ -169,7 +171,7 @@ namespace ExtensionTests.Ptz
                             var traceData = await m_telnetTraceRecorder.GetTrace();
                             if (m_traceErrorMatch.Match(traceData).Success)
                             {
-                                ptzTestRes.Status = ResultStatus.Unstable;
+                                ptzTestRes.Status = ResultStatus.Failed;
                             }
                         }
 
@@ -199,7 +201,7 @@ namespace ExtensionTests.Ptz
             }
             finally
             {
-                await PrintTelnetTracesAsync(ResultStatus.TimeOut);
+                await PrintTelnetTracesAsync(ResultStatus.Warning);
                 if (m_telnetTraceRecorder != null)
                 {
                     await m_telnetTraceRecorder.Stop();

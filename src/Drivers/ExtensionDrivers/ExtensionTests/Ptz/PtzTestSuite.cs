@@ -4,13 +4,11 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using DeviceDiscovery;
-using Lantedor.DeviceIntegration.UnitDrivers.Interfaces;
-using Lantedor.DeviceIntegration.UnitDrivers.Interfaces.Enums;
-using Lantedor.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
-using Lantedor.Net.Streaming;
-using Lantedor.UnitCertificationTool.CertificationTestEngine;
-using Lantedor.UnitCertificationTool.Utils;
+using Genetec.DeviceIntegration.UnitDrivers.Interfaces;
+using Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums;
+using Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
+using Genetec.UnitCertificationTool.CertificationTestEngine;
+using Genetec.UnitCertificationTool.Utils;
 
 #pragma warning disable SA1600 // Elements should be documented
 #pragma warning disable CA1303 // Do not pass literals as localized parameters
@@ -18,14 +16,15 @@ using Lantedor.UnitCertificationTool.Utils;
 
 namespace ExtensionTests.Ptz
 {
-    [TestSuiteDescription(Name = "Extension Ptz Tests Suite", Path = "Ptz", Order = 5)]
     public partial class PtzTestSuite : ExtensionTestSuite
     {
-        public async System.Threading.Tasks.Task<AbsTestResult> RunAsync(CancellationToken cancellationToken)
+        [TestDescription(Name = nameof(GotoRelativePan), Description = "For each PTZ motor, goto relative pan of the minimum, middle and maximum pan.",
+                         RequirementLevel = TestRequirementLevel.Optional, Order = (int)TestOrder.GotoRelativePan, ExtensionOrDriverBased = true)]
+        public async System.Threading.Tasks.Task<AbsTestResult> GotoRelativePan(CancellationToken cancellationToken)
         {
             var testResult = new TestResult(GetTestSuiteNameAttribute(), GetTestDescription())
             {
-                Status = ResultStatus.NOTSTARTED,
+                Status = ResultStatus.Success,
             };
 
             try
@@ -43,8 +42,8 @@ namespace ExtensionTests.Ptz
                         int minPan = 0;
                         int maxPan = 0;
 
-                        entity.Params[ParameterType.PTZPanGotoMin].TryGetIntValue(ref minPan);
-                        entity.Params[ParameterType.PTZPanGotoMax].TryGetIntValue(ref maxPan);
+                        entity.Params[ParameterType.PTZPanGotoMin].TryGetIntValue(out minPan);
+                        entity.Params[ParameterType.PTZPanGotoMax].TryGetIntValue(out maxPan);
 
                         UnitDriverCommon.PtzNormalizedCoordinates initialPos = await GetPtzPosition(entity, cancellationToken);
                         UnitDriverCommon.PtzNormalizedCoordinates unused;
@@ -64,9 +63,9 @@ namespace ExtensionTests.Ptz
 
                             initialPos = unused;
                         }
-                        else if (IsPtzCommandSupported(entity, ParameterType.PTZGetNormalizedCoordinateRelative))
+                        else if (IsPtzCommandSupported(entity, ParameterType.GetPtzCoordinates))
                         {
-                            testResult.Status = ResultStatus.FAIL;
+                            testResult.Status = ResultStatus.Failed;
                             LogFailure("Could not retrieve PTZ coordinates.", 1);
                         }
 
@@ -74,7 +73,7 @@ namespace ExtensionTests.Ptz
                         if (InterruptAtFirstError)
                         {
                             UpdateResultStatus(results, testResult);
-                            if (testResult.Status == ResultStatus.FAIL)
+                            if (testResult.Status == ResultStatus.Failed)
                             {
                                 return testResult;
                             }
@@ -96,9 +95,9 @@ namespace ExtensionTests.Ptz
 
                             initialPos = unused;
                         }
-                        else if (IsPtzCommandSupported(entity, ParameterType.PTZGetNormalizedCoordinateRelative))
+                        else if (IsPtzCommandSupported(entity, ParameterType.GetPtzCoordinates))
                         {
-                            testResult.Status = ResultStatus.FAIL;
+                            testResult.Status = ResultStatus.Failed;
                             LogFailure("Could not retrieve PTZ coordinates.", 1);
                         }
 
@@ -106,7 +105,7 @@ namespace ExtensionTests.Ptz
                         if (InterruptAtFirstError)
                         {
                             UpdateResultStatus(results, testResult);
-                            if (testResult.Status == ResultStatus.FAIL)
+                            if (testResult.Status == ResultStatus.Failed)
                             {
                                 return testResult;
                             }
@@ -124,9 +123,9 @@ namespace ExtensionTests.Ptz
                                 IsPtzMovementDetected(unused, initialPos, 1, false);
                             }
                         }
-                        else if (IsPtzCommandSupported(entity, ParameterType.PTZGetNormalizedCoordinateRelative))
+                        else if (IsPtzCommandSupported(entity, ParameterType.GetPtzCoordinates))
                         {
-                            testResult.Status = ResultStatus.FAIL;
+                            testResult.Status = ResultStatus.Failed;
                             LogFailure("Could not retrieve PTZ coordinates.", 1);
                         }
 
@@ -141,13 +140,13 @@ namespace ExtensionTests.Ptz
                     string traceBuffer = await m_telnetTraceRecorder.GetTrace();
                     if (m_traceErrorMatch.Match(traceBuffer).Success)
                     {
-                        testResult.Status = ResultStatus.FAIL;
+                        testResult.Status = ResultStatus.Failed;
                     }
                 }
                 else
                 {
                     LogNotSupported("PTZ capabilities list is null.", 0);
-                    testResult.Status = ResultStatus.SKIP;
+                    testResult.Status = ResultStatus.NotSupported;
                 }
             }
             catch (Exception e)
@@ -156,7 +155,7 @@ namespace ExtensionTests.Ptz
             }
             finally
             {
-                await PrintTelnetTracesAsync(ResultStatus.MINOR);
+                await PrintTelnetTracesAsync(ResultStatus.Warning);
 
                 if (m_telnetTraceRecorder is not null)
                 {

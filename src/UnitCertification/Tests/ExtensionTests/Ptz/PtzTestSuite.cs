@@ -4,19 +4,21 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Lantedor.DeviceIntegration.UnitDrivers.Interfaces.Enums;
-using Lantedor.UnitCertificationTool.CertificationTestEngine;
-using Lantedor.UnitCertificationTool.Utils;
+using Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums;
+using Genetec.UnitCertificationTool.CertificationTestEngine;
+using Genetec.UnitCertificationTool.Utils;
 
 namespace ExtensionTests.Ptz
 {
     public partial class PtzTestSuite : ExtensionTestSuite
     {
-        public override async Task<AbsTestResult> Run(CancellationToken cancellationToken)
+        [TestDescription(Name = nameof(GotoAbsolutePan), Description = "For each PTZ motor, goto absolute pan of the maximum, middle and minimum pan.",
+                         RequirementLevel = TestRequirementLevel.Optional, Order = (int)TestOrder.GotoAbsolutePan, ExtensionOrDriverBased = true)]
+        public async Task<AbsTestResult> GotoAbsolutePan(CancellationToken cancellationToken)
         {
             var result = new TestResult(GetTestSuiteNameAttribute(), GetTestDescription())
             {
-                Status = ResultStatus.ePass
+                Status = ResultStatus.Success
             };
 
             try
@@ -33,8 +35,8 @@ namespace ExtensionTests.Ptz
                         var testValue1 = 0;
                         var testValue2 = 0;
                         var previousPtzCoordinates = await GetPtzPosition(entity, cancellationToken);//init prev pos to current position.
-                        entity.Params[ParameterType.eCapsParamMaximumPanValue].TryGetIntValue(out testValue1);
-                        entity.Params[ParameterType.eCapsParamMinimumPanValue].TryGetIntValue(out testValue2);
+                        entity.Params[ParameterType.PTZPanGotoMax].TryGetIntValue(out testValue1);
+                        entity.Params[ParameterType.PTZPanGotoMin].TryGetIntValue(out testValue2);
 
                         LogAppend($"Testing PTZ motor: {entity.Name}", 0);
                         var ptzTestResult = new List<ResultStatus>();
@@ -48,7 +50,7 @@ namespace ExtensionTests.Ptz
                         var ptzExecuteResult = await GetPtzPosition(entity, cancellationToken);
                         if (ptzExecuteResult != null && previousPtzCoordinates != null)
                         {
-                            if (ptzTestResult[0] == ResultStatus.ePass)
+                            if (ptzTestResult[0] == ResultStatus.Success)
                             {
                                 IsPtzMovementDetected(ptzExecuteResult, previousPtzCoordinates,
                                     1, //pan movement detected since first PTZ.
@@ -57,9 +59,9 @@ namespace ExtensionTests.Ptz
                                 previousPtzCoordinates = ptzExecuteResult;
                             }
                         }
-                        else if (IsPtzCommandSupported(entity, ParameterType.eCapsParamAbsolutePtzBinary))
+                        else if (IsPtzCommandSupported(entity, ParameterType.GetPtzCoordinates))
                         {
-                                result.Status = ResultStatus.eFail;
+                                result.Status = ResultStatus.Failed;
                                 LogFailure("Could not retrieve PTZ coordinates.", 1);
                         }
                         Log($"Testing minimum pan... {(ResultStatus)ptzTestResult[0]}", outputLevel: 1);
@@ -71,7 +73,7 @@ namespace ExtensionTests.Ptz
                             //Update ResultStatus before breaking early, because if we break early the result is skiped and the log result is lost
                             UpdateResultStatus(ptzTestResult, result);
 
-                            if (result.Status == ResultStatus.eFail)
+                            if (result.Status == ResultStatus.Failed)
                             {
                                 return result;
                             }
@@ -88,7 +90,7 @@ namespace ExtensionTests.Ptz
                         var ptzExecuteResult1 = await GetPtzPosition(entity, cancellationToken);
                         if (ptzExecuteResult1 != null && previousPtzCoordinates != null)
                         {
-                            if (ptzTestResult[1] == ResultStatus.ePass)
+                            if (ptzTestResult[1] == ResultStatus.Success)
                             {
                                 IsPtzMovementDetected(ptzExecuteResult1, previousPtzCoordinates,
                                     1, //pan movement detected since first PTZ.
@@ -97,9 +99,9 @@ namespace ExtensionTests.Ptz
                                 previousPtzCoordinates = ptzExecuteResult1;
                             }
                         }
-                        else if (IsPtzCommandSupported(entity, ParameterType.eCapsParamAbsolutePtzBinary))
+                        else if (IsPtzCommandSupported(entity, ParameterType.GetPtzCoordinates))
                         {
-                                result.Status = ResultStatus.eFail;
+                                result.Status = ResultStatus.Failed;
                                 LogFailure("Could not retrieve PTZ coordinates.", 1);
                         }
                         Log($"Testing middle pan... {(ResultStatus)ptzTestResult[1]}", outputLevel: 1);
@@ -111,7 +113,7 @@ namespace ExtensionTests.Ptz
                         {
                             //Update ResultStatus before breaking early, because if we break early the result is skiped and the log result is lost
                             UpdateResultStatus(ptzTestResult, result);
-                            if (result.Status == ResultStatus.eFail)
+                            if (result.Status == ResultStatus.Failed)
                             {
                                 return result;
                             }
@@ -127,16 +129,16 @@ namespace ExtensionTests.Ptz
                         var ptzExecuteResult2 = await GetPtzPosition(entity, cancellationToken);
                         if (ptzExecuteResult2 != null && previousPtzCoordinates != null)
                         {
-                            if (ptzTestResult[2] == ResultStatus.ePass)
+                            if (ptzTestResult[2] == ResultStatus.Success)
                             {
                                 IsPtzMovementDetected(ptzExecuteResult2, previousPtzCoordinates,
                                     1, //pan movement detected since first PTZ.
                                     Math.Abs(previousPtzCoordinates.LegacyPanValue - testValue2) < 1);
                             }
                         }
-                        else if (IsPtzCommandSupported(entity, ParameterType.eCapsParamAbsolutePtzBinary))
+                        else if (IsPtzCommandSupported(entity, ParameterType.GetPtzCoordinates))
                         {
-                                result.Status = ResultStatus.eFail;
+                                result.Status = ResultStatus.Failed;
                                 LogFailure("Could not retrieve PTZ coordinates.", 1);
                         }
                         Log($"Testing maximum pan... {(ResultStatus)ptzTestResult[2]}", outputLevel: 1);
@@ -147,13 +149,13 @@ namespace ExtensionTests.Ptz
                     var trace = await m_telnetTraceRecorder.GetTrace();
                     if (m_traceErrorMatch.IsMatch(trace))
                     {
-                        result.Status = ResultStatus.eFail;
+                        result.Status = ResultStatus.Failed;
                     }
                 }
                 else
                 {
                     LogNotSupported("PTZ capabilities list is null.");
-                    result.Status = ResultStatus.eNotSupported;
+                    result.Status = ResultStatus.NotSupported;
                 }
             }
             catch (Exception ex)

@@ -1,13 +1,7 @@
-using ExtensionTestSuites.Properties;
-using Genetec.DeviceIntegration.Extensions.Ptz.PtzControl.Unit.Interop;
-using Genetec.DeviceIntegration.UnitDrivers.Interfaces.ConstValues;
 using Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums;
 using Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
 using Genetec.UnitCertificationTool.CertificationTestEngine;
-using Genetec.UnitCertificationTool.ManagedOnlyUtils.Genetec.PlatformOperations.UnitTest;
-using Genetec.UnitCertificationTool.ManagedOnlyUtils.Genetec.Unit.Helpers;
 using Genetec.UnitCertificationTool.Utils;
-using Genetec.VideoSurveillance.Common.Units.PtzControl;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,20 +16,15 @@ namespace ExtensionTests.Ptz
     /// <summary>
     /// PTZ tests.
     /// </summary>
-    [TestSuiteDescription(Name = "Extension Ptz Tests Suite", Path = "Ptz", Order = 5)]
     public partial class PtzTestSuite : ExtensionTestSuite
     {
-        private struct PresetResponse
-        {
-            public AbsTestResult Result;
-            public List<ResultStatus> MoveCommandStatuses;
-        };
-
-        protected override async Task<AbsTestResult> Execute(CancellationToken cancellationToken)
+        [TestDescription(Name = nameof(GotoAbsoluteTilt), Description = "For each PTZ motor, goto absolute tilt of the minimum, middle and maximum tilt.",
+                         RequirementLevel = TestRequirementLevel.Optional, Order = (int)TestOrder.GotoAbsoluteTilt, ExtensionOrDriverBased = true)]
+        public async Task<AbsTestResult> GotoAbsoluteTilt(CancellationToken cancellationToken)
         {
             TestResult testResult = new TestResult(GetTestSuiteNameAttribute(), GetTestDescription())
             {
-                Status = ResultStatus.PASSED
+                Status = ResultStatus.Success
             };
 
             try
@@ -54,11 +43,11 @@ namespace ExtensionTests.Ptz
 
                         PtzNormalizedCoordinates initialCoordinates = await GetPtzPosition(cap, cancellationToken);
 
-                        cap.Params[ParameterType.Min_tilt].TryGetIntValue(out minTilt);
-                        cap.Params[ParameterType.Max_tilt].TryGetIntValue(out maxTilt);
+                        cap.Params[ParameterType.MinTilt].TryGetIntValue(out minTilt);
+                        cap.Params[ParameterType.MaxTilt].TryGetIntValue(out maxTilt);
 
                         // Testing minimum tilt
-                        LogAppend("Testing PTZ motor: " + cap.Name, Log.Level.INFO);
+                        LogAppend("Testing PTZ motor: " + cap.Name, 0);
 
                         List<ResultStatus> results = new List<ResultStatus>();
                         results.Add(await ExecuteGotoAbsolute(20, minTilt, cap));
@@ -72,7 +61,7 @@ namespace ExtensionTests.Ptz
 
                         if (newCoordinates != null && initialCoordinates != null)
                         {
-                            if (moveCommandResult[0] == ResultStatus.PASSED)
+                            if (moveCommandResult[0] == ResultStatus.Success)
                             {
                                 IsPtzMovementDetected(newCoordinates, initialCoordinates, 1,
                                     Math.Abs(initialCoordinates.LegacyTiltValue - minTilt) < 1d);
@@ -81,9 +70,9 @@ namespace ExtensionTests.Ptz
                         }
                         else
                         {
-                            if (IsPtzCommandSupported(cap, ParameterType.Max_range_tilt))
+                            if (IsPtzCommandSupported(cap, ParameterType.GetPtzCoordinates))
                             {
-                                testResult.Status = ResultStatus.FAILED;
+                                testResult.Status = ResultStatus.Failed;
                                 LogFailure("Could not retrieve PTZ coordinates.");
                             }
                         }
@@ -93,7 +82,7 @@ namespace ExtensionTests.Ptz
                         if (InterruptAtFirstError)
                         {
                             UpdateResultStatus(moveCommandResult, testResult);
-                            if (testResult.Status == ResultStatus.FAILED)
+                            if (testResult.Status == ResultStatus.Failed)
                                 return testResult;
                         }
 
@@ -109,7 +98,7 @@ namespace ExtensionTests.Ptz
 
                         if (newCoordinates != null && initialCoordinates != null)
                         {
-                            if (moveCommandResult[1] == ResultStatus.PASSED)
+                            if (moveCommandResult[1] == ResultStatus.Success)
                             {
                                 IsPtzMovementDetected(newCoordinates, initialCoordinates, 1,
                                     Math.Abs(initialCoordinates.LegacyTiltValue - middleTilt) < 1d);
@@ -118,9 +107,9 @@ namespace ExtensionTests.Ptz
                         }
                         else
                         {
-                            if (IsPtzCommandSupported(cap, ParameterType.Max_range_tilt))
+                            if (IsPtzCommandSupported(cap, ParameterType.GetPtzCoordinates))
                             {
-                                testResult.Status = ResultStatus.FAILED;
+                                testResult.Status = ResultStatus.Failed;
                                 LogFailure("Could not retrieve PTZ coordinates.");
                             }
                         }
@@ -130,7 +119,7 @@ namespace ExtensionTests.Ptz
                         if (InterruptAtFirstError)
                         {
                             UpdateResultStatus(moveCommandResult, testResult);
-                            if (testResult.Status == ResultStatus.FAILED)
+                            if (testResult.Status == ResultStatus.Failed)
                                 return testResult;
                         }
 
@@ -145,7 +134,7 @@ namespace ExtensionTests.Ptz
 
                         if (newCoordinates != null && initialCoordinates != null)
                         {
-                            if (moveCommandResult[2] == ResultStatus.PASSED)
+                            if (moveCommandResult[2] == ResultStatus.Success)
                             {
                                 IsPtzMovementDetected(newCoordinates, initialCoordinates, 1,
                                     Math.Abs(initialCoordinates.LegacyTiltValue - maxTilt) < 1d);
@@ -153,9 +142,9 @@ namespace ExtensionTests.Ptz
                         }
                         else
                         {
-                            if (IsPtzCommandSupported(cap, ParameterType.Max_range_tilt))
+                            if (IsPtzCommandSupported(cap, ParameterType.GetPtzCoordinates))
                             {
-                                testResult.Status = ResultStatus.FAILED;
+                                testResult.Status = ResultStatus.Failed;
                                 LogFailure("Could not retrieve PTZ coordinates.");
                             }
                         }
@@ -169,13 +158,13 @@ namespace ExtensionTests.Ptz
                     string traces = await m_telnetTraceRecorder.GetTrace();
                     if (m_traceErrorMatch.Match(traces).Success)
                     {
-                        testResult.Status = ResultStatus.FAILED;
+                        testResult.Status = ResultStatus.Failed;
                     }
                 }
                 else
                 {
                     LogNotSupported("PTZ capabilities list is null.");
-                    testResult.Status = ResultStatus.NOT_SUPPORTED;
+                    testResult.Status = ResultStatus.NotSupported;
                 }
             }
             catch (Exception ex)
@@ -184,7 +173,7 @@ namespace ExtensionTests.Ptz
             }
             finally
             {
-                await PrintTelnetTracesAsync(ResultStatus.NOT_SET);
+                await PrintTelnetTracesAsync(ResultStatus.Warning);
                 if (m_telnetTraceRecorder != null) await m_telnetTraceRecorder.Stop();
             }
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Genetec.DeviceIntegration.Extensions.Interfaces;
 using Genetec.DeviceIntegration.UnitDrivers.Interfaces;
 using Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums;
 using Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
@@ -30,41 +29,27 @@ namespace ExtensionTests.Ptz
             public PtzNormalizedCoordinates PtzNormalizedCoordinates { get; private set; }
         }
 
-        private async Task<PresetResponse> SetPreset(int id, EntityCaps ptzCaps, CancellationToken token)
+        private const double PTZModificationTreshold = 1.0;
+        private const int PanSpeed = 50;
+        private const int TiltSpeed = 50;
+        private const int ZoomSpeed = 5;
+
+        private List<EntityCaps> m_ptzCaps;
+
+        public PtzTestSuite(TestEngine engine) : base(engine)
         {
-            try
-            {
-                var status = await DoPtzCommand(ParameterType.PtzHardwareGotoPresetSupport, ptzCaps, new Command { CommandType = CommandType.SetPreset, EntityGuid = ptzCaps.Guid, Params = { new ParamValuePairResponse(ParameterType.PtzPresetIdNb, Convert.ToString(id)) } });
-                var coordinates = await GetPtzPosition(ptzCaps, token);
-                return new PresetResponse(status, coordinates);
-            }
-            catch (Exception ex)
-            {
-                LogError(ex, 0);
-                return new PresetResponse(ResultStatus.Abort, null);
-            }
         }
-        private async Task<PresetResponse> GotoPreset(int id, EntityCaps ptzCaps, CancellationToken token)
-        {
-            try
-            {
-                var status = await DoPtzCommand(ParameterType.PtzHardwareGotoPresetSupport, ptzCaps, new Command { CommandType = CommandType.GotoPreset, EntityGuid = ptzCaps.Guid, Params = { new ParamValuePairResponse(ParameterType.PtzPresetIdNb, Convert.ToString(id)) } });
-                var coordinates = await GetPtzPosition(ptzCaps, token);
-                return new PresetResponse(status, coordinates);
-            }
-            catch (Exception ex)
-            {
-                LogError(ex, 0);
-                return new PresetResponse(ResultStatus.Abort, null);
-            }
-        }
+
+        private int ExecutePTZTimeout => m_engine.Config.GetInt("Ptz.ExecutePTZTimeout");
 
         private async Task<ResultStatus> ExecuteGotoRelative(int x, int y, EntityCaps ptzCaps)
             => await DoPtzCommand(ParameterType.PtzHardwareGotoRelativePositionSupport, ptzCaps, new Command { CommandType = CommandType.GotoRelative, EntityGuid = ptzCaps.Guid, Params = { new ParamValuePairResponse(ParameterType.GotoX, Convert.ToString(x)), new ParamValuePairResponse(ParameterType.GotoY, Convert.ToString(y)), } });
+        private async Task<ResultStatus> ExecuteGotoAbsolute(int x, int y, EntityCaps ptzCaps)
+            => await DoPtzCommand(ParameterType.PtzHardwareGotoAbsolutePositionSupport, ptzCaps, new Command { CommandType = CommandType.GotoAbsolute, EntityGuid = ptzCaps.Guid, Params = { new ParamValuePairResponse(ParameterType.GotoX, Convert.ToString(x)), new ParamValuePairResponse(ParameterType.GotoY, Convert.ToString(y)), } });
         private async Task<ResultStatus> ExecutePanTilt(int panSpeed, int tiltSpeed, EntityCaps ptzCaps, int msTime, CancellationToken cancellationToken)
         {
             var status = await DoPtzCommand(ParameterType.PtzHardwareMoveSupport, ptzCaps, new Command { CommandType = CommandType.PanTiltStart, EntityGuid = ptzCaps.Guid, Params = { new ParamValuePairResponse(ParameterType.PtzPanning, Convert.ToString(panSpeed)), new ParamValuePairResponse(ParameterType.PtzTilting, Convert.ToString(tiltSpeed)) } });
-            if (status == ResultStatus.Abort)
+            if (status == ResultStatus.Failed)
                 return status;
 
             cancellationToken.WaitHandle.WaitOne(msTime);
@@ -74,22 +59,34 @@ namespace ExtensionTests.Ptz
 
             return status;
         }
+        private async Task<ResultStatus> ExecuteZoom(string direction, int zoomSpeed, EntityCaps ptzCaps, CancellationToken cancellationToken)
+        {
+            var speed = direction == "tele" ? zoomSpeed : -zoomSpeed;
+            var status = await DoPtzCommand(ParameterType.PtzHardwareZoomSupport, ptzCaps, new Command { CommandType = CommandType.ZoomStart, EntityGuid = ptzCaps.Guid, Params = { new ParamValuePairResponse(ParameterType.PtzZooming, Convert.ToString(speed)) } });
+            if (status != ResultStatus.Success)
+                return status;
+
+            cancellationToken.WaitHandle.WaitOne(ExecutePTZTimeout);
+            cancellationToken.ThrowIfCancellationRequested();
+
+            return await DoPtzCommand(ParameterType.PtzHardwareStopSupport, ptzCaps, new Command { CommandType = CommandType.ZoomStop, EntityGuid = ptzCaps.Guid });
+        }
         private async Task<ResultStatus> DoPtzCommand(ParameterType supportedParameter, EntityCaps ptzCaps, Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface.Command cmd)
         {
             if (ptzCaps == null)
             {
                 LogNotSupported("Ptz capabilities list is null.");
-                return ResultStatus.Unknown;
+                return ResultStatus.NotSupported;
             }
 
             if (!IsPtzCommandSupported(ptzCaps, supportedParameter))
             {
                 LogNotSupported("Command is not supported.");
-                return ResultStatus.Unknown;
+                return ResultStatus.NotSupported;
             }
 
             await m_extensionWrapper.ConvertAndSendCommandAsync(cmd);
-            return ResultStatus.Information;
+            return ResultStatus.Success;
         }
 
         private async Task<PtzNormalizedCoordinates> GetPtzPosition(EntityCaps ptzCaps, CancellationToken token)
@@ -118,13 +115,24 @@ namespace ExtensionTests.Ptz
             return rangeMin + rangeMiddle;
         }
 
+        private bool IsPtzMovementDetected(PtzNormalizedCoordinates current, PtzNormalizedCoordinates previous, int outputLevel, bool noMovementExpected)
+        {
+            var movementDetected = Math.Abs(current.LegacyPanValue - previous.LegacyPanValue) > PTZModificationTreshold
+                || Math.Abs(current.LegacyTiltValue - previous.LegacyTiltValue) > PTZModificationTreshold
+                || Math.Abs(current.LegacyZoomValue - previous.LegacyZoomValue) > PTZModificationTreshold;
+            Log($"Before: pan {previous.LegacyPanValue:0.#}, tilt {previous.LegacyTiltValue:0.#}, zoom {previous.LegacyZoomValue:0.#}x; After: pan {current.LegacyPanValue:0.#}, tilt {current.LegacyTiltValue:0.#}, zoom {current.LegacyZoomValue:0.#}x", outputLevel);
+            if (!movementDetected && !noMovementExpected)
+                Log("WARNING: No PTZ movement detected, please validate these values.", outputLevel);
+            return movementDetected;
+        }
+
         private static void UpdateResultStatus(List<ResultStatus> status, TestResult result)
         {
-            if (status.Any(s => s == ResultStatus.Abort))
-                result.Status = ResultStatus.Abort;
-            else if (status.All(s => s == ResultStatus.Unknown))
-                result.Status = ResultStatus.Unknown;
-            else if (status.Any(s => s == ResultStatus.Information) && status.Any(s => s == ResultStatus.Unknown))
+            if (status.Any(s => s == ResultStatus.Failed))
+                result.Status = ResultStatus.Failed;
+            else if (status.All(s => s == ResultStatus.NotSupported))
+                result.Status = ResultStatus.NotSupported;
+            else if (status.Any(s => s == ResultStatus.Success) && status.Any(s => s == ResultStatus.NotSupported))
                 result.Status = ResultStatus.Warning;
         }
 
@@ -134,7 +142,7 @@ namespace ExtensionTests.Ptz
 
             m_ptzCaps = m_unitCaps?.GetSubEntityCapsList(EntityType.Ptz);
             if (m_ptzCaps == null || !m_ptzCaps.Any())
-                throw new TestSuiteException(ResultStatus.Unknown, "No PTZ capabilities.", null);
+                throw new TestSuiteException(ResultStatus.NotSupported, "No PTZ capabilities.", null);
         }
     }
 }
