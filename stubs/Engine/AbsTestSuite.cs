@@ -54,27 +54,27 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
 
         internal string EndLog() => m_log.ToString();
 
-        public void Log(string message, int level = 0)
+        public void Log(string message, int outputLevel = 0)
         {
             lock (m_log)
-                m_log.AppendLine(new string(' ', 2 * level) + message);
+                m_log.AppendLine(new string(' ', 2 * outputLevel) + message);
         }
 
-        public void LogAppend(string message, int level = 0) => Log(message, level);
+        public void LogAppend(string message, int outputLevel = 0) => Log(message, outputLevel);
 
-        public void LogInfo(string message, int level = 0) => Log("INFO: " + message, level);
+        public void LogInfo(string message, int outputLevel = 0) => Log("INFO: " + message, outputLevel);
 
-        public void LogSuccess(string message, int level = 0) => Log("SUCCESS: " + message, level);
+        public void LogSuccess(string message, int outputLevel = 0) => Log("SUCCESS: " + message, outputLevel);
 
-        public void LogWarning(string message, int level = 0) => Log("WARNING: " + message, level);
+        public void LogWarning(string message, int outputLevel = 0) => Log("WARNING: " + message, outputLevel);
 
-        public void LogError(string message, int level = 0) => Log("ERROR: " + message, level);
+        public void LogError(string message, int outputLevel = 0) => Log("ERROR: " + message, outputLevel);
 
-        public void LogFailure(string message, int level = 0) => Log("FAILURE: " + message, level);
+        public void LogFailure(string message, int outputLevel = 0) => Log("FAILURE: " + message, outputLevel);
 
         public void LogInternalFailure(string message) => LogFailure(message);
 
-        public void LogNotSupported(string message, int level = 0) => Log("NOT SUPPORTED: " + message, level);
+        public void LogNotSupported(string message, int outputLevel = 0) => Log("NOT SUPPORTED: " + message, outputLevel);
 
         public void LogTelnetTrace(string trace)
         {

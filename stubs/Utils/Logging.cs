@@ -9,14 +9,14 @@ namespace Genetec.UnitCertificationTool.Utils.Logging
     public interface ILogger
     {
         // The level is the indentation of the line in the test's log.
-        void Log(string message, int level = 0);
-        void LogAppend(string message, int level = 0);
-        void LogInfo(string message, int level = 0);
-        void LogSuccess(string message, int level = 0);
-        void LogWarning(string message, int level = 0);
-        void LogError(string message, int level = 0);
-        void LogFailure(string message, int level = 0);
-        void LogNotSupported(string message, int level = 0);
+        void Log(string message, int outputLevel = 0);
+        void LogAppend(string message, int outputLevel = 0);
+        void LogInfo(string message, int outputLevel = 0);
+        void LogSuccess(string message, int outputLevel = 0);
+        void LogWarning(string message, int outputLevel = 0);
+        void LogError(string message, int outputLevel = 0);
+        void LogFailure(string message, int outputLevel = 0);
+        void LogNotSupported(string message, int outputLevel = 0);
     }
 
     public static class GlobalLogger
