@@ -2,7 +2,7 @@ using Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
 
 namespace ExtensionTests
 {
-    public class ExtensionTestHelpers
+    public static class ExtensionTestHelpers
     {
         public static readonly string[] EXTENSIONS_SUPPORTING_ONE_STREAM_PER_CODEC = { "Axis" };
 
@@ -35,7 +35,7 @@ namespace ExtensionTests
             return result;
         }
 
-        public static bool GetVideoStreamParamSupported(EntityCaps encoderCaps, Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums.ParameterType type)
+        public static bool GetVideoStreamParamSupported(this EntityCaps encoderCaps, Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums.ParameterType type)
         {
             bool result = false;
             foreach (var subEntityCaps in encoderCaps.GetSubEntityCapsList(Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums.EntityType.VideoStream))

@@ -159,5 +159,14 @@ namespace ExtensionTests
                 LogWarning(message);
             }
         }
+
+        /// <summary>
+        /// Fails the result with the exception's message, and logs it.
+        /// </summary>
+        protected void LogException(Exception ex, AbsTestResult result)
+        {
+            ExtensionExceptionHandler.HandleException(ex, result, ResultStatus.Failed);
+            LogFailure(result.Details);
+        }
     }
 }

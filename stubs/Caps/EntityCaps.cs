@@ -132,6 +132,13 @@ namespace Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface
                     return (EntityCaps)serializer.Deserialize(reader);
             }
         }
+
+        /// <summary>Values that the extension keeps for itself and does not show as capabilities.</summary>
+        [XmlElement("InternalParams")]
+        public ParamList InternalParams { get; set; } = new ParamList();
+
+        /// <summary>The entity of this type below this one that has this number.</summary>
+        public EntityCaps GetSubEntityCaps(EntityType type, int number) => GetSubEntityCapsList(type).FirstOrDefault(c => c.Number == number);
     }
 
     public class SetConfigParams

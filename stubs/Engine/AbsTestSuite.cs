@@ -78,5 +78,7 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
             if (!string.IsNullOrEmpty(trace))
                 Log("Telnet traces:" + Environment.NewLine + trace);
         }
+
+        public CompositeTestResult BuildCompositeTestResultWithAtLeastOneSuccess() => new AtLeastOneSuccessCompositeTestResult(GetTestSuiteNameAttribute(), GetTestDescription());
     }
 }

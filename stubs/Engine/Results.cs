@@ -29,6 +29,12 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
         public virtual ResultStatus Status { get; set; }
         public string Details { get; set; } = "";
         public string Log { get; set; } = "";
+
+        public AbsTestResult SetStatus(ResultStatus status)
+        {
+            Status = status;
+            return this;
+        }
     }
 
     public class TestResult : AbsTestResult
@@ -73,6 +79,20 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
             }
             set => m_status = value;
         }
+
+        public void AddIntermediateResult(ResultStatus status) => AddIntermediateResult(new TestResult { Status = status });
+    }
+
+    /// <summary>A composite result that succeeds as soon as one of its intermediate results succeeds.</summary>
+    public class AtLeastOneSuccessCompositeTestResult : CompositeTestResult
+    {
+        public AtLeastOneSuccessCompositeTestResult(TestSuiteDescriptionAttribute suite, TestDescriptionAttribute test) : base(suite, test) { }
+
+        public override ResultStatus Status
+        {
+            get => IntermediateResults.Any(r => r.Status == ResultStatus.Success) ? ResultStatus.Success : base.Status;
+            set => base.Status = value;
+        }
     }
 
     [AttributeUsage(AttributeTargets.Method)]
@@ -89,6 +109,7 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
         public TestCoverageGenerator.TestConstraintId[] SatisfiedConstraints { get; set; }
         public TestStability TestStability { get; set; }
         public string Filter { get; set; }
+        public bool RequiresHumanInteraction { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, Inherited = true)]
@@ -116,6 +137,23 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
     public class TestCaseException : Exception
     {
         public TestCaseException(string message) : base(message) { }
+
+        public TestCaseException(ResultStatus status, string message) : base(message)
+        {
+            Status = status;
+        }
+
+        public ResultStatus Status { get; } = ResultStatus.Failed;
+
+        /// <summary>Gives the result the exception's status (Aborted on cancellation) and describes it.</summary>
+        public static void GenericHandler(Exception e, AbsTestResult result, System.Text.StringBuilder description)
+        {
+            if (e is AggregateException aggregate && aggregate.InnerException != null)
+                e = aggregate.InnerException;
+            result.Status = e is OperationCanceledException ? ResultStatus.Aborted : (e as TestCaseException)?.Status ?? ResultStatus.Failed;
+            description.AppendLine(e.Message);
+            result.Details += e.Message;
+        }
 
         /// <summary>Logs the exception on the suite and fails (or aborts on cancellation) the result.</summary>
         public static void GenericHandler(ILogger logger, Exception e, AbsTestResult result)

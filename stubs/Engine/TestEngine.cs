@@ -119,5 +119,20 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
             }
             return results;
         }
+
+        public void SetProgress(string name) => ProgressStepName = name;
+
+        /// <summary>Waits the given seconds, showing the step and its progress.</summary>
+        public async Task WaitAsync(CancellationToken cancellationToken, int seconds, string stepName)
+        {
+            ProgressStepName = stepName;
+            for (int second = 0; second < seconds; second++)
+            {
+                ProgressPercentage = 100 * second / seconds;
+                await Task.Delay(1000, cancellationToken);
+            }
+            ProgressPercentage = 100;
+        }
     }
 }
+

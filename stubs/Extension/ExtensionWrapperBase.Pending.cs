@@ -40,10 +40,6 @@ namespace ExtensionWrapper
             return new ExtensionWrapperResult(true);
         }
 
-        public void SetDefaultConfig(Guid guid, CancellationToken cancellationToken) => throw new NotImplementedException("Motion detection suite, and the event suites with and without user interaction");
-
-        public void SetNtpConfig(string ntpServer, int ntpPort, int ntpInterval) => throw new NotImplementedException("Motion detection suite, and the event suites with and without user interaction");
-
         public string RequestPtzCoordinates(Guid ptzGuid, CancellationToken cancellationToken) => throw new NotImplementedException("PTZ suite: one partial class over seven files");
 
         public ExtensionWrapperResult StartRtspStream(Guid streamGuid, ExtensionInterop.NetworkConnection networkConnection, CancellationToken cancellationToken) => throw new NotImplementedException("Metadata streaming suite over RTSP sessions");

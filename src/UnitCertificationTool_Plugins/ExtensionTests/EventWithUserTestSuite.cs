@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using ExtensionWrapper;
 using Genetec.Archiver.Common.Enums;
 using Genetec.UnitCertificationTool.CertificationTestEngine;
-using Genetec.UnitCertificationTool.CertificationTestEngine.Common;
 using Genetec.UnitCertificationTool.Utils;
 using Genetec.UnitCertificationTool.Utils.Configurable;
 using Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
@@ -37,10 +36,14 @@ namespace ExtensionTests.Event
             PeopleCounting
         }
 
+        [TestDescription(
+            Name = "PeopleCounting",
+            Description = TEST_DESCRIPTION_PEOPLE_COUNTING_EVENT,
+            Order = (int)TestOrder.PeopleCounting)]
         public virtual async Task<AbsTestResult> PeopleCountingEventTest(CancellationToken cancellationToken)
         {
             var compositeTestResult = BuildCompositeTestResult();
-            var encoders = m_unitCaps.GetSubEntityCapsList(EntityType.Encoder);
+            var encoders = m_unitCaps.GetSubEntityCapsList(EntityType.VideoEncoder);
 
             SetTelnetTraces(GetTestDescription().Order, cancellationToken);
             await m_telnetTraceRecorder.Start();
@@ -52,7 +55,7 @@ namespace ExtensionTests.Event
                 if (!peopleCountingSupported)
                 {
                     LogNotSupported($"Encoder {i + 1} does not support people counting events.");
-                    compositeTestResult.AddIntermediateResult(ResultStatus.Unsupported);
+                    compositeTestResult.AddIntermediateResult(ResultStatus.NotSupported);
                     continue;
                 }
 
@@ -68,12 +71,12 @@ namespace ExtensionTests.Event
                     await PeopleCountTestCore(cancellationToken, OmnicastEvent.PeopleCountAlarm, encoders[i], i + 1));
 
                 compositeTestResult.AddIntermediateResult(peopleCounAlarmTestResult.Status);
-                if (peopleCounAlarmTestResult.Status == ResultStatus.Failure && !partialPeopleCountingSupported)
+                if (peopleCounAlarmTestResult.Status == ResultStatus.Failed && !partialPeopleCountingSupported)
                 {
                     LogFailure($"None of the people counting tests have passed for encoder {i + 1}.");
                 }
                 else if (peopleCounAlarmTestResult.Status == ResultStatus.Success && !partialPeopleCountingSupported
-                    || peopleCounAlarmTestResult.Status == ResultStatus.Failure && partialPeopleCountingSupported)
+                    || peopleCounAlarmTestResult.Status == ResultStatus.Failed && partialPeopleCountingSupported)
                 {
                     LogWarning($"Some but not all people counting tests have passed for encoder {i + 1}. Make sure this is expected behavior.");
                 }
@@ -94,11 +97,11 @@ namespace ExtensionTests.Event
         private async Task<AbsTestResult> PeopleCountTestCore(CancellationToken cancellationToken, OmnicastEvent eventType, EntityCaps encoder, int encoderNumber, string updateType = null)
         {
             string message = "";
-            TestResult testResult = BuildTestResult(ResultStatus.Failure);
+            TestResult testResult = BuildTestResult(ResultStatus.Failed);
             bool peopleCountingSupported = ExtensionTestHelpers.GetEntityParamSupported(encoder, ParameterType.PeopleCountingSupported);
             if (!peopleCountingSupported)
             {
-                return testResult.SetStatus(ResultStatus.Unsupported);
+                return testResult.SetStatus(ResultStatus.NotSupported);
             }
 
             var eventList = new List<ExtensionEvent>()
@@ -142,7 +145,7 @@ namespace ExtensionTests.Event
                 if (evnt == null)
                 {
                     LogWarning($"No event, or wrong type of event was received for encoder {encoderNumber}.");
-                    testResult.SetStatus(ResultStatus.Failure);
+                    testResult.SetStatus(ResultStatus.Failed);
                 }
                 else
                 {
@@ -151,7 +154,7 @@ namespace ExtensionTests.Event
                     if (evnt.Type == OmnicastEvent.PeopleCounting && eventUpdateType != updateType)
                     {
                         LogWarning($"Expected '{updateType}' people counting event, received '{eventUpdateType}' people counting event on encoder {encoderNumber}.");
-                        testResult.SetStatus(ResultStatus.Failure);
+                        testResult.SetStatus(ResultStatus.Failed);
                     }
                     else
                     {
@@ -163,7 +166,7 @@ namespace ExtensionTests.Event
             catch (Exception e)
             {
                 LogInternalFailure($"Exception raised during the test: {e}");
-                testResult.SetStatus(ResultStatus.Failure);
+                testResult.SetStatus(ResultStatus.Failed);
             }
             finally
             {

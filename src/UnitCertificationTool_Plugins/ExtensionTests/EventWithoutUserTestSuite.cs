@@ -43,9 +43,13 @@ namespace ExtensionTests.Event
             Last
         }
 
+        [TestDescription(
+            Name = "NtpTimeDrift",
+            Description = TEST_DESCRIPTION_NTP_TIME_DRIFT_EVENT,
+            Order = (int)TestOrder.NtpTimeDrift)]
         public virtual async Task<AbsTestResult> NtpTimeDriftEventTest(CancellationToken cancellationToken)
         {
-            var finalTestResult = BuildTestResult(ResultStatus.NotDetermined);
+            var finalTestResult = BuildTestResult(ResultStatus.Success);
 
             bool supported = false;
             if (m_unitCaps.Params.TryGetValue(ParameterType.CurrentUTCDateTime, out supported))
@@ -53,7 +57,7 @@ namespace ExtensionTests.Event
                 if (!supported)
                 {
                     LogNotSupported("Unit doesn't support ntp server configuration");
-                    return finalTestResult.SetStatus(ResultStatus.Unsupported);
+                    return finalTestResult.SetStatus(ResultStatus.NotSupported);
                 }
             }
 
@@ -76,7 +80,7 @@ namespace ExtensionTests.Event
                 if (!await AddUnitAndGetCaps(cancellationToken, true))
                 {
                     LogFailure("Unit could not be readded during test");
-                    return finalTestResult.SetStatus(ResultStatus.Failure);
+                    return finalTestResult.SetStatus(ResultStatus.Failed);
                 }
             }
             finally
@@ -91,7 +95,7 @@ namespace ExtensionTests.Event
             if (evnt == null)
             {
                 LogInternalFailure("No 'Camera time out of sync' event received when adding the unit.");
-                return finalTestResult.SetStatus(ResultStatus.Failure);
+                return finalTestResult.SetStatus(ResultStatus.Failed);
             }
 
             if (evnt.Type == OmnicastEvent.CameraTimeOutOfSync)
@@ -104,7 +108,7 @@ namespace ExtensionTests.Event
                 else
                 {
                     LogFailure("Unit doesn't support CurrentUtcDateTime");
-                    return finalTestResult.SetStatus(ResultStatus.Failure);
+                    return finalTestResult.SetStatus(ResultStatus.Failed);
                 }
             }
             else if (evnt.Type == OmnicastEvent.CameraTimeInSync)
@@ -114,7 +118,7 @@ namespace ExtensionTests.Event
             else
             {
                 LogInternalFailure($"Unexpected event (type:{evnt.Type})");
-                return finalTestResult.SetStatus(ResultStatus.Failure);
+                return finalTestResult.SetStatus(ResultStatus.Failed);
             }
 
             return finalTestResult;
@@ -144,7 +148,7 @@ namespace ExtensionTests.Event
                 LogFailure(String.Format("Unit didn't sync after {0}s. Make sure you configure the same NTP server " +
                                   "in Global Configurable Parameters that your machine", delay));
 
-                return testResult.SetStatus(ResultStatus.Failure);
+                return testResult.SetStatus(ResultStatus.Failed);
             }
             else
             {

@@ -11,8 +11,6 @@ using System.Threading;
 using Genetec.UnitCertificationTool.Utils;
 using Genetec.UnitCertificationTool.ManagedOnlyUtils.EDCP;
 using TestCoverageGenerator;
-using Genetec.UnitCertificationTool.CertificationTestEngine.Common;
-using Entity = ExtensionWrapper.Entity;
 
 namespace ExtensionTests.MotionDetection
 {
@@ -31,7 +29,7 @@ namespace ExtensionTests.MotionDetection
 		{
 			await base.SetupAsync(cancellationToken);
 
-			m_encoderCaps = m_unitCaps.GetSubEntityCaps(EntityType.Encoder, 1);
+			m_encoderCaps = m_unitCaps.GetSubEntityCaps(EntityType.VideoEncoder, 1);
 			m_motionDetectionSupported = m_encoderCaps.GetVideoStreamParamSupported(ParameterType.VideoInput_IsHardwareMotionDetectionSupported);
 			m_motionDetectionZoneSupported = m_encoderCaps.GetVideoStreamParamSupported(ParameterType.VideoInput_IsHardwareMotionDetectionRoiSupported);
 
@@ -59,7 +57,7 @@ namespace ExtensionTests.MotionDetection
 			foreach (var ptzCap in caps)
 			{
 				bool sup = false;
-				if (ptzCap != null && ptzCap.Params.Contains(ParameterType.PtzSupportsBasicInterface) && ptzCap.Params[ParameterType.PtzSupportsBasicInterface].TryGetBoolValue(ref sup) && sup)
+				if (ptzCap != null && ptzCap.Params.Contains(ParameterType.PtzSupportsBasicInterface) && ptzCap.Params[ParameterType.PtzSupportsBasicInterface].TryGetBoolValue(out sup) && sup)
 				{
 					var command = new Command()
 					{
@@ -116,12 +114,12 @@ namespace ExtensionTests.MotionDetection
 			if (!m_motionDetectionSupported)
 			{
 				LogNotSupported(HARDWARE_MOTION_DETECTION_NOT_SUPPORTED_MESSAGE);
-				return testResult.SetStatus(ResultStatus.Halted);
+				return testResult.SetStatus(ResultStatus.NotSupported);
 			}
 			else if (!m_motionDetectionZoneSupported)
 			{
 				LogNotSupported(HARDWARE_MOTION_DETECTION_ZONE_NOT_SUPPORTED_MESSAGE);
-				return testResult.SetStatus(ResultStatus.Halted);
+				return testResult.SetStatus(ResultStatus.NotSupported);
 			}
 
 			int motionZoneMaxCount = GetMaxMotionZones();
@@ -138,7 +136,7 @@ namespace ExtensionTests.MotionDetection
 				{
 					try
 					{
-						Log(testResult.Status == ResultStatus.Succeeded ? "Successfully applied configuration." : "Failed to apply the configuration on the unit.");
+						Log(testResult.Status == ResultStatus.Success ? "Successfully applied configuration." : "Failed to apply the configuration on the unit.");
 
 						if (testResult.Status != ResultStatus.Failed)
 						{
@@ -150,7 +148,7 @@ namespace ExtensionTests.MotionDetection
 							if (await WaitResponseTrace(cancellationToken, PROGRESS_TEST_NAME_DISABLE_HMD, motionZoneMaxCount, 0, errorMessage))
 							{
 								LogSuccess($"All motions zones ({motionZoneMaxCount}) have been disabled.");
-								status = ResultStatus.Succeeded;
+								status = ResultStatus.Success;
 							}
 							else
 							{
@@ -191,7 +189,7 @@ namespace ExtensionTests.MotionDetection
 			Log("Applying configuration with disabled hardware motion detection...");
 
 			var result = await m_extensionWrapper.SetConfigAsync(setConfigParams, cancellationToken);
-			testResult.Status = result.Succeeded ? ResultStatus.Succeeded : ResultStatus.Failed;
+			testResult.Status = result.Succeeded ? ResultStatus.Success : ResultStatus.Failed;
 
 			if (!result.Succeeded)
 			{
@@ -218,12 +216,12 @@ namespace ExtensionTests.MotionDetection
 			if (!m_motionDetectionSupported)
 			{
 				LogNotSupported(HARDWARE_MOTION_DETECTION_NOT_SUPPORTED_MESSAGE);
-				return testResult.SetStatus(ResultStatus.Halted);
+				return testResult.SetStatus(ResultStatus.NotSupported);
 			}
 			else if (!m_motionDetectionZoneSupported)
 			{
 				LogNotSupported(HARDWARE_MOTION_DETECTION_ZONE_NOT_SUPPORTED_MESSAGE);
-				return testResult.SetStatus(ResultStatus.Halted);
+				return testResult.SetStatus(ResultStatus.NotSupported);
 			}
 
 			int motionZoneMaxCount = GetMaxMotionZones();
@@ -241,7 +239,7 @@ namespace ExtensionTests.MotionDetection
 					try
 					{
 						int motionZoneToEnable = 1;
-						Log(testResult.Status == ResultStatus.Succeeded ? "Successfully applied configuration." : "Failed to apply the configuration on the unit.");
+						Log(testResult.Status == ResultStatus.Success ? "Successfully applied configuration." : "Failed to apply the configuration on the unit.");
 
 						if (testResult.Status != ResultStatus.Failed)
 						{
@@ -253,7 +251,7 @@ namespace ExtensionTests.MotionDetection
 							if (await WaitResponseTrace(cancellationToken, PROGRESS_TEST_NAME_ENABLE_HMD, motionZoneMaxCount, motionZoneToEnable, errorMessage))
 							{
 								LogSuccess($"{motionZoneToEnable} Motion zone(s) enabled.");
-								status = ResultStatus.Succeeded;
+								status = ResultStatus.Success;
 							}
 							else
 							{
@@ -294,7 +292,7 @@ namespace ExtensionTests.MotionDetection
 			Log("Applying configuration with enabled hardware motion detection...");
 
 			var result = await m_extensionWrapper.SetConfigAsync(setConfigParams, cancellationToken);
-			testResult.Status = result.Succeeded ? ResultStatus.Succeeded : ResultStatus.Failed;
+			testResult.Status = result.Succeeded ? ResultStatus.Success : ResultStatus.Failed;
 
 			if (!result.Succeeded)
 			{
@@ -321,12 +319,12 @@ namespace ExtensionTests.MotionDetection
 			if (!m_motionDetectionSupported)
 			{
 				LogNotSupported(HARDWARE_MOTION_DETECTION_NOT_SUPPORTED_MESSAGE);
-				return testResult.SetStatus(ResultStatus.Halted);
+				return testResult.SetStatus(ResultStatus.NotSupported);
 			}
 			else if (!m_motionDetectionZoneSupported)
 			{
 				LogNotSupported(HARDWARE_MOTION_DETECTION_ZONE_NOT_SUPPORTED_MESSAGE);
-				return testResult.SetStatus(ResultStatus.Halted);
+				return testResult.SetStatus(ResultStatus.NotSupported);
 			}
 
 			int motionZoneMaxCount = GetMaxMotionZones();
@@ -359,7 +357,7 @@ namespace ExtensionTests.MotionDetection
 				{
 					LogFailure(result.GetDetails());
 				}
-				testResult.Status = result.Succeeded ? ResultStatus.Succeeded : ResultStatus.Failed;
+				testResult.Status = result.Succeeded ? ResultStatus.Success : ResultStatus.Failed;
 
 				await SendConfigRefreshMessage(cancellationToken, GetTestDescription().Name, 20);
 			}
@@ -381,7 +379,7 @@ namespace ExtensionTests.MotionDetection
 							if (await WaitResponseTrace(cancellationToken, GetTestDescription().Name, motionZoneMaxCount, NB_MOTION_ZONES_ENABLED, errorMessage))
 							{
 								LogSuccess($"{NB_MOTION_ZONES_ENABLED} Motion zone(s) enabled.");
-								status = ResultStatus.Succeeded;
+								status = ResultStatus.Success;
 							}
 							else
 							{
@@ -427,7 +425,7 @@ namespace ExtensionTests.MotionDetection
 			if (!m_motionDetectionSupported)
 			{
 				LogNotSupported(HARDWARE_MOTION_DETECTION_NOT_SUPPORTED_MESSAGE);
-				return testResult.SetStatus(ResultStatus.Halted);
+				return testResult.SetStatus(ResultStatus.NotSupported);
 			}
 
 			SetTelnetTraces(GetTestDescription().Order, cancellationToken);
@@ -468,7 +466,7 @@ namespace ExtensionTests.MotionDetection
 
 						ProcessStartMotionDetectionResult(testResult, description, analyzer);
 						Log(description.ToString());
-						await PrintTelnetTracesAsync(ResultStatus.Passed);
+						await PrintTelnetTracesAsync(ResultStatus.Success);
 					}
 				}
 				catch (System.Exception ex)
@@ -487,7 +485,7 @@ namespace ExtensionTests.MotionDetection
 			MotionDetectionTelnetTraceAnalyzer analyzer)
 		{
 			int nbMotionDetectionData = analyzer.CountMotionDetectionData();
-			testResult.Status = nbMotionDetectionData > 0 ? ResultStatus.Succeeded : ResultStatus.Failed;
+			testResult.Status = nbMotionDetectionData > 0 ? ResultStatus.Success : ResultStatus.Failed;
 			description.AppendLine("Motion detection data packets received : " + nbMotionDetectionData.ToString());
 		}
 
@@ -506,13 +504,13 @@ namespace ExtensionTests.MotionDetection
 				EDCPTestCaseId=2)]
 		public virtual async Task<AbsTestResult> MotionDetection(CancellationToken cancellationToken)
 		{
-			var testResult = BuildTestResult(ResultStatus.Passed);
+			var testResult = BuildTestResult(ResultStatus.Success);
 			var description = new StringBuilder();
 
 			if (!m_motionDetectionSupported)
 			{
 				LogNotSupported(HARDWARE_MOTION_DETECTION_NOT_SUPPORTED_MESSAGE);
-				return testResult.SetStatus(ResultStatus.Halted);
+				return testResult.SetStatus(ResultStatus.NotSupported);
 			}
 
 			SetTelnetTraces(GetTestDescription().Order, cancellationToken);
@@ -588,7 +586,7 @@ namespace ExtensionTests.MotionDetection
 				{
 					await m_telnetTraceRecorder.Stop();
 										
-					if (testResult.Status == ResultStatus.Passed)
+					if (testResult.Status == ResultStatus.Success)
 					{
 						var telnetTrace = await m_telnetTraceRecorder.GetTrace();
 						var analyzer = GetTelnetTraceAnalyzer(telnetTrace);
@@ -616,7 +614,7 @@ namespace ExtensionTests.MotionDetection
 			MotionDetectionTelnetTraceAnalyzer analyzer)
 		{
 			var averages = analyzer.GetAverageMotionDetectionData();
-			testResult.Status = averages.Count(md => md.Value != 0) > 0 ? ResultStatus.Succeeded : ResultStatus.Warning;
+			testResult.Status = averages.Count(md => md.Value != 0) > 0 ? ResultStatus.Success : ResultStatus.Warning;
 
 			//Add corresponding 'Zones' description in description
 			description.AppendLine("Motion detection data packet received : " + analyzer.CountMotionDetectionData().ToString());
