@@ -47,7 +47,7 @@ namespace ExtensionWrapper
     public partial class ExtensionWrapperBase
     {
         private const string EventsLocation = "TEvents";
-        private const int MotionDataPeriod = 250; // ms
+        private const int MotionDataPeriod = 1000; // ms
         private readonly HashSet<SimulatedUnit> m_listenedUnits = new HashSet<SimulatedUnit>();
         private readonly Dictionary<Guid, CancellationTokenSource> m_analytics = new Dictionary<Guid, CancellationTokenSource>();
         private string m_ntpServer;
