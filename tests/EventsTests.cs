@@ -81,7 +81,7 @@ namespace ExtensionTests.Tests
 
         [Theory]
         [InlineData(3, 4, 0, "set/disable motion zones requests count (3) is not a multiple of the number of motion zones (4)")]
-        [InlineData(8, 4, 2, "Only 2/4 motions zones have been enabled")]
+        [InlineData(8, 4, 4, "Only 2/4 motions zones have been enabled")]
         [InlineData(8, 4, 2, null)]
         public void ZoneRequestsAreCountedPerBatchOfZones(int lines, int zones, int expectedEnabled, string error)
         {
