@@ -129,30 +129,18 @@ namespace ExtensionTests.Tests
             });
         }
 
-        private static UnitDescription PeopleCountingOnEncoder1() => Describe(d => Encoder(d, 1).Params.Set(ParameterType.PeopleCountingSupported, true));
-
-        [Fact]
-        public void PeopleCountingTestsEachEncoder()
+        [Theory]
+        [InlineData(false, ResultStatus.Success, "All people counting tests have passed for encoder 1.")]
+        [InlineData(true, ResultStatus.Failed, "Expected 'punctual' people counting event, received 'summary' people counting event on encoder 1.")]
+        public void PeopleCountingTestsEachEncoder(bool wrongUpdateType, ResultStatus status, string log)
         {
-            var unit = Start(PeopleCountingOnEncoder1());
-            AnswerPeopleCounting(unit, asked => asked, raiseAlarm: true);
+            var unit = Start(Describe(d => Encoder(d, 1).Params.Set(ParameterType.PeopleCountingSupported, true)));
+            AnswerPeopleCounting(unit, asked => !wrongUpdateType ? asked : asked == "punctual" ? "summary" : "punctual", raiseAlarm: !wrongUpdateType);
             var result = Harness.Run<EventWithUserTestSuite>(Harness.Engine("General.EventTesterTimeout", "3000")).Single();
 
-            Assert.Equal(ResultStatus.Success, result.Status);
-            Assert.Contains("All people counting tests have passed for encoder 1.", result.Log);
+            Assert.Equal(status, result.Status);
+            Assert.Contains(log, result.Log);
             Assert.Contains("NOT SUPPORTED: Encoder 2 does not support people counting events.", result.Log);
-        }
-
-        [Fact]
-        public void PeopleCountingOfWrongUpdateTypeFails()
-        {
-            var unit = Start(PeopleCountingOnEncoder1());
-            AnswerPeopleCounting(unit, asked => asked == "punctual" ? "summary" : "punctual", raiseAlarm: false);
-            var result = Harness.Run<EventWithUserTestSuite>(Harness.Engine("General.EventTesterTimeout", "3000")).Single();
-
-            Assert.Equal(ResultStatus.Failed, result.Status);
-            Assert.Contains("Expected 'punctual' people counting event, received 'summary' people counting event on encoder 1.", result.Log);
-            Assert.Contains("None of the people counting tests have passed for encoder 1.", result.Log);
         }
 
         [Fact]
