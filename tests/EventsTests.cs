@@ -69,10 +69,16 @@ namespace ExtensionTests.Tests
         [Fact]
         public void UnitWithoutHardwareMotionDetectionIsNotSupported()
         {
-            Start(Describe(d => Stream11(d).Params.RemoveAll(p => p.Param == ParameterType.VideoInput_IsHardwareMotionDetectionSupported)));
-            var results = Harness.Run<MotionDetectionTestSuite>(Harness.Engine());
+            var ptz = new EntityCaps { Type = EntityType.Ptz, Guid = Guid.NewGuid(), Params = { new Parameter(ParameterType.PtzSupportsBasicInterface, true), new Parameter(ParameterType.GotoX, 40) } };
+            var unit = Start(Describe(d =>
+            {
+                Stream11(d).Params.RemoveAll(p => p.Param == ParameterType.VideoInput_IsHardwareMotionDetectionSupported);
+                d.EntityCaps.SubEntities.Add(ptz);
+            }));
+            var results = Harness.Run<MotionDetectionTestSuite>(Harness.Engine("Ptz.ExecutePTZTimeout", "100"));
 
             Assert.All(results, r => Assert.Equal(ResultStatus.NotSupported, r.Status));
+            Assert.Equal("0", unit.FindEntity(ptz.Guid).Params[ParameterType.GotoX].Value); // the setup sent the PTZ home
         }
 
         private static string Zone(int sequence, bool enabled, bool replied = true) =>

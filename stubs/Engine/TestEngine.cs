@@ -135,4 +135,3 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
         }
     }
 }
-
