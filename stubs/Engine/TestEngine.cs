@@ -126,5 +126,18 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
 
         /// <summary>The extension's XML configuration file (Extension.XmlConfigFilePath, relative to the parameters file).</summary>
         public string XmlConfigFilePath => Path.Combine(Path.GetDirectoryName(((ConfigurableParameters)Config).FilePath), Config.GetString("Extension.XmlConfigFilePath"));
+        public void SetProgress(string name) => ProgressStepName = name;
+
+        /// <summary>Waits the given seconds, showing the step and its progress.</summary>
+        public async Task WaitAsync(CancellationToken cancellationToken, int seconds, string stepName)
+        {
+            ProgressStepName = stepName;
+            for (int second = 0; second < seconds; second++)
+            {
+                ProgressPercentage = 100 * second / seconds;
+                await Task.Delay(1000, cancellationToken);
+            }
+            ProgressPercentage = 100;
+        }
     }
 }

@@ -21,10 +21,6 @@ namespace ExtensionWrapper
             return new ExtensionWrapperResult(true);
         }
 
-        public void SetDefaultConfig(Guid guid, CancellationToken cancellationToken) => throw new NotImplementedException("Motion detection suite, and the event suites with and without user interaction");
-
-        public void SetNtpConfig(string ntpServer, int ntpPort, int ntpInterval) => throw new NotImplementedException("Motion detection suite, and the event suites with and without user interaction");
-
 
         public void UpdateEncryptionMasterKey(Guid streamGuid, string masterKey, uint masterKeyId) => throw new NotImplementedException("Video streaming and video rendering suites");
     }
