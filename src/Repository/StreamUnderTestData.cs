@@ -32,8 +32,8 @@ namespace ExtensionTests.Repository
 		/// </summary>
 		public bool IsMulticastConnectionType()
 		{
-		    return ConnectionType == ExtensionInterop.ConnectionType.Multicast
-		           || ConnectionType ==  ExtensionInterop.ConnectionType.Srt;
+		    return ConnectionType == ExtensionInterop.ConnectionType.MULTICAST_UDP
+		           || ConnectionType ==  ExtensionInterop.ConnectionType.SECURE_RTSP_MULTICAST_UDP;
 		}
 
 		public string MulticastAddress {

@@ -24,7 +24,9 @@ namespace Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums
         ActionGoPresetPosition, ActionStorePresetPosition, GetPtzCoordinates, GotoX, GotoY, MinTilt, MaxTilt,
         PTZPanGotoMin, PTZPanGotoMax, PanSpeed, TiltSpeed, PresetCount, PresetId, StartPreset,
         PtzHardwareGotoPresetSupport, PtzHardwareGotoRelativePositionSupport, PtzHardwareMoveSupport,
-        PtzHardwareStopSupport, PtzMaximumZoomRatio, PtzPanning, PtzTilting, PtzPresetIdNb, PtzSupportsBasicInterface
+        PtzHardwareStopSupport, PtzMaximumZoomRatio, PtzPanning, PtzTilting, PtzPresetIdNb, PtzSupportsBasicInterface,
+        VideoInput_Stream_Codec, VideoInput_Stream_SupportedCodecList, VideoInput_Stream_Resolution, VideoInput_Stream_FrameRate,
+        VideoInput_Stream_SupportedFrameRateList, VideoInput_Stream_BitRate, VideoInput_Stream_KeyFrameInterval
     }
 
     public enum CommandType

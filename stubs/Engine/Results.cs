@@ -96,7 +96,10 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
         public TestCoverageGenerator.TestConstraintId[] SatisfiedConstraints { get; set; }
         public TestStability TestStability { get; set; }
         public string Filter { get; set; }
+        public UnitStates RequiredUnitState { get; set; }
     }
+
+    public enum UnitStates { UnitStates_Any, UnitStates_OnlineStreamingIdle }
 
     [AttributeUsage(AttributeTargets.Class, Inherited = true)]
     public class TestSuiteDescriptionAttribute : Attribute
@@ -132,7 +135,12 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
         public ResultStatus Status { get; } = ResultStatus.Failed;
 
         /// <summary>Logs the exception on the suite and fails (or aborts on cancellation) the result.</summary>
-        public static void GenericHandler(ILogger logger, Exception e, AbsTestResult result)
+        public static void GenericHandler(ILogger logger, Exception e, AbsTestResult result) => logger.LogFailure(Handle(e, result));
+
+        /// <summary>Writes the exception to the output and fails (or aborts on cancellation) the result.</summary>
+        public static void GenericHandler(Exception e, AbsTestResult result, System.Text.StringBuilder output) => output.AppendLine("FAILURE: " + Handle(e, result));
+
+        private static string Handle(Exception e, AbsTestResult result)
         {
             if (e is AggregateException aggregate && aggregate.InnerException != null)
                 e = aggregate.InnerException;
@@ -140,13 +148,12 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
             if (e is OperationCanceledException)
             {
                 result.Status = ResultStatus.Aborted;
-                logger.LogFailure("Test aborted.");
-                return;
+                return "Test aborted.";
             }
 
             result.Status = (e as TestCaseException)?.Status ?? ResultStatus.Failed;
             result.Details += e.Message;
-            logger.LogFailure($"Exception raised during the test: {e.GetType().Name}: {e.Message}");
+            return $"Exception raised during the test: {e.GetType().Name}: {e.Message}";
         }
     }
 
@@ -181,7 +188,7 @@ namespace TestCoverageGenerator
     {
         All, ExtensionBased, MediaTunnelingTCP, Events_Motion, DriverMode, ExtensionMode, RTpTransportProtocol,
         RtspTransportProtocol, StreamingVideoPlayback, UdpTransport, UnicastRtp, TestMetadataStreaming,
-        TestMetadataStreaming_RtspOverTCP, DeviceHasNetworkCapability
+        TestMetadataStreaming_RtspOverTCP, DeviceHasNetworkCapability, ExtensionMode__4LS, DriverMode__4LM_or_4LN
     }
 }
 

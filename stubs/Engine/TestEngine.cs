@@ -12,7 +12,7 @@ using Genetec.UnitCertificationTool.Utils.Configurable;
 
 namespace Genetec.UnitCertificationTool.CertificationTestEngine
 {
-    public class TestEngine
+    public partial class TestEngine
     {
         private readonly UnitConfig m_unitConfig;
 

@@ -26,7 +26,5 @@ namespace ExtensionWrapper
         public void SetNtpConfig(string ntpServer, int ntpPort, int ntpInterval) => throw new NotImplementedException("Motion detection suite, and the event suites with and without user interaction");
 
         public string RequestPtzCoordinates(Guid ptzGuid, CancellationToken cancellationToken) => throw new NotImplementedException("PTZ suite: one partial class over seven files");
-
-        public void UpdateEncryptionMasterKey(Guid streamGuid, string masterKey, uint masterKeyId) => throw new NotImplementedException("Video streaming and video rendering suites");
     }
 }

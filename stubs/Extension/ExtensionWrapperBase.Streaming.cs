@@ -44,7 +44,10 @@ namespace ExtensionWrapper
                 if (method == "DESCRIBE")
                     Trace(unit.Guid, RtspLocation, TraceLevel.Info70, $"SDP received from {session.Uri}:{Environment.NewLine}{response.Last()}");
                 if (method == "SETUP")
+                {
                     session.SessionId = response.First(l => l.StartsWith("Session:")).Substring(8).Split(';')[0].Trim();
+                    ReceiveInterleaved(unit, session.SessionId, networkConnection);
+                }
                 ChangeState(session, session.State + 1);
             }
             return new ExtensionWrapperResult(true);
@@ -85,7 +88,7 @@ namespace ExtensionWrapper
 
         private void ChangeState(RtspClientSession session, int state)
         {
-            Trace(session.Unit.Guid, RtspLocation, TraceLevel.Debug, $"Old state {session.State}, New State {state}");
+            Trace(session.Unit.Guid, RtspLocation, TraceLevel.Info70, $"Old state {session.State}, New State {state}");
             session.State = state;
         }
 

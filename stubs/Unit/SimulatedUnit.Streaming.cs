@@ -57,6 +57,7 @@ namespace Genetec.Simulation
                     {
                         session = (++m_rtspSessionCount).ToString("X8");
                         m_rtspSessions[session] = stream.Guid;
+                        SetUpSender(session, stream, transport);
                         answerHeaders = $"Session: {session};timeout=60\r\nTransport: {transport}\r\n";
                     }
                 }
@@ -64,9 +65,15 @@ namespace Genetec.Simulation
                 {
                     status = session != null && m_rtspSessions.TryGetValue(session, out var guid) && guid == stream.Guid ? 200 : 454;
                     if (status == 200 && method == "TEARDOWN")
+                    {
                         m_rtspSessions.Remove(session);
+                        StopSending(session);
+                    }
                     else if (status == 200)
+                    {
                         answerHeaders = $"Session: {session}\r\nRange: npt=0.000-\r\n";
+                        StartSending(session);
+                    }
                 }
                 else
                 {
@@ -96,9 +103,6 @@ namespace Genetec.Simulation
                 : VideoMedia(stream);
             return $"v=0\r\no=- {m_rtspSessionCount + 1} 1 IN IP4 {IPAddress}\r\ns={stream.Name}\r\nc=IN IP4 {IPAddress}\r\nt=0 0\r\na=control:*\r\n{media}a=control:*\r\n";
         }
-
-        /// <summary>The SDP media description of a video stream, at its configured codec.</summary>
-        private string VideoMedia(EntityCaps stream) => throw new NotImplementedException("Video streaming and video rendering suites");
 
         private static string ReasonPhrase(int status)
         {

@@ -52,6 +52,8 @@ namespace Genetec.UnitCertificationTool.Utils
         }
 
         public static string Truncate(this string value, int maxLength) => value.Length <= maxLength ? value : value.Substring(0, maxLength);
+
+        public static string ByteArrayToHexadecimalString(byte[] bytes) => string.Concat(bytes.Select(b => b.ToString("X2")));
     }
 
     public static class DateTimeExtensions

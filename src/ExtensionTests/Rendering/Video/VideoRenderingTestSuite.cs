@@ -2,14 +2,14 @@ using ExtensionInterop;
 using ExtensionTests.Repository;
 using ExtensionTests.Streaming;
 using ExtensionTests.Video;
-using Lantedor.DeviceIntegration.UnitDrivers.Interfaces;
-using Lantedor.DeviceIntegration.UnitDrivers.Interfaces.Enums;
-using Lantedor.UnitCertificationTool.CertificationTestEngine;
-using Lantedor.UnitCertificationTool.CertificationTestEngine.Decoding;
-using Lantedor.UnitCertificationTool.Utils;
-using Lantedor.UnitCertificationTool.Utils.Encryption;
-using Lantedor.UnitCertificationTool.Utils.Logging;
-using Lantedor.UnitCertificationTool.Utils.Telnet;
+using Genetec.DeviceIntegration.UnitDrivers.Interfaces;
+using Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums;
+using Genetec.UnitCertificationTool.CertificationTestEngine;
+using Genetec.UnitCertificationTool.CertificationTestEngine.Decoding;
+using Genetec.UnitCertificationTool.Utils;
+using Genetec.UnitCertificationTool.Utils.Encryption;
+using Genetec.UnitCertificationTool.Utils.Logging;
+using Genetec.UnitCertificationTool.Utils.Telnet;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,6 +17,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using XmlInterface = Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
 
 namespace ExtensionTests.Rendering.Video
 {
@@ -146,17 +147,17 @@ namespace ExtensionTests.Rendering.Video
 
                 // Validate video encoders
                 if (videoEncoders == null)
-                    throw new TestCaseException(ResultStatus.Failure, "Video encoder list is empty");
+                    throw new TestCaseException(ResultStatus.Failed, "Video encoder list is empty");
 
                 if (streamUnderTestData.UseEncryption)
                 {
                     LogInfo($"Using certificate {m_engine.EncryptionCertificate.FriendlyName} ({m_engine.EncryptionCertificate.Thumbprint})");
                 }
 
-                await SetEncryption(streamUnderTestData.UseEncryption ? ExtensionWrapper.EncryptionType.SRTP : ExtensionWrapper.EncryptionType.NONE, ongoingTestFrameworkData.CancellationToken);
+                await SetEncryption(streamUnderTestData.UseEncryption ? ExtensionWrapper.EncryptionType.FullEncryption : ExtensionWrapper.EncryptionType.NoEncryption, ongoingTestFrameworkData.CancellationToken);
 
                 if ((videoEncoders = m_unitCaps?.GetSubEntityCapsList(EntityType.VideoEncoder)) == null)
-                    throw new TestCaseException(ResultStatus.Failure, "No video encoder capabilities");
+                    throw new TestCaseException(ResultStatus.Failed, "No video encoder capabilities");
 
                 // Check that we want to test all streams per codec
                 bool canRunOneStreamPerCodec = ExtensionTestHelpers.EXTENSIONS_SUPPORTING_ONE_STREAM_PER_CODEC.Contains(m_engine.CertificationName);
@@ -187,7 +188,7 @@ namespace ExtensionTests.Rendering.Video
                         streamUnderTestData.StreamCapabilities = stream;
                         AbsTestResult streamResult = await TestVideoStream(streamUnderTestData, ongoingTestFrameworkData, validStreamIndex, videoStreams, encoder, encoderIndex, videoEncoders, allResolution);
                         result.AddIntermediateResult(streamResult);
-                        if (InterruptAtFirstError && result.Status == ResultStatus.Failure)
+                        if (InterruptAtFirstError && result.Status == ResultStatus.Failed)
                         {
                             //Test stopped at first error, returning the test result.
                             return result;
@@ -240,7 +241,7 @@ namespace ExtensionTests.Rendering.Video
                 }
 
                 // Test video stream
-                Int32 nResolutionToTest = allResolution ? unitStreamInformations.Count - 1 : Math.Min(2, unitStreamInformations.Count);
+                Int32 nResolutionToTest = allResolution ? unitStreamInformations.Count : Math.Min(2, unitStreamInformations.Count);
                 Int32 resolutionIndex = 1;
 
                 if (streamUnderTestData.IsMulticastConnectionType())
@@ -294,7 +295,7 @@ namespace ExtensionTests.Rendering.Video
 
         /// <param name="testDescription">Only the TestName is used to apply test specific settings</param>
         /// <returns>Output of each stream test combined in one</returns>
-        private async Task<AbsTestResult> RtspTest(TestDescription testDescription, CancellationToken cancellationToken, ConnectionType connectionType, Boolean allResolution, Boolean useEncryption)
+        private async Task<AbsTestResult> RtspTest(TestDescriptionAttribute testDescription, CancellationToken cancellationToken, ConnectionType connectionType, Boolean allResolution, Boolean useEncryption)
         {
             SetTelnetTraces(testDescription.Order, cancellationToken);
             await m_telnetTraceRecorder.Start();
@@ -384,7 +385,7 @@ namespace ExtensionTests.Rendering.Video
                 while (!Regex.IsMatch(ongoingTestFrameworkData.RecordedTelnetTrace, @"Old state 0, New State 1.*Old state 1, New State 2.*Old state 2, New State 3.*Old state 3, New State 4.*Teardown sent", RegexOptions.Singleline))
                 {
                     if (waitForValidRTSPStateMachineDelay <= 0)
-                        throw new TestCaseException(ResultStatus.Failure, "A RTSP response is missing. Please validate telnet output for more details");
+                        throw new TestCaseException(ResultStatus.Failed, "A RTSP response is missing. Please validate telnet output for more details");
 
                     waitForValidRTSPStateMachineDelay -= 1000;
                     await Task.Delay(1000, ongoingTestFrameworkData.CancellationToken);
@@ -392,7 +393,7 @@ namespace ExtensionTests.Rendering.Video
                 }
 
                 if (streamUnderTestData.UseEncryption && Regex.IsMatch(ongoingTestFrameworkData.RecordedTelnetTrace, @"RtspClient.*Invalid parameter.*mikey", RegexOptions.Singleline))
-                    throw new TestCaseException(ResultStatus.Failure, "Unit failed to re-key the stream");
+                    throw new TestCaseException(ResultStatus.Failed, "Unit failed to re-key the stream");
 
                 Log("RTSP state machine states are OK\n\n", 2);
             }
@@ -433,37 +434,37 @@ namespace ExtensionTests.Rendering.Video
         [TestDescription(Name = "RtspUnicastUdp", Description = TestDescription_RtspUnicastUdp, RequirementLevel = TestRequirementLevel.Required, Filter = @"host <ip>", Order = (Int32)TestOrder.RtspUnicastUdp, RequiredCaps = "Video/ConnectionTypes/UnicastUdp", ExtensionOrDriverBased = true)]
         public virtual async Task<AbsTestResult> RtspUnicastUdpTest(CancellationToken cancellationToken)
         {
-            return await RtspTest(GetTestDescription(), cancellationToken, ConnectionType.UnicastUdp, false, false);
+            return await RtspTest(GetTestDescription(), cancellationToken, ConnectionType.UNICAST_UDP, false, false);
         }
 
         [TestDescription(Name = "RtspMulticastUdp", Description = TestDescription_RtspMulticastUdp, RequirementLevel = TestRequirementLevel.Required, Filter = @"host <ip> and tcp", Order = (Int32)TestOrder.RtspMulticastUdp, RequiredCaps = "Video/ConnectionTypes/MulticastUdp", ExtensionOrDriverBased = true)]
         public virtual async Task<AbsTestResult> RtspMulticastUdpTest(CancellationToken cancellationToken)
         {
-            return await RtspTest(GetTestDescription(), cancellationToken, ConnectionType.MulticastUdp, false, false);
+            return await RtspTest(GetTestDescription(), cancellationToken, ConnectionType.MULTICAST_UDP, false, false);
         }
 
         [TestDescription(Name = "RtspUnicastUdpAllResolution", Description = TestDescription_RtspUnicastUdpAllResolutions, RequirementLevel = TestRequirementLevel.Required, Filter = @"host <ip>", Order = (Int32)TestOrder.RtspUnicastUdpAllResolutions, RequiredCaps = "Video/ConnectionTypes/UnicastUdp", ExtensionOrDriverBased = true)]
         public virtual async Task<AbsTestResult> RtspUnicastUdpTestAllResolution(CancellationToken cancellationToken)
         {
-            return await RtspTest(GetTestDescription(), cancellationToken, ConnectionType.UnicastUdp, true, false);
+            return await RtspTest(GetTestDescription(), cancellationToken, ConnectionType.UNICAST_UDP, true, false);
         }
 
         [TestDescription(Name = "RtspMulticastUdpAllResolution", Description = TestDescription_RtspMulticastUdpAllResolutions, RequirementLevel = TestRequirementLevel.Required, Filter = @"host <ip>", Order = (Int32)TestOrder.RtspMulticastUdpAllResolution, RequiredCaps = "Video/ConnectionTypes/MulticastUdp", ExtensionOrDriverBased = true)]
         public virtual async Task<AbsTestResult> RtspMulticastUdpTestAllResolution(CancellationToken cancellationToken)
         {
-            return await RtspTest(GetTestDescription(), cancellationToken, ConnectionType.MulticastUdp, true, false);
+            return await RtspTest(GetTestDescription(), cancellationToken, ConnectionType.MULTICAST_UDP, true, false);
         }
 
         [TestDescription(Name = "RtspOverTcp", Description = TestDescription_RtspOverTcp, RequirementLevel = TestRequirementLevel.Required, Filter = @"host <ip> and tcp", Order = (Int32)TestOrder.RtspOverTcp, RequiredCaps = "Video/ConnectionTypes/RtspOverTcp", ExtensionOrDriverBased = true)]
         public virtual async Task<AbsTestResult> RtspOverTcpTest(CancellationToken cancellationToken)
         {
-            return await RtspTest(GetTestDescription(), cancellationToken, ConnectionType.RtspOverTcp, false, false);
+            return await RtspTest(GetTestDescription(), cancellationToken, ConnectionType.RTSP_TCP, false, false);
         }
 
         [TestDescription(Name = "RtspOverHttp", Description = TestDescription_RtspOverHttp, RequirementLevel = TestRequirementLevel.Required, Order = (Int32)TestOrder.RtspOverHttp, RequiredCaps = "Video/ConnectionTypes/RtspOverHttp", ExtensionOrDriverBased = true)]
         public virtual async Task<AbsTestResult> RtspOverHttpTest(CancellationToken cancellationToken)
         {
-            TestDescription testDescription = GetTestDescription();
+            TestDescriptionAttribute testDescription = GetTestDescription();
             AbsTestResult result = new TestResult(GetTestSuiteNameAttribute(), testDescription)
             {
                 Status = ResultStatus.Inconclusive
@@ -471,7 +472,7 @@ namespace ExtensionTests.Rendering.Video
 
             if (!m_useHttps)
             {
-                result = await RtspTest(testDescription, cancellationToken, ConnectionType.RtspOverHttp, false, false);
+                result = await RtspTest(testDescription, cancellationToken, ConnectionType.RTSP_HTTP, false, false);
             }
             else
             {
@@ -485,14 +486,14 @@ namespace ExtensionTests.Rendering.Video
         [TestDescription(Name = "RtspsUnicastUdp", Description = TestDescription_RtspsUnicast, RequirementLevel = TestRequirementLevel.Required, Filter = @"host <ip>", Order = (Int32)TestOrder.RtspsUnicastUdp, RequiredCaps = "Video/ConnectionTypes/RtspsUnicast", ExtensionOrDriverBased = true)]
         public virtual async Task<AbsTestResult> RtspsUnicastUdpTest(CancellationToken cancellationToken)
         {
-            TestDescription testDescription = GetTestDescription();
+            TestDescriptionAttribute testDescription = GetTestDescription();
             AbsTestResult result = new TestResult(GetTestSuiteNameAttribute(), testDescription)
             {
                 Status = ResultStatus.Inconclusive
             };
             if (m_useHttps)
             {
-                result = await RtspTest(testDescription, cancellationToken, ConnectionType.RtspsUnicast, false, true);
+                result = await RtspTest(testDescription, cancellationToken, ConnectionType.SECURE_RTSP_UNICAST_UDP, false, true);
             }
             else
             {
@@ -506,7 +507,7 @@ namespace ExtensionTests.Rendering.Video
         [TestDescription(Name = "RtspsMulticastUdp", Description = TestDescription_RtspsMulticast, RequirementLevel = TestRequirementLevel.Required, Filter = @"host <ip>", Order = (Int32)TestOrder.RtspsMulticastUdp, RequiredCaps = "Video/ConnectionTypes/RtspsMulticast", ExtensionOrDriverBased = true)]
         public virtual async Task<AbsTestResult> RtspsMulticastUdpTest(CancellationToken cancellationToken)
         {
-            TestDescription testDescription = GetTestDescription();
+            TestDescriptionAttribute testDescription = GetTestDescription();
             AbsTestResult result = new TestResult(GetTestSuiteNameAttribute(), testDescription)
             {
                 Status = ResultStatus.Inconclusive
@@ -514,7 +515,7 @@ namespace ExtensionTests.Rendering.Video
 
             if (m_useHttps)
             {
-                result = await RtspTest(testDescription, cancellationToken, ConnectionType.RtspsMulticast, false, true);
+                result = await RtspTest(testDescription, cancellationToken, ConnectionType.SECURE_RTSP_MULTICAST_UDP, false, true);
             }
             else
             {
@@ -528,7 +529,7 @@ namespace ExtensionTests.Rendering.Video
         [TestDescription(Name = "RtspsOverTcp", Description = TestDescription_RtspsOverTcp, RequirementLevel = TestRequirementLevel.Required, Filter = @"host <ip>", Order = (Int32)TestOrder.RtspsOverTcp, RequiredCaps = "Video/ConnectionTypes/RtspsOverTcp", ExtensionOrDriverBased = true)]
         public virtual async Task<AbsTestResult> RtspsOverTcpTest(CancellationToken cancellationToken)
         {
-            TestDescription testDescription = GetTestDescription();
+            TestDescriptionAttribute testDescription = GetTestDescription();
             AbsTestResult result = new TestResult(GetTestSuiteNameAttribute(), testDescription)
             {
                 Status = ResultStatus.Inconclusive
@@ -536,7 +537,7 @@ namespace ExtensionTests.Rendering.Video
 
             if (m_useHttps)
             {
-                result = await RtspTest(testDescription, cancellationToken, ConnectionType.RtspsOverTcp, false, true);
+                result = await RtspTest(testDescription, cancellationToken, ConnectionType.SECURE_RTSP_TCP, false, true);
             }
             else
             {
@@ -550,7 +551,7 @@ namespace ExtensionTests.Rendering.Video
         [TestDescription(Name = "RtspOverHttps", Description = TestDescription_RtspOverHttps, RequirementLevel = TestRequirementLevel.Required, Filter = @"host <ip>", Order = (Int32)TestOrder.RtspOverHttps, RequiredCaps = "Video/ConnectionTypes/RtspOverHttps", ExtensionOrDriverBased = true)]
         public virtual async Task<AbsTestResult> RtspOverHttpsTest(CancellationToken cancellationToken)
         {
-            TestDescription testDescription = GetTestDescription();
+            TestDescriptionAttribute testDescription = GetTestDescription();
             AbsTestResult result = new TestResult(GetTestSuiteNameAttribute(), testDescription)
             {
                 Status = ResultStatus.Inconclusive
@@ -558,7 +559,7 @@ namespace ExtensionTests.Rendering.Video
 
             if (m_useHttps)
             {
-                result = await RtspTest(testDescription, cancellationToken, ConnectionType.RtspOverHttps, false, false);
+                result = await RtspTest(testDescription, cancellationToken, ConnectionType.RTSP_HTTPS, false, false);
             }
             else
             {
@@ -572,7 +573,7 @@ namespace ExtensionTests.Rendering.Video
         [TestDescription(Name = "RtspsOverHttps", Description = TestDescription_RtspsOverHttps, RequirementLevel = TestRequirementLevel.Required, Filter = @"host <ip>", Order = (Int32)TestOrder.RtspsOverHttps, RequiredCaps = "Video/ConnectionTypes/RtspsOverHttps", ExtensionOrDriverBased = true)]
         public virtual async Task<AbsTestResult> RtspsOverHttpsTest(CancellationToken cancellationToken)
         {
-            TestDescription testDescription = GetTestDescription();
+            TestDescriptionAttribute testDescription = GetTestDescription();
             AbsTestResult result = new TestResult(GetTestSuiteNameAttribute(), testDescription)
             {
                 Status = ResultStatus.Inconclusive
@@ -580,7 +581,7 @@ namespace ExtensionTests.Rendering.Video
 
             if (m_useHttps)
             {
-                result = await RtspTest(testDescription, cancellationToken, ConnectionType.RtspsOverHttps, false, true);
+                result = await RtspTest(testDescription, cancellationToken, ConnectionType.SECURE_RTSP_HTTPS, false, true);
             }
             else
             {

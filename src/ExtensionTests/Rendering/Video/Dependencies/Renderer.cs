@@ -143,14 +143,14 @@ namespace ExtensionTests.Rendering.Video.Dependencies
                 // Create a directory named after the session inside the log directory
                 var stringBuilder = new StringBuilder();
                 stringBuilder.Append(TestOptions.Instance.TestLogSaveLocation);
-                stringBuilder.Append("\\");
+                stringBuilder.Append(Path.DirectorySeparatorChar);
                 var folderName = SessionName ?? "";
                 if (folderName != "")
                 {
                     try
                     {
                         Directory.CreateDirectory(stringBuilder?.ToString() + folderName);
-                        stringBuilder.Append(folderName + "\\");
+                        stringBuilder.Append(folderName + Path.DirectorySeparatorChar);
                     }
                     catch (Exception) { }
                 }

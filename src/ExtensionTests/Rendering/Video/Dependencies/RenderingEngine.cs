@@ -46,14 +46,14 @@ namespace ExtensionTests.Rendering.Video.Dependencies
             var h = initParams.MaxWindowHeight;
             if (!m_renderingWindowManager.CreateAndStart($"Rendering {windowTitle}", m_renderingWindowReady, w, h) || !m_renderingWindowReady.WaitOne(3000))
             {
-                throw new TestCaseException(ResultStatus.FailedTest, "Cannot create a rendering window");
+                throw new TestCaseException(ResultStatus.Failed, "Cannot create a rendering window");
             }
 
             renderingFrameSink.IsRendering = m_isRendering;
             Renderer.IsRendering = m_isRendering;
             if (m_renderingWindowManager.CurrentRenderingWindow == null)
             {
-                throw new TestCaseException(ResultStatus.FailedTest, "Cannot create a rendering window");
+                throw new TestCaseException(ResultStatus.Failed, "Cannot create a rendering window");
             }
 
             m_renderingWindowManager.CurrentRenderingWindow.IsRendering = m_isRendering;

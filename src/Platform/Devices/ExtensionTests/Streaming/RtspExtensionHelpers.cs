@@ -12,13 +12,13 @@ namespace ExtensionTests.Streaming
                 case ExtensionNameEnum.ONVIF:
                     switch (sdpCompressionType)
                     {
-                        case (SdpMediaFormat.MEDIAFORMAT_H264):
+                        case (SdpMediaFormat.VideoH264):
                             return CompressionType.COMPRESSION_TYPE_DAHUA_ONVIF_H264_V3;
 
-                        case (SdpMediaFormat.MEDIAFORMAT_JPEG):
+                        case (SdpMediaFormat.VideoMotionJpeg):
                             return CompressionType.COMPRESSION_TYPE_JPEG;
 
-                        case (SdpMediaFormat.MEDIAFORMAT_MP4V_ES):
+                        case (SdpMediaFormat.VideoMpeg4):
                             return CompressionType.COMPRESSION_TYPE_MPEG4;
 
                         default:
@@ -29,13 +29,13 @@ namespace ExtensionTests.Streaming
                 case ExtensionNameEnum.AXIS:
                     switch (sdpCompressionType)
                     {
-                        case SdpMediaFormat.MEDIAFORMAT_H264:
+                        case SdpMediaFormat.VideoH264:
                             return CompressionType.COMPRESSION_TYPE_H264;
 
-                        case SdpMediaFormat.MEDIAFORMAT_JPEG:
+                        case SdpMediaFormat.VideoMotionJpeg:
                             return CompressionType.COMPRESSION_TYPE_MJPEG;
 
-                        case SdpMediaFormat.MEDIAFORMAT_MP4V_ES:
+                        case SdpMediaFormat.VideoMpeg4:
                             return CompressionType.COMPRESSION_TYPE_MP4;
 
                         default:
@@ -45,13 +45,13 @@ namespace ExtensionTests.Streaming
                 case ExtensionNameEnum.BOSCH:
                     switch (sdpCompressionType)
                     {
-                        case SdpMediaFormat.MEDIAFORMAT_H264:
+                        case SdpMediaFormat.VideoH264:
                             return CompressionType.COMPRESSION_TYPE_BOSCH_CAM_H264;
 
-                        case SdpMediaFormat.MEDIAFORMAT_JPEG:
+                        case SdpMediaFormat.VideoMotionJpeg:
                             return CompressionType.COMPRESSION_TYPE_BOSCH_CAM_JPEG;
 
-                        case SdpMediaFormat.MEDIAFORMAT_MP4V_ES:
+                        case SdpMediaFormat.VideoMpeg4:
                             return CompressionType.COMPRESSION_TYPE_BOSCH_CAM_MP4;
 
                         default:

@@ -51,7 +51,7 @@ namespace ExtensionTests.Video.VideoHelpersComponents
             m_streamIpAddress = IPAddress.Parse(streamUnderTestData.StreamIpAddress);
             m_encryptionCertificate = streamUnderTestData.EncryptionCertificate;
             m_useEncryption = streamUnderTestData.UseEncryption;
-            m_decodingGraphNetworkTransport = streamUnderTestData.ConnectionType == ExtensionInterop.ConnectionType.CONNECTIONTYPE_TCP ?
+            m_decodingGraphNetworkTransport = streamUnderTestData.ConnectionType == ExtensionInterop.ConnectionType.RTSP_TCP ?
                NetworkTransports.TCP : NetworkTransports.UDP;
             m_decodingGraphPort = streamUnderTestData.Port;
             m_decodingGraphReceptionIpAddress = GetGuctStreamReceptionIpAddress(streamUnderTestData);

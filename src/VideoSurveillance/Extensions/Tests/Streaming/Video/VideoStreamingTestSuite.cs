@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 
-using Lantedor.UnitCertificationTool.CertificationTestEngine;
+using Genetec.UnitCertificationTool.CertificationTestEngine;
 using ExtensionTests.Rendering.Video;
 using System.Threading;
 
