@@ -44,6 +44,16 @@ namespace ExtensionTests.Tests
             return Harness.Run<TSuite>(engine);
         }
 
+        /// <summary>RtspOverHttp runs only without HTTPS, the secure tests only with it; each test that runs passes.</summary>
+        private static void AssertEachJob(List<AbsTestResult> results, bool useHttps)
+        {
+            foreach (var name in Plain.Concat(new[] { "RtspOverHttp" }).Concat(Secure))
+            {
+                bool supported = name == "RtspOverHttp" ? !useHttps : !Secure.Contains(name) || useHttps;
+                Assert.True((supported ? ResultStatus.Success : ResultStatus.NotSupported) == results.Result(name).Status, name + ": " + results.Result(name).Log);
+            }
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
@@ -52,11 +62,7 @@ namespace ExtensionTests.Tests
             Start(OneStreamUnit());
             var results = Run<VideoStreamingTestSuite>(useHttps);
 
-            foreach (var name in Plain.Concat(new[] { "RtspOverHttp" }).Concat(Secure))
-            {
-                bool supported = name == "RtspOverHttp" ? !useHttps : !Secure.Contains(name) || useHttps;
-                Assert.True((supported ? ResultStatus.Success : ResultStatus.NotSupported) == results.Result(name).Status, name + ": " + results.Result(name).Log);
-            }
+            AssertEachJob(results, useHttps);
             Assert.Contains("SUCCESS: Frame rate: measured", results.Result(useHttps ? "RtspsOverHttps" : "RtspOverHttp").Log);
             Assert.Contains("RTSP state machine states are OK", results.Result("RtspOverTcp").Log);
         }
@@ -69,11 +75,7 @@ namespace ExtensionTests.Tests
             Start(OneStreamUnit());
             var results = Run<VideoRenderingTestSuite>(useHttps);
 
-            foreach (var name in Plain.Concat(new[] { "RtspOverHttp" }).Concat(Secure))
-            {
-                bool supported = name == "RtspOverHttp" ? !useHttps : !Secure.Contains(name) || useHttps;
-                Assert.True((supported ? ResultStatus.Success : ResultStatus.NotSupported) == results.Result(name).Status, name + ": " + results.Result(name).Log);
-            }
+            AssertEachJob(results, useHttps);
             Assert.NotEmpty(System.IO.Directory.GetFiles(TestOptions.Instance.TestLogSaveLocation, "*.png", System.IO.SearchOption.AllDirectories));
         }
 
