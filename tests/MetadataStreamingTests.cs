@@ -68,14 +68,15 @@ namespace ExtensionTests.Tests
         [Fact]
         public void PortsAreEvenAndPortsInUseAreSkipped()
         {
-            ushort port = new PortProvider(44001).GetPort();
-            Assert.True(port % 2 == 0 && port > 44001);
+            // The next port is shared by every provider: it starts past the ports handed out before.
+            ushort port = new PortProvider(60001).GetPort();
+            Assert.True(port % 2 == 0 && port > 60001);
 
-            var listener = new TcpListener(IPAddress.Loopback, 45002);
+            var listener = new TcpListener(IPAddress.Loopback, port + 2);
             listener.Start();
             try
             {
-                Assert.Equal(45004, new PortProvider(45000).GetPort());
+                Assert.Equal(port + 4, new PortProvider(60001).GetPort());
             }
             finally
             {

@@ -1,6 +1,5 @@
-// Stand-in for the extension: the members that later issues' jobs reach.
+// Stand-in for the extension: the check that a configuration was applied.
 using System;
-using System.Linq;
 using System.Threading;
 using Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums;
 
@@ -20,8 +19,5 @@ namespace ExtensionWrapper
                 return new ExtensionWrapperResult(false, $"{configName} is '{entity.Params[type]?.Value}', expected '{configValue}'.");
             return new ExtensionWrapperResult(true);
         }
-
-
-        public void UpdateEncryptionMasterKey(Guid streamGuid, string masterKey, uint masterKeyId) => throw new NotImplementedException("Video streaming and video rendering suites");
     }
 }
