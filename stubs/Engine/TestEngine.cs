@@ -126,6 +126,7 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
 
         /// <summary>The extension's XML configuration file (Extension.XmlConfigFilePath, relative to the parameters file).</summary>
         public string XmlConfigFilePath => Path.Combine(Path.GetDirectoryName(((ConfigurableParameters)Config).FilePath), Config.GetString("Extension.XmlConfigFilePath"));
+
         public void SetProgress(string name) => ProgressStepName = name;
 
         /// <summary>Waits the given seconds, showing the step and its progress.</summary>
