@@ -71,17 +71,19 @@ namespace ExtensionTests.Tests
         [InlineData("127.0.0.300", "8080", "An invalid IP address was specified")]
         [InlineData("127.0.0.1", "9999", "Connection to 127.0.0.1:9999 timed out")]
         [InlineData("127.0.0.7", "8080", "Connection to 127.0.0.7:8080 timed out")]
-        public void AddUnitFailsWithTheDetailsWhenNoUnitAnswers(string ipAddress, string port, string details)
+        public void AddUnitAndExtractCapabilitiesFailWithTheDetailsWhenNoUnitAnswers(string ipAddress, string port, string details)
         {
             Start(Harness.Describe());
             var engine = Harness.Engine();
             engine.GetUnitConfig().IPAddress = ipAddress;
             engine.GetUnitConfig().HttpPort = port;
 
-            var result = Harness.Run<ExtensionGeneralTestSuite>(engine).Result("AddUnit");
+            var results = Harness.Run<ExtensionGeneralTestSuite>(engine);
+            var result = results.Result("AddUnit");
 
             Assert.Equal(ResultStatus.Failed, result.Status);
             Assert.Contains(details, result.Log);
+            Assert.Equal(ResultStatus.Failed, results.Result("ExtractCapabilities").Status);
         }
 
         [Fact]

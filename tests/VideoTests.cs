@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using ExtensionTests.Rendering.Video;
 using ExtensionTests.Rendering.Video.Dependencies;
 using ExtensionTests.Streaming.Video;
@@ -161,6 +162,21 @@ namespace ExtensionTests.Tests
                 Assert.Same(next, buffer.SwapBuffers());
                 Assert.Same(drawn, buffer.BackBuffer.Bitmap);
             }
+        }
+
+        [Fact]
+        public void DoubleBufferDisposeWaitsForTheDrawingAndLeavesNoFreedBuffer()
+        {
+            var buffer = new DoubleBuffer();
+            buffer.InitBuffers(new Size(4, 2), 32);
+            Task disposal;
+            lock (buffer.BuffersLock)
+            {
+                disposal = Task.Run(() => buffer.Dispose());
+                Assert.False(disposal.Wait(200));
+            }
+            disposal.Wait();
+            Assert.Null(buffer.BackBuffer);
         }
     }
 }

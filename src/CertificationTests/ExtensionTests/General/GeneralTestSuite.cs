@@ -336,6 +336,10 @@ namespace ExtensionTests.General
                         LogFailure("Extracted caps not found.");
                     }
                 }
+                else
+                {
+                    status = ResultStatus.Failed;
+                }
                 testResult.Status = status;
             }
             catch (Exception e)

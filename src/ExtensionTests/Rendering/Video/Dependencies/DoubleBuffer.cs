@@ -94,8 +94,13 @@ namespace ExtensionTests.Rendering.Video.Dependencies
         /// </summary>
         public void Dispose()
         {
-            m_frontBuffer?.Dispose();
-            BackBuffer?.Dispose();
+            lock (BuffersLock)
+            {
+                m_frontBuffer?.Dispose();
+                BackBuffer?.Dispose();
+                m_frontBuffer = null;
+                BackBuffer = null;
+            }
         }
     }
 }
