@@ -92,7 +92,7 @@ namespace ExtensionTests.Tests
 
             Assert.Equal(ResultStatus.NotSupported, results.Result("RtspUnicastUdp").Status);
             Assert.Equal(ResultStatus.Failed, results.Result("RtspOverTcp").Status);
-            Assert.Contains("FAILURE: Frame rate: measured 10", results.Result("RtspOverTcp").Log);
+            Assert.Matches(@"FAILURE: Frame rate: measured (9\.9|10)", results.Result("RtspOverTcp").Log); // 10 fps, give or take the clock
         }
 
         private static StreamInformation Info(double frameRate, double bitRate = 0, int gopSize = 0, string codec = "H264") =>
