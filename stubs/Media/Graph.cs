@@ -28,7 +28,7 @@ namespace Genetec.Media.Graph
     {
         private static readonly List<GenetecUnitCertificationGraph> s_listening = new List<GenetecUnitCertificationGraph>();
         private readonly Dictionary<uint, byte[]> m_keys = new Dictionary<uint, byte[]>();
-        private readonly List<byte[]> m_waitingForKey = new List<byte[]>();
+        private readonly List<Tuple<DateTime, byte[]>> m_waitingForKey = new List<Tuple<DateTime, byte[]>>();
         private readonly Queue<Tuple<DateTime, int>> m_lastSecond = new Queue<Tuple<DateTime, int>>();
         private RtspSessionContext m_context;
         private int m_framesSinceKeyFrame = -1, m_gopSize, m_keyUpdates;
@@ -93,7 +93,7 @@ namespace Genetec.Media.Graph
             Array.Copy(data.Packet.Buffer.Data, packet, packet.Length);
             try
             {
-                Decode(packet);
+                Decode(packet, DateTime.UtcNow);
             }
             catch (Exception e)
             {
@@ -113,15 +113,15 @@ namespace Genetec.Media.Graph
         public Task PostSrtpKeyUpdateAsync(X509Certificate2 certificate, DateTime time, uint trigger, byte[] masterKey, uint masterKeyId, uint rolloverCounter)
         {
             byte[] key = certificate.GetRSAPrivateKey().Decrypt(masterKey, RSAEncryptionPadding.OaepSHA1);
-            List<byte[]> waiting;
+            List<Tuple<DateTime, byte[]>> waiting;
             lock (m_keys)
             {
                 m_keys[masterKeyId] = key;
                 m_keyUpdates++;
-                waiting = m_waitingForKey.Where(p => FramePacket.Mki(p) == masterKeyId).ToList();
+                waiting = m_waitingForKey.Where(p => FramePacket.Mki(p.Item2) == masterKeyId).ToList();
                 m_waitingForKey.RemoveAll(waiting.Contains);
             }
-            waiting.ForEach(Decode);
+            waiting.ForEach(p => Decode(p.Item2, p.Item1));
             return Task.CompletedTask;
         }
 
@@ -144,7 +144,7 @@ namespace Genetec.Media.Graph
             lock (m_lastSecond)
             {
                 DropOlderThanOneSecond();
-                var frames = m_lastSecond.ToList();
+                var frames = m_lastSecond.OrderBy(f => f.Item1).ToList();
                 double seconds = frames.Count < 2 ? 0 : (frames.Last().Item1 - frames.First().Item1).TotalSeconds;
                 return new StreamInformation(FramePacket.CodecName(VideoEncoding()), m_resolution,
                     seconds > 0 ? (frames.Count - 1) / seconds : 0, seconds > 0 ? frames.Skip(1).Sum(f => f.Item2) * 8 / seconds : 0, m_gopSize);
@@ -159,7 +159,7 @@ namespace Genetec.Media.Graph
                 m_lastSecond.Dequeue();
         }
 
-        private void Decode(byte[] packet)
+        private void Decode(byte[] packet, DateTime arrived)
         {
             bool encrypted = m_context.Descriptor.Attributes.TryGetValue("X-EncryptedStream", out string value) && value == "true";
             byte[] key = null;
@@ -170,7 +170,7 @@ namespace Genetec.Media.Graph
                     if (!m_keys.TryGetValue(FramePacket.Mki(packet), out key))
                     {
                         if (m_waitingForKey.Count < 100)
-                            m_waitingForKey.Add(packet);
+                            m_waitingForKey.Add(Tuple.Create(arrived, packet));
                         return;
                     }
                 }
@@ -183,7 +183,7 @@ namespace Genetec.Media.Graph
             }
             lock (m_lastSecond)
             {
-                m_lastSecond.Enqueue(Tuple.Create(DateTime.UtcNow, frame.PayloadSize));
+                m_lastSecond.Enqueue(Tuple.Create(arrived, frame.PayloadSize));
                 DropOlderThanOneSecond();
                 if (frame.IsKeyFrame && m_framesSinceKeyFrame >= 0)
                     m_gopSize = m_framesSinceKeyFrame + 1;
