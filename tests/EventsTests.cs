@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using Genetec.Archiver.Common.Enums;
 using ExtensionTests.Event;
 using ExtensionTests.MotionDetection;
 using Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums;
@@ -149,6 +153,20 @@ namespace ExtensionTests.Tests
             Assert.Equal(status, result.Status);
             Assert.Contains(log, result.Log);
             Assert.Contains("NOT SUPPORTED: Encoder 2 does not support people counting events.", result.Log);
+        }
+
+        [Fact]
+        public async Task ClearedObserverWaitsForTheNextEvent()
+        {
+            var unitGuid = Guid.NewGuid();
+            var observer = new ExtensionEventObserver(new List<ExtensionEvent> { new ExtensionEvent(OmnicastEvent.CameraTimeInSync, unitGuid) });
+            observer.OnEventReceived(new ExtensionEvent(OmnicastEvent.CameraTimeInSync, unitGuid));
+            observer.ClearQueue();
+
+            var wait = observer.WaitForAnySubscribedEvent(CancellationToken.None, 5000);
+            var next = new ExtensionEvent(OmnicastEvent.CameraTimeInSync, unitGuid);
+            observer.OnEventReceived(next);
+            Assert.Same(next, await wait);
         }
 
         [Fact]

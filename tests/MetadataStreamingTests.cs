@@ -77,6 +77,8 @@ namespace ExtensionTests.Tests
             try
             {
                 Assert.Equal(port + 4, new PortProvider(60001).GetPort());
+                using (new UdpClient(new IPEndPoint(IPAddress.Loopback, port + 6)))
+                    Assert.Equal(port + 8, new PortProvider(60001).GetPort());
             }
             finally
             {
@@ -93,6 +95,8 @@ namespace ExtensionTests.Tests
             Assert.Equal("rtsps_multicast_udp", StreamingHelpers.ConnectionTypeToString(ConnectionType.SECURE_RTSP_MULTICAST_UDP));
             Assert.True(StreamingHelpers.IsConnectionTypeSupported("unicast_udp,rtsp_tcp", ConnectionType.RTSP_TCP));
             Assert.False(StreamingHelpers.IsConnectionTypeSupported("unicast_udp,rtsp_tcp", ConnectionType.MULTICAST_UDP));
+            Assert.False(StreamingHelpers.IsConnectionTypeSupported("rtsps_unicast_udp,rtsp_https", ConnectionType.UNICAST_UDP));
+            Assert.False(StreamingHelpers.IsConnectionTypeSupported("rtsps_unicast_udp,rtsp_https", ConnectionType.RTSP_HTTP));
             Assert.True(StreamingHelpers.IsTcpConnectionType(ConnectionType.SECURE_RTSP_HTTPS));
             Assert.False(StreamingHelpers.IsUdpConnectionType(ConnectionType.RTSP_HTTP));
             Assert.True(StreamingHelpers.IsMulticastConnectionType(ConnectionType.SECURE_RTSP_MULTICAST_UDP));

@@ -86,6 +86,10 @@ namespace ExtensionTests.Tests
             var description = OneStreamUnit();
             var stream = description.EntityCaps.SubEntities[0].SubEntities[0].SubEntities[0];
             stream.Params.Set(ParameterType.AvailableConnectionTypes, "rtsp_tcp");
+            // The first resolution is asked 15 fps and fails; the second, asked 10 fps, passes but does not hide it.
+            stream.Params.Set(ParameterType.VideoInput_Stream_SupportedResolutionList, "640x480,320x240");
+            stream.Params.Set(ParameterType.VideoInput_Stream_SupportedFrameRateList, "15,10");
+            stream.Params.Set(ParameterType.VideoInput_Stream_KeyFrameInterval, "5");
             description.SentFrameRates.Add(new SentFrameRate { Guid = stream.Guid, FrameRate = 10 });
             Start(description);
             var results = Run<VideoStreamingTestSuite>(false);
@@ -93,6 +97,20 @@ namespace ExtensionTests.Tests
             Assert.Equal(ResultStatus.NotSupported, results.Result("RtspUnicastUdp").Status);
             Assert.Equal(ResultStatus.Failed, results.Result("RtspOverTcp").Status);
             Assert.Matches(@"FAILURE: Frame rate: measured (9\.9|10)", results.Result("RtspOverTcp").Log); // 10 fps, give or take the clock
+        }
+
+        [Fact]
+        public void StreamThatTheUnitCannotStartFailsWithTheCompressionTypeOfItsCodec()
+        {
+            var description = OneStreamUnit();
+            var stream = description.EntityCaps.SubEntities[0].SubEntities[0].SubEntities[0];
+            stream.Params.Set(ParameterType.AvailableConnectionTypes, "rtsp_tcp");
+            description.UnavailableStreams.Add(stream.Guid);
+            Start(description);
+            var result = Run<VideoStreamingTestSuite>(false).Result("RtspOverTcp");
+
+            Assert.Equal(ResultStatus.Failed, result.Status);
+            Assert.Contains("RTSP_TCP COMPRESSION_TYPE_DAHUA_ONVIF_H264_V3 rx port", result.Log);
         }
 
         private static StreamInformation Info(double frameRate, double bitRate = 0, int gopSize = 0, string codec = "H264") =>
@@ -144,6 +162,16 @@ namespace ExtensionTests.Tests
             Assert.Same(first, recorder.RecordStreamInformation());
             Thread.Sleep(1050);
             Assert.NotSame(first, recorder.RecordStreamInformation());
+        }
+
+        [Fact]
+        public void StabilityWaitWithoutSampleIntervalEndsAtItsTimeout()
+        {
+            var graph = new GenetecUnitCertificationGraph("", new MemoryBufferPool("packets"), new MemoryBufferPool("frames"), null, "graph");
+            var validator = new StreamStabilityValidator(new StreamInformationRecorder(graph, false));
+            var margins = new Dictionary<StreamStabilityValues, double> { { StreamStabilityValues.FrameRate, 0.1 }, { StreamStabilityValues.GopSize, 0.1 }, { StreamStabilityValues.BitRate, 0.1 } };
+            using (var cancellation = new CancellationTokenSource(10000))
+                Assert.False(validator.WaitForStreamToStabilize(300, 200, 0, margins, cancellation.Token)); // no frame: never stable
         }
 
         [Fact]

@@ -33,6 +33,8 @@ namespace RunSuites
                     foreach (var result in engine.RunSuiteAsync(suite).GetAwaiter().GetResult())
                     {
                         Console.WriteLine($"--- {result.TestName}: {result.Status}");
+                        if (result.Status.HasFlag(ResultStatus.Failed))
+                            failures++;
                         Console.Write(result.Log);
                     }
                 }

@@ -62,7 +62,7 @@ namespace ExtensionTests.Repository
 		   /// <param name="recordedTelnetTrace"></param>
 		public void AddRecordedTelnetTrace(string recordedTelnetTrace)
 		{
-			RecordedTelnetTrace += recordedTelnetTrace + "\n.";
+			RecordedTelnetTrace += recordedTelnetTrace + "\n";
 		}
 	}
 }

@@ -88,8 +88,14 @@ public class StreamingHelpers
     {
         try
         {
-            graphManager.StopGraph();
-            graphManager.DisposeGraph();
+            try
+            {
+                graphManager.StopGraph();
+            }
+            finally
+            {
+                graphManager.DisposeGraph();
+            }
         }
         catch (Exception ex)
         {
@@ -114,8 +120,14 @@ public class StreamingHelpers
     {
         try
         {
-            graphManager.StopGraph();
-            graphManager.DisposeGraph();
+            try
+            {
+                graphManager.StopGraph();
+            }
+            finally
+            {
+                graphManager.DisposeGraph();
+            }
         }
         catch (Exception ex)
         {
@@ -135,7 +147,7 @@ public class StreamingHelpers
     {
         var desiredType = ConnectionTypeToString(connectionType);
 
-        return connectionTypeList.Contains(desiredType);
+        return connectionTypeList.Split(',').Select(type => type.Trim()).Contains(desiredType);
     }
 
     public static SdpMediaFormat CodecToMediaFormat(string mediaCodec)

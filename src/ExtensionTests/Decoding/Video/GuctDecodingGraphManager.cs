@@ -133,7 +133,7 @@ namespace ExtensionTests.Decoding.Video
 
             GlobalLogger.LogToFile(exception.GetPrettyPrintedException("Encountered unexpected exception: GUCT failed OnGraphException"));
             // Getting the original exception from this cutting edge
-            throw exception.InnerException ?? new Exception();
+            throw exception.InnerException ?? exception;
         }
 
         public void PostRtpData(byte[] header, byte[] data)

@@ -222,7 +222,7 @@ namespace ExtensionTests.Rendering.Video
                 return new TestResult { Status = ResultStatus.NotSupported };
             }
 
-            AbsTestResult testResult = new TestResult { Status = ResultStatus.NotSupported };
+            CompositeTestResult testResult = new CompositeTestResult { Status = ResultStatus.NotSupported };
 
             try
             {
@@ -280,7 +280,7 @@ namespace ExtensionTests.Rendering.Video
                     m_engine.ProgressStepName = VideoHelpers.GetVideoStreamProgressStep(videoEncoder, indexEncoder, videoEncoders.Count(), streamUnderTestData.StreamCapabilities, indexStream, videoStreams.Count(), streamUnderTestData.StreamInformation.GetResolutionString(), resolutionIndex, nResolutionToTest);
                     resolutionIndex++;
                     Log("Starting the stream...", 2);
-                    testResult = await DoRtspTest(streamUnderTestData, ongoingTestFrameworkData);
+                    testResult.AddIntermediateResult(await DoRtspTest(streamUnderTestData, ongoingTestFrameworkData));
                 }
             }
             finally

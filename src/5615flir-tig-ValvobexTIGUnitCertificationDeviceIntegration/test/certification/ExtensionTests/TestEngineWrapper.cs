@@ -13,7 +13,7 @@ namespace ExtensionTests
         {
             if (engine == null)
             {
-                throw new ArgumentNullException("The provided TestEngine is null");
+                throw new ArgumentNullException(nameof(engine), "The provided TestEngine is null");
             }
 
             this.m_engine = engine;

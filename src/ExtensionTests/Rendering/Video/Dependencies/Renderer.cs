@@ -121,7 +121,8 @@ namespace ExtensionTests.Rendering.Video.Dependencies
                     {
                         frameToSave = BitmapDeepCopy(frame);
                     }
-                    Task.Factory.StartNew(() => { SaveLastFrame(frameToSave, streamName, AttemptsOfSavingAFrame); });
+                    int attemptsOfSavingAFrame = AttemptsOfSavingAFrame;
+                    Task.Factory.StartNew(() => { SaveLastFrame(frameToSave, streamName, attemptsOfSavingAFrame); });
                 }
                 catch (Exception)
                 {

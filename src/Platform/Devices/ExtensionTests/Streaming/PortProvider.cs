@@ -66,7 +66,8 @@ namespace ExtensionTests.Streaming
             IPGlobalProperties ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
             var tcpConnInfoArray = ipGlobalProperties.GetActiveTcpConnections().ToList().Select(i => i.LocalEndPoint.Port);
             var tcpConnInfoArray2 = ipGlobalProperties.GetActiveTcpListeners().ToList().Select(i => i.Port);
-            return tcpConnInfoArray.All(i => i != port) && tcpConnInfoArray2.All(i => i != port);
+            var udpListeners = ipGlobalProperties.GetActiveUdpListeners().Select(i => i.Port);
+            return tcpConnInfoArray.All(i => i != port) && tcpConnInfoArray2.All(i => i != port) && udpListeners.All(i => i != port);
         }
 
         #endregion public

@@ -46,7 +46,7 @@ namespace ExtensionTests.Video
 
             bool stabilized = false;
             DateTime startTime = DateTime.Now;
-            for (int i = 0; i < timeout && !stabilized; i += sampleInterval)
+            for (int i = 0; i < timeout && !stabilized; i = (int)(DateTime.Now - startTime).TotalMilliseconds)
             {
                 cancellationToken.WaitHandle.WaitOne(sampleInterval);
                 cancellationToken.ThrowIfCancellationRequested();

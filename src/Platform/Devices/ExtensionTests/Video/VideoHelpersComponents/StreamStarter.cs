@@ -30,7 +30,7 @@ namespace ExtensionTests.Video.VideoHelpersComponents
                 ConnectionType = streamUnderTestData.ConnectionType,
                 CompressionType =
                     RtspExtensionHelpers.GetCompressionTypeForMediaFormat(
-                        StreamingHelpers.CodecToMediaFormat(streamUnderTestData.ConnectionTypeString()),
+                        StreamingHelpers.CodecToMediaFormat(streamUnderTestData.StreamInformation.GetEncodingTypeString()),
                         m_extensionWrapper.ExtensionName),
                 RxPort = streamUnderTestData.Port
             };

@@ -67,6 +67,7 @@ namespace ExtensionTests
         public void ClearQueue()
         {
             EventQueue = new ConcurrentQueue<ExtensionEvent>();
+            while (m_eventReceivedSemaphore.Wait(0)) { }
         }
 
         private bool IsSubscribed(ExtensionEvent receivedEvent)

@@ -12,7 +12,7 @@ namespace ExtensionTests
         {
             StringBuilder errorMessage = new StringBuilder();
 
-            result.Status = ResultStatus.Failed;
+            result.Status = suggestedResultStatus;
 
             errorMessage.Append("Exception:\r\n");
             if (ex != null)
