@@ -151,6 +151,7 @@ At least one of the configurable fields must be present and valid before running
                     else
                     {
                         atLeastOneSettingChangeIsConfigured = true;
+                        alternativeSubnetMask = null; // the prefix length is sent instead
                     }
                 }
             }
@@ -320,7 +321,7 @@ At least one of the configurable fields must be present and valid before running
         {
             await Task.Yield();
             int tryCount = 0;
-            Ping pingSender = new Ping();
+            using Ping pingSender = new Ping();
             PingReply pingReply = null;
             do
             {

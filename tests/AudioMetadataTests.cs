@@ -33,12 +33,17 @@ namespace ExtensionTests.Tests
         {
             var description = Harness.Describe();
             description.Rejects.Add(new EntityParameter { Guid = Input1, Param = ParameterType.AudioInputBitRate, Value = "64000" });
+            description.Rejects.Add(new EntityParameter { Guid = Input1, Param = ParameterType.AudioInputGain, Value = "0" });
             Start(description);
 
-            var result = Harness.Run<AudioTestSuite>(Harness.Engine()).Result("ChangeAudioEncoderBitRate");
+            var results = Harness.Run<AudioTestSuite>(Harness.Engine());
+            var result = results.Result("ChangeAudioEncoderBitRate");
 
             Assert.Equal(ResultStatus.Failed, result.Status);
             Assert.Contains("Bit rate: 64000... Failed.", result.Log);
+            // The maximum gain that the unit then accepts does not hide the refused minimum.
+            Assert.Equal(ResultStatus.Failed, results.Result("ChangeAudioEncoderGain").Status);
+            Assert.Contains("Setting AudioInput gain to 100%... Success.", results.Result("ChangeAudioEncoderGain").Log);
         }
 
         [Fact]

@@ -142,12 +142,13 @@ namespace ExtensionTests.Tests
         }
 
         [Theory]
-        [InlineData(false, ResultStatus.Success, "All people counting tests have passed for encoder 1.")]
-        [InlineData(true, ResultStatus.Failed, "Expected 'punctual' people counting event, received 'summary' people counting event on encoder 1.")]
-        public void PeopleCountingTestsEachEncoder(bool wrongUpdateType, ResultStatus status, string log)
+        [InlineData(false, true, ResultStatus.Success, "All people counting tests have passed for encoder 1.")]
+        [InlineData(true, false, ResultStatus.Failed, "Expected 'punctual' people counting event, received 'summary' people counting event on encoder 1.")]
+        [InlineData(false, false, ResultStatus.Success, "Some but not all people counting tests have passed for encoder 1.")]
+        public void PeopleCountingTestsEachEncoder(bool wrongUpdateType, bool raiseAlarm, ResultStatus status, string log)
         {
             var unit = Start(Describe(d => Encoder(d, 1).Params.Set(ParameterType.PeopleCountingSupported, true)));
-            AnswerPeopleCounting(unit, asked => !wrongUpdateType ? asked : asked == "punctual" ? "summary" : "punctual", raiseAlarm: !wrongUpdateType);
+            AnswerPeopleCounting(unit, asked => !wrongUpdateType ? asked : asked == "punctual" ? "summary" : "punctual", raiseAlarm);
             var result = Harness.Run<EventWithUserTestSuite>(Harness.Engine("General.EventTesterTimeout", "3000")).Single();
 
             Assert.Equal(status, result.Status);

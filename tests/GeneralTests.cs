@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -21,8 +22,11 @@ namespace ExtensionTests.Tests
         public void UnitDriverSuiteRunsEveryJob()
         {
             var unit = Start(Harness.Describe());
-            var results = Harness.Run<UnitDriverGeneralTestSuite>(Harness.Engine());
+            var watch = Stopwatch.StartNew();
+            var results = Harness.Run<UnitDriverGeneralTestSuite>(Harness.Engine("General.ReconnectWaitTime", "1500"));
 
+            // The unit is given its reconnect time after the reset of each of its two capture modes.
+            Assert.True(watch.ElapsedMilliseconds >= 3000, $"{watch.ElapsedMilliseconds} ms");
             Assert.All(results, r => Assert.Equal(ResultStatus.Success, r.Status));
             Assert.Contains("Successfully added unit with guid " + unit.Guid, results.Result("AddUnit").Log);
             Assert.Contains("<Params Param=\"FirmwareVersion\" Value=\"1.0.0\" />", results.Result("GetCapabilities").Log);

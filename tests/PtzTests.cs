@@ -125,13 +125,16 @@ namespace ExtensionTests.Tests
         public void MotorLackingCommandIsNotSupported()
         {
             var description = Harness.Describe();
-            Motor(description, 2).Params.RemoveAll(p => p.Param == ParameterType.PtzHardwareGotoRelativePositionSupport || p.Param == ParameterType.PtzHardwareZoomSupport);
+            Motor(description, 2).Params.RemoveAll(p => p.Param == ParameterType.PtzHardwareGotoRelativePositionSupport || p.Param == ParameterType.PtzHardwareZoomSupport
+                || p.Param == ParameterType.PtzHardwareMoveSupport);
             var results = Run(description);
 
             Assert.Equal(ResultStatus.NotSupported, results.Result("GotoRelativePan").Status);
             Assert.Contains("NOT SUPPORTED: Command is not supported.", results.Result("GotoRelativePan").Log);
             Assert.Equal(ResultStatus.NotSupported, results.Result("Zoom").Status);
             Assert.Equal(ResultStatus.Success, results.Result("GotoAbsolutePan").Status);
+            // Presets are stored after a pan-tilt move, which the stop command alone does not make.
+            Assert.Equal(ResultStatus.NotSupported, results.Result("Preset").Status);
         }
 
         [Theory]

@@ -284,7 +284,8 @@ namespace ExtensionTests.Audio
         {
             if (extensionResult.Succeeded)
             {
-                result.Status = ResultStatus.Success;
+                if (result.Status != ResultStatus.Failed)
+                    result.Status = ResultStatus.Success;
                 message += $"... {ResultStatus.Success}.";
             }
             else

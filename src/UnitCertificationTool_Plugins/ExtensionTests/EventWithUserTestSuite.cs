@@ -70,7 +70,7 @@ namespace ExtensionTests.Event
                 peopleCounAlarmTestResult.AddIntermediateResult(
                     await PeopleCountTestCore(cancellationToken, OmnicastEvent.PeopleCountAlarm, encoders[i], i + 1));
 
-                compositeTestResult.AddIntermediateResult(peopleCounAlarmTestResult.Status);
+                compositeTestResult.AddIntermediateResult(partialPeopleCountingSupported ? ResultStatus.Success : peopleCounAlarmTestResult.Status);
                 if (peopleCounAlarmTestResult.Status == ResultStatus.Failed && !partialPeopleCountingSupported)
                 {
                     LogFailure($"None of the people counting tests have passed for encoder {i + 1}.");

@@ -72,6 +72,7 @@ namespace ExtensionTests.Event
             // Step 0: Readd the unit to clear the current time sync status
             m_engine.ProgressStepName = "Readding the unit";
 
+            ExtensionEvent evnt;
             try
             {
                 await m_extensionWrapper.DeleteUnitAsync(m_unitGuid);
@@ -82,14 +83,14 @@ namespace ExtensionTests.Event
                     LogFailure("Unit could not be readded during test");
                     return finalTestResult.SetStatus(ResultStatus.Failed);
                 }
+
+                // Validation being done: if out of sync is received first and then after in sync
+                evnt = await eventObserver.WaitForAnySubscribedEvent(cancellationToken, 500);
             }
             finally
             {
                 m_extension.ExtensionEventSink.Unsubscribe(eventObserver);
             }
-
-            // Validation being done: if out of sync is received first and then after in sync
-            var evnt = await eventObserver.WaitForAnySubscribedEvent(cancellationToken, 500);
 
             // Step 1: Validate time is out of sync OR already in sync
             if (evnt == null)
@@ -103,7 +104,7 @@ namespace ExtensionTests.Event
                 if (evnt.Attributes.ContainsKey("DRIFT"))
                 {
                     LogSuccess("Camera time out of sync received");
-                    return await WaitForTimeSync(finalTestResult, eventObserver);
+                    return await WaitForTimeSync(finalTestResult, eventObserver, cancellationToken);
                 }
                 else
                 {
@@ -124,7 +125,7 @@ namespace ExtensionTests.Event
             return finalTestResult;
         }
 
-        async Task<AbsTestResult> WaitForTimeSync(AbsTestResult testResult, ExtensionEventObserver eventObserver)
+        async Task<AbsTestResult> WaitForTimeSync(AbsTestResult testResult, ExtensionEventObserver eventObserver, CancellationToken cancellationToken)
         {
             int delay = NtpPollInterval * 60 * 2; // 120 seconds
             m_engine.ProgressStepName = String.Format("Waiting for time sync ({0}s)", delay);
@@ -135,7 +136,7 @@ namespace ExtensionTests.Event
             try
             {
                 m_extension.ExtensionEventSink.Subscribe(eventObserver);
-                await Task.Delay(delay * 1000);
+                await Task.Delay(delay * 1000, cancellationToken);
             }
             finally
             {

@@ -83,6 +83,9 @@ namespace ExtensionTests.General
             Guard.ArgumentNotNull(extension, nameof(extension));
             m_asyncExtension = extension;
             m_encoderCommandTester = new EncoderCommandTester(m_asyncExtension);
+            ExtractCapsWaitTime = engine.Config.GetInt("General.ExtractCapsWaitTime");
+            ReconnectWaitTime = engine.Config.GetInt("General.ReconnectWaitTime");
+            ChangeCaptureModeWaitTime = engine.Config.GetInt("General.ChangeCaptureModeWaitTime");
             m_capsValidator = new Genetec.UnitCertificationTool.Utils.CapsValidator(engine.GetUnitConfig());
         }
 
@@ -592,7 +595,7 @@ namespace ExtensionTests.General
 
                 if (getCapsResult.Succeeded)
                 {
-                    if (m_unitCaps.Params.TryGetValue(ParameterType.FirmwareVersion, out var unitFirmwareVersion))
+                    if (getCapsResult.UnitCaps.Params.TryGetValue(ParameterType.FirmwareVersion, out var unitFirmwareVersion))
                         CameraFirmwareVersion = unitFirmwareVersion;
                     m_engine.ProgressStepName = "ValidateCapabilities: Validating capabilities";
 

@@ -105,7 +105,8 @@ namespace ExtensionTests.Ptz
                             LogAppend($"Testing PTZ motor: {ptzCap.Name}");
 
                             var isPTZSupported = false;
-                            if (!(ptzCap.Params[ParameterType.PanSpeed].TryGetBoolValue(out isPTZSupported) && isPTZSupported) && !(ptzCap.Params[ParameterType.TiltSpeed].TryGetBoolValue(out isPTZSupported) && isPTZSupported))
+                            if (!(ptzCap.Params[ParameterType.PanSpeed].TryGetBoolValue(out isPTZSupported) && isPTZSupported) && !(ptzCap.Params[ParameterType.TiltSpeed].TryGetBoolValue(out isPTZSupported) && isPTZSupported)
+                                && !IsPtzCommandSupported(ptzCap, ParameterType.PtzHardwareZoomSupport))
                             {
                                 LogNotSupported($"PTZ motor {ptzCap.Name} does not support Pan, Tilt or Zoom, cannot test presets.");
                                 continue;
@@ -142,6 +143,10 @@ namespace ExtensionTests.Ptz
                             }
 
                             Log("Preset #" + startPreset + "... " + ptzTestRes.Status);
+                            if (ptzTestRes.Status == ResultStatus.Failed)
+                            {
+                                return ptzTestRes;
+                            }
 
                             //Last preset
                             setPresetResponse = await SetPreset(n - 1 + startPreset, ptzCap, cancellationToken);
@@ -172,6 +177,11 @@ namespace ExtensionTests.Ptz
                             if (m_traceErrorMatch.Match(traceData).Success)
                             {
                                 ptzTestRes.Status = ResultStatus.Failed;
+                            }
+
+                            if (ptzTestRes.Status == ResultStatus.Failed)
+                            {
+                                return ptzTestRes;
                             }
                         }
 

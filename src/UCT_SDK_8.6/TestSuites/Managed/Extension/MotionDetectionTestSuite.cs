@@ -466,7 +466,6 @@ namespace ExtensionTests.MotionDetection
 
 						ProcessStartMotionDetectionResult(testResult, description, analyzer);
 						Log(description.ToString());
-						await PrintTelnetTracesAsync(ResultStatus.Success);
 					}
 				}
 				catch (System.Exception ex)

@@ -49,7 +49,7 @@ namespace ExtensionTests.Ptz
         private async Task<ResultStatus> ExecutePanTilt(int panSpeed, int tiltSpeed, EntityCaps ptzCaps, int msTime, CancellationToken cancellationToken)
         {
             var status = await DoPtzCommand(ParameterType.PtzHardwareMoveSupport, ptzCaps, new Command { CommandType = CommandType.PanTiltStart, EntityGuid = ptzCaps.Guid, Params = { new ParamValuePairResponse(ParameterType.PtzPanning, Convert.ToString(panSpeed)), new ParamValuePairResponse(ParameterType.PtzTilting, Convert.ToString(tiltSpeed)) } });
-            if (status == ResultStatus.Failed)
+            if (status != ResultStatus.Success)
                 return status;
 
             cancellationToken.WaitHandle.WaitOne(msTime);
