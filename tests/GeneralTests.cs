@@ -39,7 +39,9 @@ namespace ExtensionTests.Tests
         public void ExtractedCapsAreCopiedToTheLogFolderWithTheCaptureModesMerged()
         {
             Start(Harness.Describe());
-            Harness.Run<ExtensionGeneralTestSuite>(Harness.Engine());
+            var results = Harness.Run<ExtensionGeneralTestSuite>(Harness.Engine());
+            // Without a unit driver, the suite has no encoder commands to send.
+            Assert.Equal(ResultStatus.NotSupported, results.Result("SendEncoderCommand").Status);
 
             var files = Directory.GetFiles(TestOptions.Instance.TestLogSaveLocation, "*.xml");
             Assert.Equal(2, files.Length);

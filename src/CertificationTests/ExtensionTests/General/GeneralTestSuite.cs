@@ -803,6 +803,9 @@ namespace ExtensionTests.General
         {
             TestResult testResult = BuildTestResult(ResultStatus.Success);
 
+            // Only the suite built with an extension, like the unit driver, has the encoder commands.
+            if (m_encoderCommandTester == null)
+                return testResult.SetStatus(HandleSendEncoderCommandStatus(ResultStatus.NotSupported));
             AbsTestResult encoderCommandResult = await m_encoderCommandTester.SendEncoderCommandsAsync(m_unitGuid);
             testResult.Status = HandleSendEncoderCommandStatus(encoderCommandResult.Status);
             return testResult;
