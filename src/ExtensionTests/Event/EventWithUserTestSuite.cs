@@ -66,21 +66,21 @@ namespace ExtensionTests.Event
                 if (punctualTestResult.Status == ResultStatus.Success || summaryTestResult.Status == ResultStatus.Success)
                     partialPeopleCountingSupported = true;
 
-                var peopleCounAlarmTestResult = BuildCompositeTestResultWithAtLeastOneSuccess();
-                peopleCounAlarmTestResult.AddIntermediateResult(
+                var peopleCountAlarmTestResult = BuildCompositeTestResultWithAtLeastOneSuccess();
+                peopleCountAlarmTestResult.AddIntermediateResult(
                     await PeopleCountTestCore(cancellationToken, OmnicastEvent.PeopleCountAlarm, encoders[i], i + 1));
 
-                compositeTestResult.AddIntermediateResult(partialPeopleCountingSupported ? ResultStatus.Success : peopleCounAlarmTestResult.Status);
-                if (peopleCounAlarmTestResult.Status == ResultStatus.Failed && !partialPeopleCountingSupported)
+                compositeTestResult.AddIntermediateResult(partialPeopleCountingSupported ? ResultStatus.Success : peopleCountAlarmTestResult.Status);
+                if (peopleCountAlarmTestResult.Status == ResultStatus.Failed && !partialPeopleCountingSupported)
                 {
                     LogFailure($"None of the people counting tests have passed for encoder {i + 1}.");
                 }
-                else if (peopleCounAlarmTestResult.Status == ResultStatus.Success && !partialPeopleCountingSupported
-                    || peopleCounAlarmTestResult.Status == ResultStatus.Failed && partialPeopleCountingSupported)
+                else if (peopleCountAlarmTestResult.Status == ResultStatus.Success && !partialPeopleCountingSupported
+                    || peopleCountAlarmTestResult.Status == ResultStatus.Failed && partialPeopleCountingSupported)
                 {
                     LogWarning($"Some but not all people counting tests have passed for encoder {i + 1}. Make sure this is expected behavior.");
                 }
-                else if (peopleCounAlarmTestResult.Status == ResultStatus.Success && partialPeopleCountingSupported)
+                else if (peopleCountAlarmTestResult.Status == ResultStatus.Success && partialPeopleCountingSupported)
                 {
                     LogSuccess($"All people counting tests have passed for encoder {i + 1}.");
                 }

@@ -34,7 +34,7 @@ namespace ExtensionTests.MotionDetection
                 return false;
             }
 
-            m_traces = Enumerable.Skip(m_traces, nMotionZoneIndexes[nTotalRequestsCount - nMotionZonesCount]).ToList();
+            m_traces = m_traces.Skip(nMotionZoneIndexes[nTotalRequestsCount - nMotionZonesCount]).ToList();
             
             for (int i = 0; i >= 0 && i < m_traces.Count; ++i)
             {
@@ -85,13 +85,13 @@ namespace ExtensionTests.MotionDetection
 
         protected bool CheckForSentState(int i, Dictionary<int, RequestState> extensionRequests)
         {
-            Match receivedMessageMatcher = RegexSendingMessage.Match(m_traces[i]);
-            if (receivedMessageMatcher.Success)
+            Match sentMessageMatcher = RegexSendingMessage.Match(m_traces[i]);
+            if (sentMessageMatcher.Success)
             {
-                int receivedSequenceNumber = int.Parse(receivedMessageMatcher.Groups[1].Value);
-                if (extensionRequests.Keys.Contains(receivedSequenceNumber))
+                int sentSequenceNumber = int.Parse(sentMessageMatcher.Groups[1].Value);
+                if (extensionRequests.Keys.Contains(sentSequenceNumber))
                 {
-                    extensionRequests[receivedSequenceNumber] = RequestState.Sent;
+                    extensionRequests[sentSequenceNumber] = RequestState.Sent;
                 }
 
                 return true;
@@ -119,7 +119,7 @@ namespace ExtensionTests.MotionDetection
 
         public int CountMotionDetectionData()
         {
-            return Enumerable.Count(m_traces, line => RegexReceivingMotionData.Match(line).Success);
+            return m_traces.Count(line => RegexReceivingMotionData.Match(line).Success);
         }
 
         public Dictionary<int, int> GetAverageMotionDetectionData()
@@ -132,17 +132,17 @@ namespace ExtensionTests.MotionDetection
                 Match receivedMotionDataMatcher = RegexReceivingMotionData.Match(line);
                 if (receivedMotionDataMatcher.Success)
                 {
-                    int nomnicastMotionZone = int.Parse(receivedMotionDataMatcher.Groups[1].Value);
+                    int nOmnicastMotionZone = int.Parse(receivedMotionDataMatcher.Groups[1].Value);
 
-                    if (!motionData.ContainsKey(nomnicastMotionZone))
+                    if (!motionData.ContainsKey(nOmnicastMotionZone))
                     {
-                        motionData[nomnicastMotionZone] = int.Parse(receivedMotionDataMatcher.Groups[2].Value);
-                        motionDataCount[nomnicastMotionZone] = 1;
+                        motionData[nOmnicastMotionZone] = int.Parse(receivedMotionDataMatcher.Groups[2].Value);
+                        motionDataCount[nOmnicastMotionZone] = 1;
                     }
                     else
                     {
-                        motionData[nomnicastMotionZone] += int.Parse(receivedMotionDataMatcher.Groups[2].Value);
-                        ++motionDataCount[nomnicastMotionZone];
+                        motionData[nOmnicastMotionZone] += int.Parse(receivedMotionDataMatcher.Groups[2].Value);
+                        ++motionDataCount[nOmnicastMotionZone];
                     }
                 }
             }

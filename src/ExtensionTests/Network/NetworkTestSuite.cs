@@ -265,14 +265,14 @@ At least one of the configurable fields must be present and valid before running
                 LogInfo("Setting DHCP back to enabled on the unit");
                 SetConfigParams setConfigParams = new SetConfigParams { EntityGuid = m_unitCaps.Guid };
                 setConfigParams.Params.Add(new ParamValuePair(ParameterType.DHCP, originalDHCP));
-                ExtensionWrapperResult result1 = await m_extensionWrapper.SetConfigAsync(setConfigParams, cancellationToken);
-                if (result1.Succeeded)
+                ExtensionWrapperResult dhcpResult = await m_extensionWrapper.SetConfigAsync(setConfigParams, cancellationToken);
+                if (dhcpResult.Succeeded)
                 {
                     LogInfo("DHCP is enabled on the unit");
                 }
                 else
                 {
-                    LogWarning($"Could not reset DHCP to enabled on the unit: {result1.GetDetails()}");
+                    LogWarning($"Could not reset DHCP to enabled on the unit: {dhcpResult.GetDetails()}");
                 }
             }
         }

@@ -77,13 +77,13 @@ namespace ExtensionTests.StateChanging
 				LogNotSupported("FirmwareUpgrade is not supported (Capability is not present)");
 				return result.SetStatus(ResultStatus.NotSupported);
 			}
-			var val = false;
-			if (!param.TryGetBoolValue(out val))
+			var firmwareUpgradeSupported = false;
+			if (!param.TryGetBoolValue(out firmwareUpgradeSupported))
 			{
 				LogFailure($"Malformed value for FirmwareUpgrade capability : '{param.Value}'");
 				return result.SetStatus(ResultStatus.Failed);
 			}
-			else if (!val)
+			else if (!firmwareUpgradeSupported)
 			{
 				LogNotSupported("FirmwareUpgrade is not supported according to capabilities");
 				return result.SetStatus(ResultStatus.NotSupported);
