@@ -32,17 +32,17 @@ namespace ExtensionTests.Ptz
                     {
                         cancellationToken.ThrowIfCancellationRequested();
 
-                        var testValue1 = 0;
-                        var testValue2 = 0;
+                        var maxPan = 0;
+                        var minPan = 0;
                         var previousPtzCoordinates = await GetPtzPosition(entity, cancellationToken);//init prev pos to current position.
-                        entity.Params[ParameterType.PTZPanGotoMax].TryGetIntValue(out testValue1);
-                        entity.Params[ParameterType.PTZPanGotoMin].TryGetIntValue(out testValue2);
+                        entity.Params[ParameterType.PTZPanGotoMax].TryGetIntValue(out maxPan);
+                        entity.Params[ParameterType.PTZPanGotoMin].TryGetIntValue(out minPan);
 
                         LogAppend($"Testing PTZ motor: {entity.Name}", 0);
                         var ptzTestResult = new List<ResultStatus>();
 
-                        //First execute for testValue1.
-                        ptzTestResult.Add(await ExecuteGotoAbsolute(testValue1, 0, entity));
+                        //First execute for maxPan.
+                        ptzTestResult.Add(await ExecuteGotoAbsolute(maxPan, 0, entity));
 
                         cancellationToken.WaitHandle.WaitOne(ExecutePTZTimeout);
                         cancellationToken.ThrowIfCancellationRequested();
@@ -54,7 +54,7 @@ namespace ExtensionTests.Ptz
                             {
                                 IsPtzMovementDetected(ptzExecuteResult, previousPtzCoordinates,
                                     1, //pan movement detected since first PTZ.
-                                    Math.Abs(previousPtzCoordinates.LegacyPanValue - testValue1) < 1);
+                                    Math.Abs(previousPtzCoordinates.LegacyPanValue - maxPan) < 1);
 
                                 previousPtzCoordinates = ptzExecuteResult;
                             }
@@ -64,7 +64,7 @@ namespace ExtensionTests.Ptz
                                 result.Status = ResultStatus.Failed;
                                 LogFailure("Could not retrieve PTZ coordinates.", 1);
                         }
-                        Log($"Testing minimum pan... {(ResultStatus)ptzTestResult[0]}", outputLevel: 1);
+                        Log($"Testing minimum pan... {ptzTestResult[0]}", outputLevel: 1);
 
 
                         //This if statement will stop PTZ testing if it has detected a problem while trying to move to the first PTZ value.
@@ -81,8 +81,8 @@ namespace ExtensionTests.Ptz
 
 
                         //Second execute for the middle PTZ degree.
-                        var testValue3 = GetCorrectedPtzDegree(testValue1, testValue2, 2); //Get a PTZ degree in between testValue1 and testValue2.
-                        ptzTestResult.Add(await ExecuteGotoAbsolute(testValue3, 0, entity));
+                        var middlePan = GetCorrectedPtzDegree(maxPan, minPan, 2); //Get a PTZ degree in between maxPan and minPan.
+                        ptzTestResult.Add(await ExecuteGotoAbsolute(middlePan, 0, entity));
 
                         cancellationToken.WaitHandle.WaitOne(ExecutePTZTimeout);
                         cancellationToken.ThrowIfCancellationRequested();
@@ -94,7 +94,7 @@ namespace ExtensionTests.Ptz
                             {
                                 IsPtzMovementDetected(ptzExecuteResult1, previousPtzCoordinates,
                                     1, //pan movement detected since first PTZ.
-                                    Math.Abs(previousPtzCoordinates.LegacyPanValue - testValue3) < 1);
+                                    Math.Abs(previousPtzCoordinates.LegacyPanValue - middlePan) < 1);
 
                                 previousPtzCoordinates = ptzExecuteResult1;
                             }
@@ -104,7 +104,7 @@ namespace ExtensionTests.Ptz
                                 result.Status = ResultStatus.Failed;
                                 LogFailure("Could not retrieve PTZ coordinates.", 1);
                         }
-                        Log($"Testing middle pan... {(ResultStatus)ptzTestResult[1]}", outputLevel: 1);
+                        Log($"Testing middle pan... {ptzTestResult[1]}", outputLevel: 1);
 
 
 
@@ -120,8 +120,8 @@ namespace ExtensionTests.Ptz
                         }
 
 
-                        //Third execute for testValue2.
-                        ptzTestResult.Add(await ExecuteGotoAbsolute(testValue2, 0, entity));
+                        //Third execute for minPan.
+                        ptzTestResult.Add(await ExecuteGotoAbsolute(minPan, 0, entity));
 
                         cancellationToken.WaitHandle.WaitOne(ExecutePTZTimeout);
                         cancellationToken.ThrowIfCancellationRequested();
@@ -133,7 +133,7 @@ namespace ExtensionTests.Ptz
                             {
                                 IsPtzMovementDetected(ptzExecuteResult2, previousPtzCoordinates,
                                     1, //pan movement detected since first PTZ.
-                                    Math.Abs(previousPtzCoordinates.LegacyPanValue - testValue2) < 1);
+                                    Math.Abs(previousPtzCoordinates.LegacyPanValue - minPan) < 1);
                             }
                         }
                         else if (IsPtzCommandSupported(entity, ParameterType.GetPtzCoordinates))
@@ -141,7 +141,7 @@ namespace ExtensionTests.Ptz
                                 result.Status = ResultStatus.Failed;
                                 LogFailure("Could not retrieve PTZ coordinates.", 1);
                         }
-                        Log($"Testing maximum pan... {(ResultStatus)ptzTestResult[2]}", outputLevel: 1);
+                        Log($"Testing maximum pan... {ptzTestResult[2]}", outputLevel: 1);
 
 
                         UpdateResultStatus(ptzTestResult, result);

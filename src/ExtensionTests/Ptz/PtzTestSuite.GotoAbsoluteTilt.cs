@@ -52,8 +52,6 @@ namespace ExtensionTests.Ptz
                         List<ResultStatus> results = new List<ResultStatus>();
                         results.Add(await ExecuteGotoAbsolute(20, minTilt, cap));
 
-                        List<ResultStatus> moveCommandResult = results;
-
                         cancellationToken.WaitHandle.WaitOne(ExecutePTZTimeout);
                         cancellationToken.ThrowIfCancellationRequested();
 
@@ -61,7 +59,7 @@ namespace ExtensionTests.Ptz
 
                         if (newCoordinates != null && initialCoordinates != null)
                         {
-                            if (moveCommandResult[0] == ResultStatus.Success)
+                            if (results[0] == ResultStatus.Success)
                             {
                                 IsPtzMovementDetected(newCoordinates, initialCoordinates, 1,
                                     Math.Abs(initialCoordinates.LegacyTiltValue - minTilt) < 1d);
@@ -77,18 +75,17 @@ namespace ExtensionTests.Ptz
                             }
                         }
 
-                        Log($"Testing minimum tilt {minTilt}... {moveCommandResult[0]}");
+                        Log($"Testing minimum tilt {minTilt}... {results[0]}");
 
                         if (InterruptAtFirstError)
                         {
-                            UpdateResultStatus(moveCommandResult, testResult);
+                            UpdateResultStatus(results, testResult);
                             if (testResult.Status == ResultStatus.Failed)
                                 return testResult;
                         }
 
                         int middleTilt = GetCorrectedPtzDegree(minTilt, maxTilt, 2);
 
-                        moveCommandResult = results;
                         results.Add(await ExecuteGotoAbsolute(20, middleTilt, cap));
 
                         cancellationToken.WaitHandle.WaitOne(ExecutePTZTimeout);
@@ -98,7 +95,7 @@ namespace ExtensionTests.Ptz
 
                         if (newCoordinates != null && initialCoordinates != null)
                         {
-                            if (moveCommandResult[1] == ResultStatus.Success)
+                            if (results[1] == ResultStatus.Success)
                             {
                                 IsPtzMovementDetected(newCoordinates, initialCoordinates, 1,
                                     Math.Abs(initialCoordinates.LegacyTiltValue - middleTilt) < 1d);
@@ -114,17 +111,16 @@ namespace ExtensionTests.Ptz
                             }
                         }
 
-                        Log($"Testing middle Tilt {middleTilt}... {moveCommandResult[1]}");
+                        Log($"Testing middle Tilt {middleTilt}... {results[1]}");
 
                         if (InterruptAtFirstError)
                         {
-                            UpdateResultStatus(moveCommandResult, testResult);
+                            UpdateResultStatus(results, testResult);
                             if (testResult.Status == ResultStatus.Failed)
                                 return testResult;
                         }
 
                         // Testing maximum tilt
-                        moveCommandResult = results;
                         results.Add(await ExecuteGotoAbsolute(20, maxTilt, cap));
 
                         cancellationToken.WaitHandle.WaitOne(ExecutePTZTimeout);
@@ -134,7 +130,7 @@ namespace ExtensionTests.Ptz
 
                         if (newCoordinates != null && initialCoordinates != null)
                         {
-                            if (moveCommandResult[2] == ResultStatus.Success)
+                            if (results[2] == ResultStatus.Success)
                             {
                                 IsPtzMovementDetected(newCoordinates, initialCoordinates, 1,
                                     Math.Abs(initialCoordinates.LegacyTiltValue - maxTilt) < 1d);
@@ -149,9 +145,9 @@ namespace ExtensionTests.Ptz
                             }
                         }
 
-                        Log($"Testing maximum tilt {maxTilt}... {moveCommandResult[2]}");
+                        Log($"Testing maximum tilt {maxTilt}... {results[2]}");
 
-                        UpdateResultStatus(moveCommandResult, testResult);
+                        UpdateResultStatus(results, testResult);
                     }
 
                     // check trace for error

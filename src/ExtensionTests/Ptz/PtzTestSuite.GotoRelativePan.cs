@@ -20,7 +20,7 @@ namespace ExtensionTests.Ptz
     {
         [TestDescription(Name = nameof(GotoRelativePan), Description = "For each PTZ motor, goto relative pan of the minimum, middle and maximum pan.",
                          RequirementLevel = TestRequirementLevel.Optional, Order = (int)TestOrder.GotoRelativePan, ExtensionOrDriverBased = true)]
-        public async System.Threading.Tasks.Task<AbsTestResult> GotoRelativePan(CancellationToken cancellationToken)
+        public async Task<AbsTestResult> GotoRelativePan(CancellationToken cancellationToken)
         {
             var testResult = new TestResult(GetTestSuiteNameAttribute(), GetTestDescription())
             {
@@ -46,22 +46,22 @@ namespace ExtensionTests.Ptz
                         entity.Params[ParameterType.PTZPanGotoMax].TryGetIntValue(out maxPan);
 
                         UnitDriverCommon.PtzNormalizedCoordinates initialPos = await GetPtzPosition(entity, cancellationToken);
-                        UnitDriverCommon.PtzNormalizedCoordinates unused;
+                        UnitDriverCommon.PtzNormalizedCoordinates currentPos;
                         List<ResultStatus> results = new List<ResultStatus>();
 
                         results.Add(
                             await ExecuteGotoRelative(minPan, 0, entity));
                         cancellationToken.WaitHandle.WaitOne(ExecutePTZTimeout);
                         cancellationToken.ThrowIfCancellationRequested();
-                        unused = await GetPtzPosition(entity, cancellationToken);
-                        if (unused != null && initialPos != null)
+                        currentPos = await GetPtzPosition(entity, cancellationToken);
+                        if (currentPos != null && initialPos != null)
                         {
                             if (minPan != 0)
                             {
-                                IsPtzMovementDetected(unused, initialPos, 1, false);
+                                IsPtzMovementDetected(currentPos, initialPos, 1, false);
                             }
 
-                            initialPos = unused;
+                            initialPos = currentPos;
                         }
                         else if (IsPtzCommandSupported(entity, ParameterType.GetPtzCoordinates))
                         {
@@ -85,15 +85,15 @@ namespace ExtensionTests.Ptz
                             await ExecuteGotoRelative(centerPan, 0, entity));
                         cancellationToken.WaitHandle.WaitOne(ExecutePTZTimeout);
                         cancellationToken.ThrowIfCancellationRequested();
-                        unused = await GetPtzPosition(entity, cancellationToken);
-                        if (unused != null && initialPos != null)
+                        currentPos = await GetPtzPosition(entity, cancellationToken);
+                        if (currentPos != null && initialPos != null)
                         {
                             if (centerPan != 0)
                             {
-                                IsPtzMovementDetected(unused, initialPos, 1, false);
+                                IsPtzMovementDetected(currentPos, initialPos, 1, false);
                             }
 
-                            initialPos = unused;
+                            initialPos = currentPos;
                         }
                         else if (IsPtzCommandSupported(entity, ParameterType.GetPtzCoordinates))
                         {
@@ -115,12 +115,12 @@ namespace ExtensionTests.Ptz
                             await ExecuteGotoRelative(maxPan, 0, entity));
                         cancellationToken.WaitHandle.WaitOne(ExecutePTZTimeout);
                         cancellationToken.ThrowIfCancellationRequested();
-                        unused = await GetPtzPosition(entity, cancellationToken);
-                        if (unused != null && initialPos != null)
+                        currentPos = await GetPtzPosition(entity, cancellationToken);
+                        if (currentPos != null && initialPos != null)
                         {
                             if (maxPan != 0)
                             {
-                                IsPtzMovementDetected(unused, initialPos, 1, false);
+                                IsPtzMovementDetected(currentPos, initialPos, 1, false);
                             }
                         }
                         else if (IsPtzCommandSupported(entity, ParameterType.GetPtzCoordinates))

@@ -114,9 +114,9 @@ namespace ExtensionTests.Ptz
 
                             supportedMotor = true;
                             var startPreset = 0;
-                            var n = 0;
+                            var presetCount = 0;
                             ptzCap.Params[ParameterType.StartPreset].TryGetIntValue(out startPreset);
-                            ptzCap.Params[ParameterType.PresetCount].TryGetIntValue(out n);
+                            ptzCap.Params[ParameterType.PresetCount].TryGetIntValue(out presetCount);
 
                             var setPresetResponse = await SetPreset(startPreset, ptzCap, cancellationToken);
                             ptzTestRes.Status = setPresetResponse.Status;
@@ -149,7 +149,7 @@ namespace ExtensionTests.Ptz
                             }
 
                             //Last preset
-                            setPresetResponse = await SetPreset(n - 1 + startPreset, ptzCap, cancellationToken);
+                            setPresetResponse = await SetPreset(presetCount - 1 + startPreset, ptzCap, cancellationToken);
                             ptzTestRes.Status = setPresetResponse.Status;
                             initialCoordinates = setPresetResponse.PtzNormalizedCoordinates;
 
@@ -158,7 +158,7 @@ namespace ExtensionTests.Ptz
                                 return ptzTestRes;
                             }
 
-                            var gotoPresetOtherIdResponse = await GotoPreset(n - 1 + startPreset, ptzCap, cancellationToken);
+                            var gotoPresetOtherIdResponse = await GotoPreset(presetCount - 1 + startPreset, ptzCap, cancellationToken);
                             ptzTestRes.Status = gotoPresetOtherIdResponse.Status;
                             currentCoordinates = gotoPresetOtherIdResponse.PtzNormalizedCoordinates;
                             if (initialCoordinates != null && currentCoordinates != null)
@@ -167,11 +167,11 @@ namespace ExtensionTests.Ptz
                                     Math.Abs(initialCoordinates.LegacyTiltValue - currentCoordinates.LegacyTiltValue) > PTZModificationTreshold ||
                                     Math.Abs(initialCoordinates.LegacyZoomValue - currentCoordinates.LegacyZoomValue) > PTZModificationTreshold)
                                 {
-                                    Log("The current position is not the same than preset #" + (n - 1 + startPreset));
+                                    Log("The current position is not the same than preset #" + (presetCount - 1 + startPreset));
                                 }
                             }
 
-                            Log("Preset #" + (n - 1 + startPreset) + "... " + ptzTestRes.Status);
+                            Log("Preset #" + (presetCount - 1 + startPreset) + "... " + ptzTestRes.Status);
 
                             var traceData = await m_telnetTraceRecorder.GetTrace();
                             if (m_traceErrorMatch.Match(traceData).Success)
@@ -230,7 +230,7 @@ namespace ExtensionTests.Ptz
         /// <returns><see cref="ResultStatus.Success"/> if the position is successfully gotten and stored.</returns>
         private async Task<PresetResponse> SetPreset(int id, EntityCaps ptzCaps, CancellationToken token)
         {
-            UnitDriverCommon.PtzNormalizedCoordinates coordinates = null;
+            PtzNormalizedCoordinates coordinates = null;
 
             bool isPTZSupported;
             if (ptzCaps.Params[ParameterType.PanSpeed].TryGetBoolValue(out isPTZSupported) && isPTZSupported)
@@ -272,7 +272,7 @@ namespace ExtensionTests.Ptz
         /// <returns><see cref="ResultStatus.Success"/> if the go to preset command succeeds.</returns>
         private async Task<PresetResponse> GotoPreset(int id, EntityCaps ptzCaps, CancellationToken token)
         {
-            UnitDriverCommon.PtzNormalizedCoordinates coordinates = null;
+            PtzNormalizedCoordinates coordinates = null;
 
             bool isPTZSupported;
             if (ptzCaps.Params[ParameterType.PanSpeed].TryGetBoolValue(out isPTZSupported) && isPTZSupported)

@@ -71,7 +71,7 @@ namespace ExtensionTests.Ptz
 
             return await DoPtzCommand(ParameterType.PtzHardwareStopSupport, ptzCaps, new Command { CommandType = CommandType.ZoomStop, EntityGuid = ptzCaps.Guid });
         }
-        private async Task<ResultStatus> DoPtzCommand(ParameterType supportedParameter, EntityCaps ptzCaps, Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface.Command cmd)
+        private async Task<ResultStatus> DoPtzCommand(ParameterType supportedParameter, EntityCaps ptzCaps, Command cmd)
         {
             if (ptzCaps == null)
             {
