@@ -135,9 +135,9 @@ namespace ExtensionTests
 
             cancellationToken.WaitHandle.WaitOne(2000);
 
-            var getCapsSuccess = await GetCapsAsync(unitCaps.Guid, cancellationToken);
+            var getCapsResult = await GetCapsAsync(unitCaps.Guid, cancellationToken);
 
-            setEncryptionResponse.UnitCaps = getCapsSuccess.UnitCaps;
+            setEncryptionResponse.UnitCaps = getCapsResult.UnitCaps;
 
             return setEncryptionResponse;
         }

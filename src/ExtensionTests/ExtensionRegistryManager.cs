@@ -71,7 +71,7 @@ namespace ExtensionTests
         public void SetHttpsOptionsFlag()
         {
             var regKeyItemName = TlsOptionsRegKeyItemName; // As a DWORD
-            var regKeyItemValue = Convert.ToInt32(GlobalConfigurableParameters.GetInstance().GetInt("Extension.HttpsOptions"));
+            var regKeyItemValue = GlobalConfigurableParameters.GetInstance().GetInt("Extension.HttpsOptions");
 
             SetExtensionRegistryItem(regKeyItemName, regKeyItemValue);
         }

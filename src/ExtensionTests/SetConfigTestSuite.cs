@@ -77,8 +77,7 @@ namespace ExtensionTests
                         cancellationToken.ThrowIfCancellationRequested();
 
                         this.LogAppend(string.Format("Testing {0} {1}", entityType, entityCap.Name));
-                        var res = await test(entityCap, telnetTrace);
-                        testResult.AddIntermediateResult(res);
+                        testResult.AddIntermediateResult(await test(entityCap, telnetTrace));
 
                         // No need to test others entity caps of the same type if there's no support to get config
                         if (this.MustBeInterrupted(testResult))

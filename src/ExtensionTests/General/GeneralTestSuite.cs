@@ -121,7 +121,7 @@ namespace ExtensionTests.General
                 ushort.Parse(unitConfig.HttpPort);
                 ushort.Parse(unitConfig.HttpsPort);
 
-                SetTelnetTraces((int)GetTestDescription().Order, cancellationToken);
+                SetTelnetTraces(GetTestDescription().Order, cancellationToken);
                 m_telnetTraceRecorder.TraceLevel = TraceLevel.Info90 | TraceLevel.Info70 | TraceLevel.Warning;
                 await m_telnetTraceRecorder.Start();
 
@@ -201,7 +201,7 @@ namespace ExtensionTests.General
 
                 m_useHttps = unitConfig.UseHttps;
                 
-                SetTelnetTraces((int)GetTestDescription().Order, cancellationToken);
+                SetTelnetTraces(GetTestDescription().Order, cancellationToken);
                 await m_telnetTraceRecorder.Start();
 
                 #endregion
@@ -249,9 +249,8 @@ namespace ExtensionTests.General
                         Log("Capabilities detected for this unit:" + Environment.NewLine + swriter);
                     }
 
-                    TestResult traceAnalysers = testResult;
                     string telnetTrace = await m_telnetTraceRecorder.GetTrace();
-                    traceAnalysers.Status = ParseTelnetTraces(telnetTrace);
+                    testResult.Status = ParseTelnetTraces(telnetTrace);
                 }
                 else
                 {
@@ -572,7 +571,7 @@ namespace ExtensionTests.General
 
                 GetCapsExtensionWrapperResult getCapsResult= new GetCapsExtensionWrapperResult( false);
 
-                SetTelnetTraces((int) GetTestDescription().Order, cancellationToken);
+                SetTelnetTraces(GetTestDescription().Order, cancellationToken);
                 await m_telnetTraceRecorder.Start();
 
                 if (addUnitResult.Succeeded)
@@ -599,7 +598,7 @@ namespace ExtensionTests.General
                         CameraFirmwareVersion = unitFirmwareVersion;
                     m_engine.ProgressStepName = "ValidateCapabilities: Validating capabilities";
 
-                    var capabilityValidFlags = new Dictionary<EntityCaps, List<InvalidCapability>>();
+                    var invalidCapabilities = new Dictionary<EntityCaps, List<InvalidCapability>>();
 
                     try
                     {
@@ -614,11 +613,11 @@ namespace ExtensionTests.General
                     try
                     {
                         testResult.Status = m_capsValidator.ValidateEntityCaps(getCapsResult.UnitCaps,
-                            capabilityValidFlags ) ? ResultStatus.Success : ResultStatus.Failed;
+                            invalidCapabilities ) ? ResultStatus.Success : ResultStatus.Failed;
 
-                        if (capabilityValidFlags.Count > 0)
+                        if (invalidCapabilities.Count > 0)
                         {
-                            foreach (var item in capabilityValidFlags)
+                            foreach (var item in invalidCapabilities)
                             {
                                 LogAppend($"FAILURE: {item.Key.Type} {item.Key.Name}: Some capabilities are invalid or couldn't be verified");
                                 foreach (InvalidCapability invalidCapability in item.Value)
@@ -694,7 +693,7 @@ namespace ExtensionTests.General
 
                 GetCapsExtensionWrapperResult getCapsResult = new GetCapsExtensionWrapperResult(false);
 
-                SetTelnetTraces((int)GetTestDescription().Order, cancellationToken);
+                SetTelnetTraces(GetTestDescription().Order, cancellationToken);
                 await m_telnetTraceRecorder.Start();
 
                 if (addUnitResult.Succeeded)
