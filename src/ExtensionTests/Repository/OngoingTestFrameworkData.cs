@@ -55,11 +55,12 @@ namespace ExtensionTests.Repository
 		public Genetec.UnitCertificationTool.CertificationTestEngine.TestEngine TestEngine
 		{
 			get; set;
-		}  /// <summary>
+		}
 
-		   /// Appends the trace to the recorded telnet trace
-		   /// </summary>
-		   /// <param name="recordedTelnetTrace"></param>
+		/// <summary>
+		/// Appends the trace to the recorded telnet trace
+		/// </summary>
+		/// <param name="recordedTelnetTrace"></param>
 		public void AddRecordedTelnetTrace(string recordedTelnetTrace)
 		{
 			RecordedTelnetTrace += recordedTelnetTrace + "\n";

@@ -1,4 +1,4 @@
-using FwTypesStr = Genetec.UnitCertificationTool.CertificationTestEngine.Decoding ;
+using Genetec.UnitCertificationTool.CertificationTestEngine.Decoding;
 
 using XmlInterface = Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
 using System;
@@ -81,7 +81,7 @@ namespace ExtensionTests.Repository
 		/// Gets or sets the stream information.
 		/// </summary>
 		/// <value>The stream information.</value>
-		public FwTypesStr.StreamInformation StreamInformation {
+		public StreamInformation StreamInformation {
 			get; set;
 		}
 

@@ -64,10 +64,10 @@ namespace ExtensionTests.Streaming
         public static bool IsAvailable(ushort port)
         {
             IPGlobalProperties ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
-            var tcpConnInfoArray = ipGlobalProperties.GetActiveTcpConnections().ToList().Select(i => i.LocalEndPoint.Port);
-            var tcpConnInfoArray2 = ipGlobalProperties.GetActiveTcpListeners().ToList().Select(i => i.Port);
+            var tcpConnections = ipGlobalProperties.GetActiveTcpConnections().ToList().Select(i => i.LocalEndPoint.Port);
+            var tcpListeners = ipGlobalProperties.GetActiveTcpListeners().ToList().Select(i => i.Port);
             var udpListeners = ipGlobalProperties.GetActiveUdpListeners().Select(i => i.Port);
-            return tcpConnInfoArray.All(i => i != port) && tcpConnInfoArray2.All(i => i != port) && udpListeners.All(i => i != port);
+            return tcpConnections.All(i => i != port) && tcpListeners.All(i => i != port) && udpListeners.All(i => i != port);
         }
 
         #endregion public

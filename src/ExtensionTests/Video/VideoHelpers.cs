@@ -143,7 +143,7 @@ namespace ExtensionTests.Video
                 }
 
                 var sdpExtractor = new SdpExtractor(ongoingTestFrameworkData);
-                (bool isSdpExtracted, string rawSdp, Uri streamUri) = await sdpExtractor.ExtractSdpAndSteamUri();
+                (bool isSdpExtracted, string rawSdp, Uri streamUri) = await sdpExtractor.ExtractSdpAndStreamUri();
                 if (!isSdpExtracted)
                 {
                     throw new TestCaseException(ResultStatus.Failed, StreamingHelpers.MSG_NO_SDP_RECEIVED + ". " + sdpExtractor.OperationLogBook);

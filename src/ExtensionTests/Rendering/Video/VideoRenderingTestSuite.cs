@@ -125,8 +125,8 @@ namespace ExtensionTests.Rendering.Video
 
         protected async void OnEncryptionMasterKeyUpdated(object sender, Guid stream, GuctSrtpKey key)
         {
-            String mkiHexStr = Helpers.ByteArrayToHexadecimalString(key.Key);
-            await m_extensionWrapper.UpdateEncryptionMasterKeyAsync(stream, mkiHexStr, key.Mki);
+            String masterKeyHexStr = Helpers.ByteArrayToHexadecimalString(key.Key);
+            await m_extensionWrapper.UpdateEncryptionMasterKeyAsync(stream, masterKeyHexStr, key.Mki);
         }
 
         /// <summary>

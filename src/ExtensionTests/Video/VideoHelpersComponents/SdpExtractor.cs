@@ -1,6 +1,7 @@
 using Genetec.UnitCertificationTool.CertificationTestEngine.Decoding;
 using Genetec.UnitCertificationTool.Utils.Telnet;
 using ExtensionTests.Repository;
+using ExtensionTests.Streaming;
 using System;
 using System.Net;
 using System.Threading;
@@ -48,10 +49,10 @@ namespace ExtensionTests.Video.VideoHelpersComponents
         /// Returns whether it succeeded, the raw SDP and the stream's URI in a tuple. 
         /// The URI may be null if not found.
         /// </returns>
-        public async Task<(bool, string, Uri)> ExtractSdpAndSteamUri()
+        public async Task<(bool, string, Uri)> ExtractSdpAndStreamUri()
         {
-            uint secondsPassed = 0;
-            while (secondsPassed < 10000)
+            uint millisecondsPassed = 0;
+            while (millisecondsPassed < StreamingHelpers.WAIT_FOR_SDP_DELAY)
             {
                 await Task.Delay(1000, m_cancellationToken);
                 string receivedTrace = await m_telnetTraceRecorder.GetTrace();
@@ -61,7 +62,7 @@ namespace ExtensionTests.Video.VideoHelpersComponents
                     break;
                 }
 
-                secondsPassed += 1000;
+                millisecondsPassed += 1000;
             }
 
             if (!m_isSdpExtracted)

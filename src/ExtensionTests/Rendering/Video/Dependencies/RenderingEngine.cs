@@ -42,9 +42,7 @@ namespace ExtensionTests.Rendering.Video.Dependencies
             Renderer.FrameRendered += m_renderingWindowHandler;
 
             m_renderingWindowReady = new AutoResetEvent(false);
-            var w = initParams.MaxWindowWidth;
-            var h = initParams.MaxWindowHeight;
-            if (!m_renderingWindowManager.CreateAndStart($"Rendering {windowTitle}", m_renderingWindowReady, w, h) || !m_renderingWindowReady.WaitOne(3000))
+            if (!m_renderingWindowManager.CreateAndStart($"Rendering {windowTitle}", m_renderingWindowReady, initParams.MaxWindowWidth, initParams.MaxWindowHeight) || !m_renderingWindowReady.WaitOne(3000))
             {
                 throw new TestCaseException(ResultStatus.Failed, "Cannot create a rendering window");
             }
