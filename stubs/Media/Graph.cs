@@ -405,7 +405,7 @@ namespace Genetec.Net.Streaming
     public class FrameRateComputation
     {
         private readonly int m_capacity;
-        private readonly System.Collections.Generic.Queue<DateTime> m_frameTimes = new System.Collections.Generic.Queue<DateTime>();
+        private readonly Queue<DateTime> m_frameTimes = new Queue<DateTime>();
 
         public FrameRateComputation(int capacity)
         {
